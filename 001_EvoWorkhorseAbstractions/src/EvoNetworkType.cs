@@ -1,0 +1,11 @@
+namespace EvoWorkhorse.Abstractions;
+
+/// <summary>
+/// Returned by GetEvoInstallationType.
+/// </summary>
+public enum EvoNetworkType
+{
+	Local,
+	Client,
+	Server
+}

@@ -1,0 +1,16 @@
+namespace PelteVia;
+
+/// <summary>
+/// Represents the deterministic GUID version.
+/// </summary>
+public enum DeterministicGuidVersion {
+    /// <summary>
+    /// v3 Deterministic Guid
+    /// </summary>
+    V3 = 3,
+
+    /// <summary>
+    /// v5 Deterministic Guid
+    /// </summary>
+    V5 = 5
+}

@@ -1,0 +1,18 @@
+namespace PelteVia.Data;
+
+/// <summary>
+/// Decribes the resources used and, optionally, the ownership of such.
+/// </summary>
+[Flags]
+public enum DbConnectionScopeFlags
+{
+    /// <summary>
+    /// Whether the current context owns the underlying connection.
+    /// </summary>
+    ConnectionOwnership = 1 << 0,
+    
+    /// <summary>
+    /// Whether the underlying connection does not have a transaction.
+    /// </summary>
+    WithoutTransaction = 1 << 1,
+}

@@ -1,0 +1,92 @@
+using FirebirdSql.Data.FirebirdClient;
+using System;
+using System.Linq;
+using System.Text;
+using System.Threading;
+
+namespace PelteVia.Data.Firebird.Security
+{
+	/// <summary>
+	/// Builds a single GRANT statement; the text is cached after the first ToString call.
+	/// </summary>
+	public struct FbGrantSql
+		{
+		string? _asSql;
+
+		/// <summary>
+		/// Grantee used by the constructor that takes no user.
+		/// </summary>
+		static readonly FbIdentifier Public = "PUBLIC";
+
+    public FbGrantSql(FbIdentifier fbUser, params FbTablePermission[] tablePermissions)
+			{			
+			// An FbIdentifier that fails Validate is reported as a null argument.
+			if (fbUser.Validate().Not())
+				throw new ArgumentNullException(nameof(fbUser));
+
+      FbUser = fbUser;			
+			TablePermissions = tablePermissions;			
+			}
+
+    /// <summary>
+    /// Without an explicit user, the permissions are granted TO PUBLIC.
+    /// </summary>
+    public FbGrantSql(params FbTablePermission[] tablePermissions) : this(Public, tablePermissions)
+      {
+      }
+
+    public FbIdentifier GrantedBy 
+      { 
+      readonly get;
+      init;
+      }
+
+    public FbIdentifier FbUser { get; init; }
+
+    public FbTablePermission[] TablePermissions { get; init; }
+    
+
+    public override string? ToString()
+      {
+      // With no permissions there is no statement to emit, so null is returned instead of an
+      // incomplete GRANT.
+      if (TablePermissions.Length == 0)
+				return null;
+
+			// Atomic read of the cached text, so a concurrent writer is never seen half done.
+			var asSql = Interlocked.CompareExchange(ref _asSql, null, null);
+
+			if (asSql is not null)
+				return asSql;
+			
+			var sb = new StringBuilder();
+
+			sb.Append("GRANT ");
+
+			foreach (var permission in TablePermissions)
+				{
+				permission.AppendTo(sb);			
+				sb.Append(' ');
+				}
+
+			sb.Append("TO ");
+
+			sb.Append((string)FbUser);
+
+			asSql = sb.ToString();
+
+			// Concurrent callers may each build the text; they produce the same string, so
+			// whichever stores it last wins harmlessly.
+			Interlocked.Exchange(ref _asSql, asSql);
+
+			return asSql;
+			}
+
+		
+		public static implicit operator string?(FbGrantSql grantSql)
+			{
+			return grantSql.ToString();			
+			}
+
+		}
+	}

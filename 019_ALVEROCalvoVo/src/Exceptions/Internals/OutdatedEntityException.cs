@@ -1,0 +1,27 @@
+using PelteVia ;
+
+using ALVERO.UI.Exceptions ;
+
+using Microsoft.Extensions.Logging;
+
+using ISelfManagedEntity = ALVERO.CalvoVo.Model.Remote.IMappedRemoteEntity ;
+
+namespace ALVERO.CalvoVo.Exceptions.Internals ;
+
+internal class OutdatedEntityException : Exception
+{
+    public ISelfManagedEntity Mapping { get ; }
+
+    public OutdatedEntityException(ISelfManagedEntity mapping) : base("Entità modificata in seguito all'avvio dell'operazione.")
+    {
+        Mapping = Guard.GetNotNull(mapping) ;
+        
+        // Auto-ignored at Information severity, so an entity changed mid-operation is not reported
+        // as an error.
+        this.SetAlveroExceptionData(dialogOptions =>
+        {
+            dialogOptions.AutoIgnore = true ;
+            dialogOptions.Severity = LogLevel.Information;
+        }) ;
+    }
+}

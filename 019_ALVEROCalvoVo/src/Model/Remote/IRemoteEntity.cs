@@ -1,0 +1,13 @@
+namespace ALVERO.CalvoVo.Model.Remote;
+
+public interface IRemoteEntity
+{
+	#region Properties
+
+	/// <summary>
+	/// Untyped, so compare with Equals, not ==, which compares boxed references.
+	/// </summary>
+	object? RemoteId { get; }
+
+	#endregion
+}

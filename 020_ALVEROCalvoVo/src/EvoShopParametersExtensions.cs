@@ -1,0 +1,27 @@
+using ALVERO.CalvoVo.Data.Evo.Model;
+using Microsoft.Extensions.Configuration;
+
+namespace ALVERO.CalvoVo
+{
+	/// <summary>
+	/// Provides helper methods for working with EvoShopParameters and WooCommerce-specific configuration settings.
+	/// </summary>
+	public static class EvoShopParametersExtensions
+	{
+		/// <summary>
+		/// Retrieves the maximum number of products per page for WooCommerce API calls from the merchant's configuration.
+		/// </summary>
+		/// <param name="shopParameters">The shop parameters object containing configuration access.</param>
+		/// <param name="defaultValue">The default value to return if the configuration value is not found or invalid (default: 100).</param>
+		/// <returns>The maximum number of products per page to request from WooCommerce API.</returns>
+		public static int GetWooMaxPerPage(this EvoShopParameters shopParameters, int defaultValue = 100)
+		{
+			// GetValue falls back to defaultValue only when the key is absent or empty; a present
+			// value that cannot be converted to int throws rather than returning the default.
+			return shopParameters
+				.GetConfiguration()
+				.GetSection("WooCommerce")
+				.GetValue<int>("MaxPerPage", defaultValue);
+		}
+	}
+}
