@@ -44,7 +44,7 @@ public static class AsyncDisposableEnumerableExtensions
                     if (item is null) return;
                     await item.DisposeAsync().ConfigureAwait(false);
                 })
-                .WhenAll(policy: exceptionPolicy)
+                .WhenAll(exceptionPolicy: exceptionPolicy)
                 .ConfigureAwait(false);
             return;
         }

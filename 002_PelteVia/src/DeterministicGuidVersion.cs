@@ -12,5 +12,10 @@ public enum DeterministicGuidVersion {
     /// <summary>
     /// v5 Deterministic Guid
     /// </summary>
-    V5 = 5
+    V5 = 5,
+
+    /// <summary>
+    /// SHA-1 name hashing: v5.
+    /// </summary>
+    Sha1 = V5
 }

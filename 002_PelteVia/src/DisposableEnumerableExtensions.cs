@@ -81,7 +81,7 @@ public static class DisposableEnumerableExtensions
                     // items count as already completed.
                     return item is not null ? DisposeAsyncLongPathFallback(item).AsTask() : Task.CompletedTask;
                 })
-                .WhenAll(policy: exceptionPolicy)
+                .WhenAll(exceptionPolicy: exceptionPolicy)
                 .ConfigureAwait(false);
             return;
         }

@@ -119,6 +119,6 @@ public static class Guard
     /// <param name="paramName"></param>
 #pragma warning disable IDE0060
     [MethodImpl(MethodImplOptions.AggressiveInlining)]
-    public static T GetNotNull<T>(T paramValue, [CallerArgumentExpression(nameof(paramValue))] string? paramName = null) => paramValue;
+    public static T GetNotNull<T>(this T paramValue, [CallerArgumentExpression(nameof(paramValue))] string? paramName = null) => paramValue;
 #pragma warning restore IDE0060
 }

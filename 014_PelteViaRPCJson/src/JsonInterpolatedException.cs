@@ -1,3 +1,4 @@
+using PelteVia.Exceptions;
 using System;
 using System.Collections;
 using System.Collections.Generic;

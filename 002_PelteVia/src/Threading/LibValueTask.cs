@@ -52,6 +52,8 @@ public readonly struct LibValueTask
 	/// </summary>
 	public ConfiguredValueTaskAwaitable.ConfiguredValueTaskAwaiter GetAwaiter() => ValueTask.ConfigureAwait(false).GetAwaiter();
 
+	public ConfiguredValueTaskAwaitable ConfigureAwait(bool continueOnCapturedContext) => ValueTask.ConfigureAwait(continueOnCapturedContext);
+
 	/// <summary>
 	/// Exceptions thrown synchronously by the action become a faulted value task instead of
 	/// escaping to the caller.
@@ -184,6 +186,8 @@ public readonly struct LibValueTask<T>
 	/// Same context-skipping await as the non-generic LibValueTask.
 	/// </summary>
 	public ConfiguredValueTaskAwaitable<T>.ConfiguredValueTaskAwaiter GetAwaiter() => ValueTask.ConfigureAwait(false).GetAwaiter();
+
+	public ConfiguredValueTaskAwaitable<T> ConfigureAwait(bool continueOnCapturedContext) => ValueTask.ConfigureAwait(continueOnCapturedContext);
 
 	public static implicit operator LibValueTask<T>(T result)
 	{

@@ -5,6 +5,7 @@ using System.Runtime.ExceptionServices;
 using System.Threading.Channels;
 using System.Threading.Tasks;
 using System.Threading.Tasks.Sources;
+using PelteVia.Threading.Internals;
 
 namespace PelteVia.Threading;
 

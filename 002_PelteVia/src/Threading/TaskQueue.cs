@@ -18,8 +18,6 @@ using Nito.AsyncEx;
 using Nito.Disposables;
 using Nito.Disposables.Internals;
 using System.IO.MemoryMappedFiles;
-using Mono.Unix;
-using Mono.Unix.Native;
 using PelteVia.Reusability;
 namespace PelteVia.Threading;
 

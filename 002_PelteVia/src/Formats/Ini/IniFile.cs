@@ -3,7 +3,7 @@ using System.ComponentModel;
 using System.Runtime.InteropServices;
 using System.Threading;
 using PelteVia.Collections.Concurrent;
-using PelteVia.Collections.Generic;
+using System.Collections.Concurrent;
 using PelteVia.Formats.Ini.Internals;
 using PelteVia.IO;
 
@@ -250,7 +250,7 @@ public class IniFile : MemIniFile
         /// <exception cref="Win32Exception">An error occurred when calling the Windows API.</exception>
     private static void WinWrite( String filePath, String section, String key, String value )
     {
-        Int64 _ = WritePrivateProfileStringW( section, key, value, Path.GetFullPath( filePath ) );
+        Int64 _ = WritePrivateProfileStringW( section, key, value, System.IO.Path.GetFullPath( filePath ) );
         // WritePrivateProfileString returns zero on failure, and the error code is read right
         // away, before another call can replace it.
         if (_ == 0)
@@ -260,13 +260,13 @@ public class IniFile : MemIniFile
     private static void WinDelete( String filePath, String section, String key )
     {
         // A null value makes the system remove the key.
-        WritePrivateProfileStringW( section, key, value: null, Path.GetFullPath( filePath ) );
+        WritePrivateProfileStringW( section, key, value: null, System.IO.Path.GetFullPath( filePath ) );
     }
 
     private static void WinDeleteSection( String filePath, String section )
     {
         // A null key makes the system remove the whole section.
-        WritePrivateProfileStringW( section, key: default, value: null, Path.GetFullPath( filePath ) );
+        WritePrivateProfileStringW( section, key: default, value: null, System.IO.Path.GetFullPath( filePath ) );
     }
 
     private static readonly ArrayPool<Char> WinBufferPool = ArrayPool<Char>.Create();
@@ -279,7 +279,7 @@ public class IniFile : MemIniFile
             // Returns the number of characters copied, without the terminating null, so only that
             // much of the pooled buffer is used. A value longer than MaximumValueLength is cut
             // short.
-            Int32 resultCount = GetPrivateProfileStringW( section, key, default, buffer, buffer.Length, Path.GetFullPath( filePath ) );
+            Int32 resultCount = GetPrivateProfileStringW( section, key, default, buffer, buffer.Length, System.IO.Path.GetFullPath( filePath ) );
 
             // Copied out because the pooled buffer goes back to the pool in finally and may be
             // reused.

@@ -5,6 +5,8 @@ namespace PelteVia.Formats.Ini;
 /// </summary>
 [Flags]
 public enum IniTransactionOptions {
+    None = 0,
+
     /// <summary>
     /// Sopprime il ricaricamento automatico.
     /// </summary>

@@ -404,17 +404,18 @@ public class MemIniFile : BaseIniFile, ICloneable
     /// <returns>The object used for synchronization, or null if not required.</returns>
     protected virtual Semaphore? GetCrossProcessSyncObject(FileStream fs)
     {
-        if (!this.UseCrossProcessSynchronization)
+        // .NET supports named semaphores only on Windows; elsewhere the file is read and written
+        // without a cross-process lock.
+        if (!this.UseCrossProcessSynchronization || !IsWindows)
             return null;
 
         // The name comes from the file's node identifier, written as 16 hex digits, not from its
         // path. Two different paths to the same file therefore share one semaphore. The Global
         // prefix lets it be seen across sessions on Windows.
         var semaphoreName = $"Global\\XdkIniFile@{fs.GetNodeIdentifier():x16}";
-        // Opening an existing semaphore is tried only on Windows. Elsewhere, and when none exists
-        // yet, the named constructor is used with an initial and maximum count of 1, so it works
-        // as a mutex.
-        if (IsWindows && Semaphore.TryOpenExisting(semaphoreName, out var result))
+        // When none exists yet, the named constructor is used with an initial and maximum count
+        // of 1, so it works as a mutex.
+        if (Semaphore.TryOpenExisting(semaphoreName, out var result))
             return result;
 
         // We still need to make sure that any instance of this INI file using the

@@ -74,7 +74,7 @@ namespace PelteVia.Formats.Ini
         /// <summary>
         /// Restituisce o imposta la modalità <i>escaping</i> delle stringhe delle sezioni.
         /// </summary>
-        public IniStringEscapingMode StringEscaping { get; set; } = IniStringEscapingMode.Automatic;
+        public IniStringEscapingMode StringEscaping { get; set; } = IniStringEscapingMode.Auto;
         /// <summary>
         /// Restituisce o imposta il provider di formattazione utilizzato per leggere e scrivere i valori.
         /// </summary>
@@ -90,7 +90,7 @@ namespace PelteVia.Formats.Ini
         /// <summary>
         /// Restituisce o imposta il formato predefinito dei valori per i dati di tipo booleano.
         /// </summary>
-        public IniBoolRepresentation BooleanFormat { get; set; } = IniBoolRepresentation.LogicalDecimal;
+        public IniBoolRepresentation BooleanFormat { get; set; } = IniBoolRepresentation.Numeric;
         /// <summary>
         /// Restituisce o imposta il formato predefinito dei valori per i dati binari.
         /// </summary>
@@ -98,7 +98,7 @@ namespace PelteVia.Formats.Ini
         /// <summary>
         /// Restituisce o imposta il formato predefinito dei valori per i dati associabili a <see cref="DateTime"/> e <see cref="DateTimeOffset"/>.
         /// </summary>
-        public IniDateTimeRepresentation DateTimeFormat { get; set; } = IniDateTimeRepresentation.UnixEpoch;
+        public IniDateTimeRepresentation DateTimeFormat { get; set; } = IniDateTimeRepresentation.UnixSeconds;
     }
 
     [System.Diagnostics.DebuggerDisplay("[{" + nameof(Name) + "}]")]
@@ -276,7 +276,7 @@ namespace PelteVia.Formats.Ini
                 // A null key is treated as the end of the section, so enumeration stops even if
                 // the source could continue; Current relies on this and yields default for a null
                 // key.
-                if (!await _sourceEnumerator.MoveNextAsync(_cancellationToken).ConfigureAwait(false) || _sourceEnumerator.Current is null)
+                if (!await _sourceEnumerator.MoveNextAsync().ConfigureAwait(false) || _sourceEnumerator.Current is null)
                 {
                     return false;
                 }
