@@ -25,7 +25,7 @@ install -d -o firebird -g firebird -m 0770 $RUN /tmp/firebird /var/log/firebird
 chown -R firebird:firebird /tmp/firebird
 echo "CREATE OR ALTER USER SYSDBA PASSWORD '${PW//\'/\'\'}' USING PLUGIN Srp;" |
   runuser -u firebird -- isql-fb -q -user SYSDBA /var/lib/firebird/3.0/system/security3.fdb
-[ -f $ETC/SYSDBA.password ] && sed -i "s/^ISC_PASSWORD=.*/ISC_PASSWORD=\"$PW\"/" $ETC/SYSDBA.password
+[ -f $ETC/SYSDBA.password ] && sed -i "/^ISC_PASSWORD=/c\\ISC_PASSWORD=\"$PW\"" $ETC/SYSDBA.password
 start-stop-daemon --start --quiet --chuid firebird --exec /usr/sbin/fbguard -- -daemon -forever -pidfile $RUN/firebird.pid
 for _ in $(seq 60); do up && exit 0; sleep 0.5; done
 echo "firebird.sh: server did not answer on 127.0.0.1:3050" >&2; exit 1
