@@ -7,7 +7,6 @@ using System.Runtime.CompilerServices;
 using System.Threading;
 using PelteVia.Data.Internals;
 using PelteVia.Linq;
-using PelteVia.Linq.Protozoa;
 using PelteVia.Threading;
 
 namespace PelteVia.Data;
@@ -31,6 +30,11 @@ public abstract partial class DbCommandScope
 
 	public bool OwnsConnection { get; set; }
 	public bool OwnsTransaction { get; set; }
+
+	/// <summary>
+	/// Tracks <paramref name="disposable"/> so that it is disposed with the scope.
+	/// </summary>
+	protected T RegisterForDispose<T>(T disposable) where T : IAsyncDisposable => _disposables.Add(disposable);
 }
 
 public abstract class DbCommandScope
@@ -252,7 +256,7 @@ public abstract class DbCommandScope
 		try
 		{
 			// non-leaky
-			await _disposables.DisposeAllAsync(ParallelDispose, cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+			await _disposables.DisposeAsync(ParallelDispose).ConfigureAwait(continueOnCapturedContext: false);
 		}
 		catch (Exception ex) { Add(ex); }
 

@@ -15,4 +15,14 @@ public enum DbConnectionScopeFlags
     /// Whether the underlying connection does not have a transaction.
     /// </summary>
     WithoutTransaction = 1 << 1,
+
+    /// <summary>
+    /// The scope starts with no transaction: the caller gives it the transaction it runs in.
+    /// </summary>
+    Transaction = WithoutTransaction,
+
+    /// <summary>
+    /// The scope owns the connection and closes it when disposed.
+    /// </summary>
+    CloseOnDispose = ConnectionOwnership,
 }

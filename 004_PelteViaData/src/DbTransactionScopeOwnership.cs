@@ -10,6 +10,10 @@ public enum DbTransactionScopeOwnership
     /// </summary>
     None = 0,
     /// <summary>
+    /// The scope runs in the transaction it is given and leaves it to its owner.
+    /// </summary>
+    Delegate = None,
+    /// <summary>
     /// A transaction without the connection.
     /// </summary>
     OwnTransaction = 1,

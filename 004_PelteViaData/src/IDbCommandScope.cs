@@ -1,5 +1,3 @@
-using PelteVia.ComponentModel;
-using PelteVia.Diagnostics;
 using PelteVia.Threading;
 using System.Data;
 using System.Diagnostics.CodeAnalysis;

@@ -41,7 +41,7 @@ public abstract class FbCommandScope : DbCommandScope<FbConnection, FbTransactio
             // Values are bound by position, so the count must match the template count exactly.
             // For example, three templates with two values throws, and none of the templates are
             // touched.
-            if (values.Length != parameters.Length) { throw EDefinedParametersMismatch(parameters, values); }
+            if (values.Length != parameters.Length) { throw EDefinedParametersMismatch<FbSafeCommand>(parameters, values); }
 
             for (int p = 0; p < values.Length; ++p) { parameters[p].Value = values[p]; }
 
@@ -57,7 +57,7 @@ public abstract class FbCommandScope : DbCommandScope<FbConnection, FbTransactio
         FbSafeSelectCommand command = CreateSelectCommand(safePredicate, sql, parameters);
 
         return new(values => {
-            if (values.Length != parameters.Length) { throw EDefinedParametersMismatch(parameters, values); }
+            if (values.Length != parameters.Length) { throw EDefinedParametersMismatch<FbSafeSelectCommand>(parameters, values); }
 
             for (int p = 0; p < values.Length; ++p) { parameters[p].Value = values[p]; }
 
@@ -85,7 +85,7 @@ public abstract class FbCommandScope : DbCommandScope<FbConnection, FbTransactio
     protected virtual FbCommand CreateCommand(string sql, IEnumerable<FbParameter> parameters) {
         // The base command is created with no templates, and the concrete parameters are attached
         // below instead.
-        FbCommand command = base.CreateCommand(sql, Array.Empty<FbParameterTemplate>());
+        FbCommand command = base.CreateCommand(sql, (IEnumerable<FbParameterTemplate>)Array.Empty<FbParameterTemplate>());
 
 #pragma warning disable RS0030
         // The direct Parameters.Add is deliberate here, since this is the single place where built

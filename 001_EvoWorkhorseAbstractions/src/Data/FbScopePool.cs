@@ -7,7 +7,6 @@ using PelteVia.Reusability;
 using PelteVia.Reusability.Events;
 using PelteVia.Threading;
 using System.Threading.Tasks;
-using PelteVia.Diagnostics;
 using EvoWorkhorse.Abstractions.Data.Abstractions;
 
 namespace EvoWorkhorse.Abstractions.Data;

@@ -149,6 +149,12 @@ public readonly struct RetryValueTask : IEquatable<RetryValueTask>
         return AsValueTask().GetAwaiter();
     }
 
+    /// <summary>
+    ///     Avvia i tentativi, come <see cref="GetAwaiter"/>, continuando o meno sul contesto catturato.
+    /// </summary>
+    public ConfiguredValueTaskAwaitable ConfigureAwait(bool continueOnCapturedContext)
+        => AsValueTask().ConfigureAwait(continueOnCapturedContext);
+
     /// <inheritdoc />
     public override string ToString()
     {
@@ -336,6 +342,10 @@ public readonly struct RetryValueTask<T> : IEquatable<RetryValueTask<T>>
         // Each GetAwaiter call runs AsValueTask again, so awaiting twice repeats the attempts.
         return AsValueTask().GetAwaiter();
     }
+
+    /// <inheritdoc cref="RetryValueTask.ConfigureAwait"/>
+    public ConfiguredValueTaskAwaitable<T> ConfigureAwait(bool continueOnCapturedContext)
+        => AsValueTask().ConfigureAwait(continueOnCapturedContext);
 
     /// <inheritdoc />
     public override string ToString()

@@ -1,7 +1,6 @@
 using System.Data;
 using System.Diagnostics.CodeAnalysis;
 using PelteVia.Data.Migration.Internals;
-using PelteVia.Diagnostics;
 
 namespace PelteVia.Data.Migration;
 

@@ -54,14 +54,14 @@ namespace PelteVia.Data.Firebird.Migration {
         }
     }
 
-    public class FbMigrationManager : BaseDbMigrationManager<FbConnection, FbMigration> {
+    public partial class FbMigrationManager : BaseDbMigrationManager<FbConnection, FbMigration> {
         /// <summary>
         /// One pool for all managers, reused to parse connection strings without allocating a
         /// builder per call.
         /// </summary>
         private static readonly ReusableObjectPool<FbConnectionStringBuilder> __csBuilderPool = new(_ => new FbConnectionStringBuilder());
         
-        public FbTransactionOptions TransactionOptions { get; set; }
+        public FbTransactionOptions TransactionOptions { get; set; } = new();
         public FbTablePrivileges PublicPrivileges { get; init; }
         public new FbIdentifier TableName {
             get => (FbIdentifier)base.TableName;
@@ -88,9 +88,10 @@ namespace PelteVia.Data.Firebird.Migration {
             // Apriamo una nuova transazione per la migrazione effettiva
             FbTransactionOptions transactionOptions = CreateTransactionOptions();
             // The migration table is locked for this transaction, with write when the caller needs
-            // to change it and read otherwise; |= keeps any behavior already configured for that
-            // table in TransactionOptions.
-            transactionOptions.LockTables[TableName] |= writeLock ? FbTransactionBehavior.LockWrite : FbTransactionBehavior.LockRead;
+            // to change it and read otherwise; any behavior already configured for that table in
+            // TransactionOptions is kept.
+            transactionOptions.LockTables.TryGetValue(TableName, out var configuredBehavior);
+            transactionOptions.LockTables[TableName] = configuredBehavior | (writeLock ? FbTransactionBehavior.LockWrite : FbTransactionBehavior.LockRead);
             DbCommandScopeOptions scopeOptions = connection.BeginScope(transactionOptions);
             return new FbMigrationScope(in scopeOptions, TableName);
         }
@@ -111,7 +112,8 @@ namespace PelteVia.Data.Firebird.Migration {
 
             // Apriamo una nuova transazione per la migrazione effettiva
             FbTransactionOptions transactionOptions = CreateTransactionOptions();
-            transactionOptions.LockTables[TableName] |= writeLock ? FbTransactionBehavior.LockWrite : FbTransactionBehavior.LockRead;
+            transactionOptions.LockTables.TryGetValue(TableName, out var configuredBehavior);
+            transactionOptions.LockTables[TableName] = configuredBehavior | (writeLock ? FbTransactionBehavior.LockWrite : FbTransactionBehavior.LockRead);
             DbCommandScopeOptions scopeOptions = await connection.BeginScopeAsync(transactionOptions, cancellationToken: cancellationToken);
             return new FbMigrationScope(in scopeOptions, TableName);
         }

@@ -17,5 +17,10 @@ public enum FbTablePrivileges {
     /// <summary>
     /// Union of every single right above.
     /// </summary>
-    All = Select | Delete | Insert | Update | References
+    All = Select | Delete | Insert | Update | References,
+
+    /// <summary>
+    /// The privileges a table of the migration history gets by default: all of them.
+    /// </summary>
+    Auto = All
 }

@@ -27,17 +27,17 @@ namespace PelteVia.Data.Firebird.Serialization
 
     public static ValueTask ExportAsync([NotNull] Utf8JsonWriter destination, IFbSerializationOptions options, CancellationToken cancellationToken = default)
       {
-      return __instance.ExportAsync(destination, options, cancellationToken);
+      return ((DbSerializer)__instance).ExportAsync(destination, options, cancellationToken);
       }
     
     public static ValueTask ExportAsync(Stream destination, IFbSerializationOptions options, CancellationToken cancellationToken = default)
       {
-      return __instance.ExportAsync(destination, options, cancellationToken);
+      return ((DbSerializer)__instance).ExportAsync(destination, options, cancellationToken);
       }
 
     public static ValueTask ImportAsync(Stream source, IFbSerializationOptions options, CancellationToken cancellationToken = default)
       {
-      return __instance.ImportAsync(source, options, cancellationToken);
+      return ((DbSerializer)__instance).ImportAsync(source, options, cancellationToken);
       }
 
 

@@ -1,7 +1,6 @@
 using Microsoft.Data.Sqlite;
 using PelteVia.Data.Migration;
 #if NETCOREAPP3_1_OR_GREATER
-using PelteVia.Data.SQLite.Command;
 #endif
 
 namespace PelteVia.Data.SQLite.Migration;
@@ -14,6 +13,23 @@ public abstract partial class SqliteMigration : BaseDbMigration<
     SqliteParameter,
     SqliteDataReader>
 {
+    private partial class SqliteMigrationContext
+    {
+        public SqliteMigrationContext(in DbCommandScopeOptions options) : this(new SqliteMigrationContextScope(in options))
+        {
+        }
+
+        private SqliteMigrationContext(SqliteMigrationContextScope scope) : base(scope)
+        {
+            Scope = scope;
+        }
+
+        /// <summary>
+        /// The scope that creates the context's commands in the migration's transaction.
+        /// </summary>
+        private SqliteMigrationContextScope Scope { get; }
+    }
+
     private class SqliteMigrationContextScope : SqliteCommandScope
     {
         public SqliteMigrationContextScope(in DbCommandScopeOptions options)

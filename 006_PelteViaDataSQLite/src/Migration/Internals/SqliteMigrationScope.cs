@@ -6,7 +6,6 @@ using System.Runtime.CompilerServices;
 using PelteVia.Data.Migration;
 using PelteVia.Data.Migration.Internals;
 #if NETCOREAPP3_1_OR_GREATER
-using PelteVia.Data.SQLite.Command;
 #endif
 
 namespace PelteVia.Data.SQLite.Migration.Internals;
@@ -88,7 +87,7 @@ internal sealed partial class SqliteMigrationScope : SqliteCommandScope, IDbMigr
 
     public Task<IDbMigrationResult> SelectLastAsync(CancellationToken cancellationToken)
     {
-        return this.SelectCommand.SingleAsync(async (reader, token) =>
+        return this.SelectCommand.SingleAsync<IDbMigrationResult>(async (reader, token) =>
         {
             var fromVersion = await reader.GetNullableFieldValueAsync<int?>("initial_version", cancellationToken).ConfigureAwait(false);
             var toVersion = await reader.GetFieldValueAsync<int>("final_version", cancellationToken).ConfigureAwait(false);

@@ -60,11 +60,11 @@ internal class WooCommerceDb_Init : ALVERO.CalvoVo.Data.Evo.Migrations.CommerceD
         // Every table gets the same full set of privileges, including REFERENCES, so other tables
         // can declare foreign keys to it.
         yield return context.CreateCommand((string)new FbGrantSql([new
-            FbTablePermission(FbTablePrivileges.SelectPrivilege | FbTablePrivileges.InsertPrivilege | FbTablePrivileges.UpdatePrivilege | FbTablePrivileges.DeletePrivilege | FbTablePrivileges.ReferencesPrivilege, (FbIdentifier)WooDbConstants.MappedArticoliTableName)]));
+            FbTablePermission(FbTablePrivileges.Select | FbTablePrivileges.Insert | FbTablePrivileges.Update | FbTablePrivileges.Delete | FbTablePrivileges.References, (FbIdentifier)WooDbConstants.MappedArticoliTableName)]));
         yield return context.CreateCommand((string)new FbGrantSql([new
-            FbTablePermission(FbTablePrivileges.SelectPrivilege | FbTablePrivileges.InsertPrivilege | FbTablePrivileges.UpdatePrivilege | FbTablePrivileges.DeletePrivilege | FbTablePrivileges.ReferencesPrivilege, (FbIdentifier)WooDbConstants.MappedCategorieTableName)]));
+            FbTablePermission(FbTablePrivileges.Select | FbTablePrivileges.Insert | FbTablePrivileges.Update | FbTablePrivileges.Delete | FbTablePrivileges.References, (FbIdentifier)WooDbConstants.MappedCategorieTableName)]));
         yield return context.CreateCommand((string)new FbGrantSql([new
-            FbTablePermission(FbTablePrivileges.SelectPrivilege | FbTablePrivileges.InsertPrivilege | FbTablePrivileges.UpdatePrivilege | FbTablePrivileges.DeletePrivilege | FbTablePrivileges.ReferencesPrivilege, (FbIdentifier)WooDbConstants.MappedAliquoteTableName)]));
+            FbTablePermission(FbTablePrivileges.Select | FbTablePrivileges.Insert | FbTablePrivileges.Update | FbTablePrivileges.Delete | FbTablePrivileges.References, (FbIdentifier)WooDbConstants.MappedAliquoteTableName)]));
     }
 
     /// <summary>

@@ -171,10 +171,10 @@ namespace ALVERO.CalvoVo.Data.Evo.Internals.Migrations {
     LEFT JOIN DESTINAS dest ON dest.ID_DES = ord.ID_DEST
     LEFT JOIN SPED sped ON sped.ID_SPE = ord.ID_SPED;");
 
-            yield return context.CreateCommand(new FbGrantSql(permissions: new FbTablePermission(FbTablePrivileges.ALL_PRIVILEGES, tableName: "ALVERO_E2C_ORD")));
+            yield return context.CreateCommand(new FbGrantSql(tablePermissions: new FbTablePermission(FbTablePrivileges.All, table: "ALVERO_E2C_ORD")));
 
             // The view needs its own grant, because rights on the table do not extend to the view.
-            yield return context.CreateCommand(new FbGrantSql(permissions: new FbTablePermission(FbTablePrivileges.ALL_PRIVILEGES, tableName: "QEWH_E2C_ORD")));
+            yield return context.CreateCommand(new FbGrantSql(tablePermissions: new FbTablePermission(FbTablePrivileges.All, table: "QEWH_E2C_ORD")));
 
             // POS numbers the lines within one order and is a SMALLINT, so it cannot exceed 32767.
             // Deleting an order deletes its lines, and changing the order's ID moves its lines
@@ -254,9 +254,9 @@ namespace ALVERO.CalvoVo.Data.Evo.Internals.Migrations {
             LEFT JOIN IVA iva ON (iva.ID_IVA = ordRow.ID_IVA)
         ) AS ordRow        ");
 
-            yield return context.CreateCommand(new FbGrantSql(permissions: new FbTablePermission(FbTablePrivileges.ALL_PRIVILEGES, tableName: "ALVERO_E2C_ORDROW")));
+            yield return context.CreateCommand(new FbGrantSql(tablePermissions: new FbTablePermission(FbTablePrivileges.All, table: "ALVERO_E2C_ORDROW")));
 
-            yield return context.CreateCommand(new FbGrantSql(permissions: new FbTablePermission(FbTablePrivileges.ALL_PRIVILEGES, tableName: "QEWH_E2C_ORDROW")));
+            yield return context.CreateCommand(new FbGrantSql(tablePermissions: new FbTablePermission(FbTablePrivileges.All, table: "QEWH_E2C_ORDROW")));
             
         }
 
