@@ -16,6 +16,13 @@ namespace PelteVia.Logging
   }
 
   /// <summary>
+  /// A scope that logs with its state until disposed.
+  /// </summary>
+  public interface IBackgroundLoggerScope : ILogger, IDisposable
+  {
+  }
+
+  /// <summary>
   /// Defines a logger scope to be used in <see cref="ISubLogger.BeginScope{TState}"/>.
   /// </summary>
   public interface IBackgroundLoggerScope<out TState> : IBackgroundLoggerScope

@@ -62,7 +62,7 @@ public static class LoggingBuilderExtensions
             builder.Services.Configure(configure);
         // Links TOptions to the provider's configuration section, so IOptionsMonitor<TOptions>
         // reports reloads of that section.
-        builder.Services.RegisterProviderOptions<TOptions, TProvider>();
+        LoggerProviderOptions.RegisterProviderOptions<TOptions, TProvider>(builder.Services);
 
         return builder;
     }
@@ -76,7 +76,7 @@ public static class LoggingBuilderExtensions
     {
         // Removes the stock debug provider so debug-window entries are not written twice.
         logBuilder.Services.RemoveAll<DebugLoggerProvider>();
-        logBuilder.AddProvider(new EvoDebugLoggerProvider()); // Add the custom logger provider
+        logBuilder.AddProvider(new ZalreviaDebugLoggerProvider()); // Add the custom logger provider
         return logBuilder;
     }
 
@@ -92,7 +92,7 @@ public static class LoggingBuilderExtensions
         // Drops any console provider registered earlier so only the one added below stays.
         logBuilder.Services.RemoveAll<ConsoleLoggerProvider>();
         // The configure delegate is wrapped so a null delegate still registers the formatter.
-        logBuilder.AddConsoleFormatter<EvoConsoleFormatter, EvoConsoleFormatterOptions>(options => { configure?.Invoke(options); }).AddConsole();
+        logBuilder.AddConsoleFormatter<ZalreviaConsoleFormatter, EvoConsoleFormatterOptions>(options => { configure?.Invoke(options); }).AddConsole();
         logBuilder.Services.Configure<ConsoleLoggerOptions>(options =>
         {
             // Selects the formatter by name; this must match the name EvoConsoleFormatter
@@ -173,6 +173,7 @@ public static class LoggingBuilderExtensions
             // rollOnFileSizeLimit is always true: when FileSizeLimit is set, a full file starts a
             // new numbered file instead of dropping events.
             LoggerConfiguration loggerConfig = new LoggerConfiguration()
+                .MinimumLevel.Is(logEventLevel)
                 .Enrich.FromLogContext()
                 .WriteTo.File(
                     opt.Path,

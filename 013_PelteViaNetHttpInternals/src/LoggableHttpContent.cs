@@ -44,7 +44,7 @@ internal class LoggableHttpContent : HttpContent
         // when the content is sent more than once.
         Stream copyStream = _serializedStream switch {
             MemoryStream ms => new MemoryStream(ms.ToArray(), false),
-            FileStream fs => new FileStream(fs.SafeFileHandle, FileAccess.Read, 8192, true),
+            FileStream fs => new FileStream(fs.Name, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 8192, true),
             _ => throw new NotSupportedException()
         };
         await using (copyStream.ConfigureAwait(false))

@@ -20,7 +20,7 @@ internal class ZalreviaConsoleFormatter : ConsoleFormatter, IDisposable
 {
     public const string Name = "Console";
 
-    public ZalreviaConsoleFormatterOptions FormatterOptions
+    public EvoConsoleFormatterOptions FormatterOptions
     {
         // CompareExchange with null/null is an atomic read, so a reload on another thread is seen
         // without tearing; it throws only if options were never set.
@@ -37,9 +37,9 @@ internal class ZalreviaConsoleFormatter : ConsoleFormatter, IDisposable
     private readonly IDisposable? _optionsReloadToken;
     private readonly IAnsiConsole _console;
 
-    private ZalreviaConsoleFormatterOptions _options;
+    private EvoConsoleFormatterOptions _options;
 
-    public ZalreviaConsoleFormatter(IOptionsMonitor<ZalreviaConsoleFormatterOptions> options)
+    public ZalreviaConsoleFormatter(IOptionsMonitor<EvoConsoleFormatterOptions> options)
     : base(Name)
     {
         FormatterOptions = options.CurrentValue;

@@ -1,7 +1,7 @@
 namespace PelteVia.Logging.Options;
 
 /// Specifies the frequency at which the log file should roll.
-public enum ZalreviaRollingInterval
+public enum EvoRollingInterval
 {
     /// The log file will never roll; no time period information will be appended to the log file name.
     Never = -1,
