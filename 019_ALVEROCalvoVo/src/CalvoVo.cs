@@ -29,7 +29,7 @@ using ALVERO.UI.Exceptions;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Extensions.Logging;
 
-namespace ALVERO.CalvoVo;
+namespace ALVERO.CalvoVo.Internals;
 
 internal class CalvoVo : ICalvoVo, IDisposable
 {

@@ -1,6 +1,7 @@
 using EvoWorkhorse.Abstractions;
 using ALVERO.CalvoVo.Shops;
 using PelteVia.IO;
+using Microsoft.Extensions.Logging;
 
 using System.Runtime.CompilerServices;
 

@@ -15,9 +15,7 @@ using Microsoft.Extensions.DependencyInjection;
 
 using static PelteVia.Extensions.DependencyInjection.ServiceProviderExtensions;
 using static PelteVia.Threading.LibValueTaskExtensions;
-using PelteVia.Threading.EventLock;
 using ALVERO.CalvoVo.Data.Evo.Model;
-using ALVERO.CalvoVo.Shops.Exceptions;
 
 namespace ALVERO.CalvoVo.Internals;
 

@@ -9,7 +9,6 @@ using Microsoft.Extensions.DependencyInjection;
 
 using PelteVia;
 using PelteVia.Threading;
-using PelteVia.Threading.EventLock;
 using static PelteVia.Threading.LibValueTaskExtensions;
 using static PelteVia.Extensions.DependencyInjection.ServiceProviderExtensions;
 using ALVERO.CalvoVo.Data.Evo.Model;

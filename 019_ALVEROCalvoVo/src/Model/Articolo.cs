@@ -1,6 +1,5 @@
 using System.Collections.Immutable;
 using System.Diagnostics.CodeAnalysis;
-using PelteVia.Async;
 using ALVERO.CalvoVo.Model.Primitives;
 using ALVERO.CalvoVo.Model.Remote;
 using static ALVERO.CalvoVo.Model.Primitives.IsoCode;
@@ -10,7 +9,7 @@ namespace ALVERO.CalvoVo.Model;
 /// <summary>
 /// Rappresenta un articolo base o una sua variante.
 /// </summary>
-public sealed record Articolo(int Id, Categoria Categoria) : BaseLocalizedEntity(Id), IArticolo
+public sealed record Articolo(int Id, Categoria Categoria) : BaseLocalizedEntity(Id), IArticolo, IVarianteArticolo
 {
     /// <summary>
     /// The constructor argument is copied into this field so the explicit property below stands in

@@ -7,17 +7,6 @@ using System.Globalization;
 namespace ALVERO.CalvoVo.Model;
 
 /// <summary>
-/// Ordered from the strongest match to none. Matches returns the first level that holds.
-/// </summary>
-public enum EvoImageSlugEquality
-{
-    SameOriginFileAndTimestamp,
-    SameOriginAndFile,
-    SameOrigin,
-    NotEqual
-}
-
-/// <summary>
 /// Valore univoco che identifica un'immagine originale di un Evo.
 /// </summary>
 /// <param name="EvoGuid">Guid dell'Evo da cui proviene l'immagine.</param>

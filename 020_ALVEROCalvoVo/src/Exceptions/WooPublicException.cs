@@ -11,7 +11,7 @@ public class WooPublicException : PublicException
     /// <summary>
     /// Shared with the remote exceptions so every login problem points users to the same help page.
     /// </summary>
-    internal const string WordpressLoginHelpLink = LoginHelpLink;
+    internal const string WordpressLoginHelpLink = "https://woocommerce.github.io/woocommerce-rest-api-docs/#authentication";
 
     /// <summary>
     /// Inizializza una nuova istanza di <see cref="WooPublicException"/> con un messaggio che può essere utilizzato dall'utente finale.

@@ -1,6 +1,4 @@
-using ALVERO.Core.Extensions;
 using ALVERO.CalvoVo.Model.Remote;
-using ALVERO.CalvoVo.Model.Variables;
 
 using System.Collections;
 using System.Collections.Generic;

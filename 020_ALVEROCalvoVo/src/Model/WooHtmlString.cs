@@ -17,7 +17,7 @@ namespace ALVERO.CalvoVo.Model
 		/// Plain strings are HTML-encoded by default, so text given through the implicit string
 		/// conversions is treated as content, not markup.
 		/// </summary>
-		public WooHtmlString(string content, MarkupFormat format = MarkupFormat.HtmlEncode) : this(new MarkupString(content, format)) {}
+		public WooHtmlString(string content, MarkupFormat format = MarkupFormat.PlainText) : this(new MarkupString(content, format)) {}
 		
 		/// <summary>
 		/// A null string yields a null WooHtmlString? rather than an empty one.

@@ -20,7 +20,7 @@ namespace ALVERO.CalvoVo.Model
       return null;
     }
     public static WooImage? TryRemove(this ICollection<WooImage> wooImages, Guid evoGuid)
-      => wooImages.TryRemove(new EvoImageSlug(evoGuid, null, default), EvoImageSlugEquality.GuidOnly);
+      => wooImages.TryRemove(new EvoImageSlug(evoGuid, null, default), EvoImageSlugEquality.SameOrigin);
 
     public static WooImage? TryRemove(this ICollection<WooImage> wooImages, EvoImageSlug matching, EvoImageSlugEquality equalityLevel)
       => wooImages.TryRemove(img => WooImageData.TryParse(img, out WooImageData data) && !(matching.Matches(data.Slug) < equalityLevel));

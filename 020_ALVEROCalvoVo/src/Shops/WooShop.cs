@@ -1,5 +1,3 @@
-using EvoWorkhorse.Hosting.Abstractions;
-
 using FirebirdSql.Data.FirebirdClient;
 
 using PelteVia.Collections;
@@ -7,15 +5,13 @@ using PelteVia.Collections.Concurrent;
 using PelteVia.Data;
 using PelteVia.Linq;
 
-using ALVERO.Diagnostics;
 using ALVERO.CalvoVo;
 using ALVERO.CalvoVo.Data;
 using ALVERO.CalvoVo.Data.Evo.Model;
 using ALVERO.CalvoVo.Data.Internals;
 using ALVERO.CalvoVo.Exceptions;
+using ALVERO.CalvoVo.Internals;
 using ALVERO.CalvoVo.Model.Ordini;
-using ALVERO.CalvoVo.Messaging;
-using ALVERO.CalvoVo.Model.Id;
 using ALVERO.CalvoVo.Model.Mappings;
 using ALVERO.CalvoVo.Model.Primitives;
 using ALVERO.CalvoVo.Model.Remote;
@@ -24,12 +20,8 @@ using ALVERO.CalvoVo.Net.Http.Internals;
 using ALVERO.CalvoVo.Shops;
 using ALVERO.CalvoVo.Shops.Contexts;
 using ALVERO.CalvoVo.Model;
-using ALVERO.CalvoVo.Model.Filters;
 using ALVERO.CalvoVo.Model.Internals;
-using ALVERO.Extensions.Data;
-using ALVERO.Rdbms.Data;
 using ALVERO.Text;
-using ALVERO.Data.Common;
 
 using System.Collections;
 using System.Runtime.CompilerServices;
@@ -38,20 +30,11 @@ using PelteVia.Async.Linq;
 using PelteVia.Threading;
 using ALVERO.UI.Elements.Progress;
 using PelteVia;
-using PelteVia.Text;
 using Microsoft.Extensions.Configuration;
 using Microsoft.Extensions.Logging;
-using ALVERO.CalvoVo.Model.Async;
-using ALVERO.Threading.Tasks;
 using ALVERO.UI.Elements;
-using ALVERO.Web.Http;
-using ALVERO.Collections.Concurrent;
-using ALVERO.Linq;
-using ALVERO.Text.Normalization;
-using ALVERO.Conversion;
 
 using ALVERO.Hosting;
-using PartitionedFileData = ALVERO.CalvoVo.Model.Internals.PartitionedFileData;
 
 namespace ALVERO.CalvoVo.Shops;
 /// <summary>
@@ -65,6 +48,9 @@ class WooShop : RemoteShop
 	IAlveroHost cc;
 
     internal const int EvoTypeId = 11;
+
+	public WooShop(EvoShopParameters parameters, ShopLoader shopLoader, IAlveroHost alveroHost)
+		: base(parameters, shopLoader) => cc = alveroHost;
 
 	protected override async Task OnConnectAsync(IShopContext context, CancellationToken cancellationToken)
 	{
@@ -319,7 +305,7 @@ class WooShop : RemoteShop
 						? new List<WooProductVariationAttribute>(attrs.Select(static a => a with { }))
 						: new List<WooProductVariationAttribute>(capacity: 2),
 					Description = variante.Descrizione.GetValueOrFallback(langOrder).ToHtml(),
-					Image = varianteImg is not null ? managedWooImages.TryRemove(varianteImg.Slug, EvoImageSlugEquality.FileName | EvoImageSlugEquality.LastModifiedUtc) : null,
+					Image = varianteImg is not null ? managedWooImages.TryRemove(varianteImg.Slug, EvoImageSlugEquality.SameOriginFileAndTimestamp) : null,
 					ManageStock = true,
 					MetaData = variation?.MetaData is { } meta
 						? meta.Select(m => m with { }).ToList()
@@ -547,7 +533,7 @@ class WooShop : RemoteShop
 		await immagini.ToAsyncEnumerable().ForEachParallel(Parameters.GetMaxParallel(), WhenAllExceptionPolicy.CollectAll, async img =>
 		{
 			#region Ricerca immagine
-			WooImage? wooImage = managedWooImages.TryRemove(img.Slug, EvoImageSlugEquality.FileName | EvoImageSlugEquality.LastModifiedUtc);
+			WooImage? wooImage = managedWooImages.TryRemove(img.Slug, EvoImageSlugEquality.SameOriginFileAndTimestamp);
 			#endregion
 
 			wooImage = await PublishImmagineAsync(wooImage, img, context, cancellationToken).ConfigureAwait(false);

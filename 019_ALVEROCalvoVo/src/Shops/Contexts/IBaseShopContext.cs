@@ -1,4 +1,5 @@
 using ALVERO.CalvoVo.Data.Evo.Model;
+using Microsoft.Extensions.Logging;
 
 namespace ALVERO.CalvoVo.Shops.Contexts;
 

@@ -11,7 +11,7 @@ namespace ALVERO.CalvoVo.Data.Internals;
 
 using MappedEntityReader = Evo.Sql.BaseEvoCommerceMappingScope.MappedEntityReader;
 
-internal sealed class WooMappingScope : Evo.Sql.BaseEvoCommerceMappingScope
+internal sealed partial class WooMappingScope : Evo.Sql.BaseEvoCommerceMappingScope
 {
     protected override async ValueTask<IMappedRemoteAliquota?> OnGetMappedAliquotaAsync(MappedEntityReader mappedEntity, CancellationToken cancellationToken)
     {
@@ -49,7 +49,7 @@ internal sealed class WooMappingScope : Evo.Sql.BaseEvoCommerceMappingScope
         return new WooMappedRemoteProduct(wooId, mappedEntity.EvoId, mappedEntity.LastUpdate);
     }
 
-    protected override IAsyncEnumerable<IMappedRemoteAliquota> OnListAliquoteMappings(IRemoteAliquota remoteAliquota, CancellationToken cancellationToken)
+    protected internal override IAsyncEnumerable<IMappedRemoteAliquota> OnListAliquoteMappings(IRemoteAliquota remoteAliquota, CancellationToken cancellationToken)
     {
         var wooRemoteTaxRate = remoteAliquota.AsWooTaxRateMapping();
 
@@ -82,7 +82,7 @@ internal sealed class WooMappingScope : Evo.Sql.BaseEvoCommerceMappingScope
         }
     }
 
-    protected override IAsyncEnumerable<IMappedRemoteArticolo> OnListArticoliMappings(IRemoteArticolo remoteArticolo, CancellationToken cancellationToken)
+    protected internal override IAsyncEnumerable<IMappedRemoteArticolo> OnListArticoliMappings(IRemoteArticolo remoteArticolo, CancellationToken cancellationToken)
     {
         var wooRemoteProd = remoteArticolo.AsWooProductMapping();
 

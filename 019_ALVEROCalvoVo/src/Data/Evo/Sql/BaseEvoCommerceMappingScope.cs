@@ -18,8 +18,7 @@ using ALVERO.CalvoVo.Model.Remote;
 
 namespace ALVERO.CalvoVo.Data.Evo.Sql;
 
-public abstract partial class BaseEvoCommerceMappingScope(FbConnectionPool connectionPool, FbCommand cmd, params FbParameterTemplate[] parameters)
-	: FbCommandScope(connectionPool, cmd, parameters)
+public abstract partial class BaseEvoCommerceMappingScope : FbCommandScope
 {
 	/// <summary>
 	/// This template is shared by every map command. Its fixed 0 marks the row as live.
@@ -326,7 +325,7 @@ public abstract partial class BaseEvoCommerceMappingScope(FbConnectionPool conne
 	/// Pairs the open reader with the parsed id and timestamp, so subclasses can read their own
 	/// extra columns from the same row.
 	/// </summary>
-	protected readonly record struct MappedEntityReader(FbDataReader Reader, int EvoId, DateTimeOffset LastUpdate)
+	protected internal readonly record struct MappedEntityReader(FbDataReader Reader, int EvoId, DateTimeOffset LastUpdate)
 	{
 		public static async LibValueTask<MappedEntityReader> ParseAsync(FbDataReader reader, int evoId, CancellationToken cancellationToken)
 		{

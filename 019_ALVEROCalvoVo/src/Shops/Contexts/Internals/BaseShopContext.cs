@@ -5,7 +5,6 @@ using ALVERO.CalvoVo.Net.Http;
 using ALVERO.Resilience;
 using ALVERO.UI.Elements.Progress;
 using ALVERO.UI.Exceptions;
-using ALVERO.UI.Extensions;
 using ALVERO.UI.Resilience;
 
 using EvoWorkhorse.Abstractions.Data;

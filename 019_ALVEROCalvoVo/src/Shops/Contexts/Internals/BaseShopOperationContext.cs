@@ -9,9 +9,7 @@ using ALVERO.UI.Elements.Dialogs;
 using ALVERO.UI.Elements.Dialogs.Primitives;
 using ALVERO.UI.Elements.Progress;
 using ALVERO.UI.Exceptions;
-using ALVERO.UI.Extensions;
 using ALVERO.UI.Resilience;
-using ALVERO.UI.Utils;
 
 using EvoWorkhorse.Abstractions.Data;
 
@@ -39,7 +37,7 @@ namespace ALVERO.CalvoVo.Shops.Contexts.Internals;
 /// State shared by one shop operation. Init* members are filled during initialisation; their plain
 /// counterparts throw until then.
 /// </summary>
-internal abstract class BaseShopOperationContext : BaseShopContext, IShopInitContext
+internal abstract class BaseShopOperationContext : BaseShopContext, IShopInitContext, IShopOperationContext
 {
     private readonly CancellationTokenSource _opCts;
     private object? _state;

@@ -9,6 +9,7 @@ using FirebirdSql.Data.FirebirdClient;
 using ALVERO.CalvoVo.Model.Remote;
 using ALVERO.CalvoVo.Model;
 using ALVERO.CalvoVo.Caching;
+using ALVERO.CalvoVo.Internals;
 
 namespace ALVERO.CalvoVo.Shops.Contexts.Internals;
 

@@ -1,5 +1,4 @@
 using PelteVia.Data;
-using EvoWorkhorse.Abstractions.Evo.Idx;
 using PelteVia.Data.Firebird;
 using PelteVia.Data.Firebird.Security;
 using FirebirdSql.Data.FirebirdClient;

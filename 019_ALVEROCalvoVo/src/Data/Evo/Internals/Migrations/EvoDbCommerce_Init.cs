@@ -2,19 +2,9 @@ using FirebirdSql.Data.FirebirdClient;
 
 using EvoWorkhorse.Abstractions.Data.Migrations;
 
-using PelteVia.Async.Threading;
 using PelteVia.Data.Firebird.Migration;
-using PelteVia.Data.Firebird.Messaging;
 using PelteVia.Data.Firebird.Security;
-using PelteVia.Data.Firebird.Utils.Linq;
-using PelteVia.Data.Utils;
-using PelteVia.Messaging;
-using PelteVia.Messaging.Core;
-using PelteVia.Messaging.Core.Processing;
-using PelteVia.Messaging.Core.Serialization;
-using PelteVia.Tools;
 
-using static PelteVia.Data.Firebird.FbSql;
 using static PelteVia.Data.Firebird.Security.FbGrantSql;
 
 namespace ALVERO.CalvoVo.Data.Evo.Internals.Migrations {

@@ -1,5 +1,3 @@
-using ALVERO.Core;
-
 namespace ALVERO.CalvoVo.Data.Evo.Internals.Models;
 
 /// <summary>

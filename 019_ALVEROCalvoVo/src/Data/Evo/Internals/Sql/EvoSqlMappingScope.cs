@@ -30,6 +30,8 @@ namespace ALVERO.CalvoVo.Data.Evo.Internals.Sql
         /// </summary>
         private readonly AsyncLock _scopeLock = new AsyncLock();
 
+        private readonly Task<BaseEvoCommerceMappingScope> _scopeInitAsync;
+
         private BaseShopOperationContext Context { get; }
 
 

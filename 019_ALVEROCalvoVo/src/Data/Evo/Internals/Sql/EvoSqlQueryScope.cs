@@ -4,8 +4,6 @@ using PelteVia.Collections;
 using PelteVia.Data;
 using PelteVia.Data.Firebird;
 using PelteVia.Reusability;
-using PelteVia.SeTC.MSE;
-using ALVERO.Core.Data;
 using ALVERO.CalvoVo.Data.Evo.Internals.Models;
 using FirebirdSql.Data.FirebirdClient;
 using System.Runtime.CompilerServices;
@@ -30,6 +28,12 @@ internal sealed class EvoSqlQueryScope : PelteVia.Data.Firebird.FbCommandScope
         "    LEFT JOIN taglie            ON (aaa.id_taglia = taglie.id_taglia)\r\n" +
         "    LEFT JOIN tipo_taglia       ON (taglie.id_tipo_taglia = tipo_taglia.id_tipo_taglia)\r\n" +
         "    LEFT JOIN colori            ON (aaa.id_colori = colori.id_colori)";
+
+    /// <summary>
+    /// The server time read inside the fetch transaction: the snapshot time of the loaded entities.
+    /// </summary>
+    private const string SqlGetTransactionTimestamp =
+        "SELECT CURRENT_TIMESTAMP AS ts FROM RDB$DATABASE";
 
     /// <summary>
     /// Rows are kept only when d is 0 and escludi_ec is 0, with a NULL escludi_ec counting as 0.

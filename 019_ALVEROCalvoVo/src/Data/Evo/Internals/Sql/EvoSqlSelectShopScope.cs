@@ -20,6 +20,9 @@ namespace ALVERO.CalvoVo.Data.Evo.Internals.Sql
                 $"SELECT * FROM ECOMMERCE ec WHERE ec.id_ecommerce = {sqlBuilder.Param("id", FbDbType.Integer)}");
         }
 
+        private FbSelectCommand ListCommand { get; }
+        private Defined<FbSelectCommand> GetCommand { get; }
+
         /// <summary>
         /// Each row is turned into shop parameters tied to the given session.
         /// </summary>

@@ -1,0 +1,5 @@
+namespace ALVERO.CalvoVo.Model.Remote;
+
+public interface IRemoteCategoria : IRemoteEntity
+{
+}
