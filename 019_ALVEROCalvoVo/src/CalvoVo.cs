@@ -13,7 +13,9 @@ using PelteVia.Async.Linq;
 using PelteVia.Collections;
 using PelteVia.Extensions.DependencyInjection;
 using PelteVia.Linq;
+using PelteVia.Threading;
 using ALVERO.CalvoVo.Data.Evo.Internals.Sql;
+using ALVERO.CalvoVo.Data.Evo.Model;
 using ALVERO.CalvoVo.Exceptions;
 using ALVERO.CalvoVo.Exceptions.Internals;
 using ALVERO.CalvoVo.Internals;
@@ -87,7 +89,7 @@ internal class CalvoVo : ICalvoVo, IDisposable
             case ShopWindowIntent.Advanced:
                 var shop = await ShopLoader.GetShopAsync(shopId, cancellationToken)
                     .ConfigureAwait(false);
-                if (shop.ConfigurationPath != null)
+                if (shop.ConfigurationPath is not null)
                 {
                     // il file di configurazione potrebbe non esistere: lo creo
                     var iniFile = File.Open(shop.ConfigurationPath, IniFileAppendOptions);
@@ -159,7 +161,7 @@ internal class CalvoVo : ICalvoVo, IDisposable
         {
             remotes = await ShopLoader
                 .ListShopsAsync(cancellationToken)
-                .SelectParallel(shop => ShopLoader.TryGetRemoteShop(shop), cancellationToken)
+                .SelectParallel<EvoShopParameters, RemoteShop?>(0, shop => ShopLoader.TryGetRemoteShop(shop), cancellationToken)
                 .WhereNotNull()
                 .ToListAsync(cancellationToken)
                 .ConfigureAwait(false);
@@ -185,7 +187,7 @@ internal class CalvoVo : ICalvoVo, IDisposable
         {
             await remotes
                 .ToAsyncEnumerable()
-                .ForEachParallel(
+                .ForEachParallel(WhenAllExceptionPolicy.CollectAll,
                     async remoteShop =>
                     {
                         await using var shopScope =
@@ -293,7 +295,7 @@ internal class CalvoVo : ICalvoVo, IDisposable
 
         var remotes = await ShopLoader
             .ListShopsAsync(cancellationToken)
-            .SelectParallel(shop => ShopLoader.TryGetRemoteShop(shop), cancellationToken)
+            .SelectParallel<EvoShopParameters, RemoteShop?>(0, shop => ShopLoader.TryGetRemoteShop(shop), cancellationToken)
             .WhereNotNull()
             .Select(rs => new ShopTaskContext(rs))
             .ToListAsync(cancellationToken)
@@ -349,7 +351,7 @@ internal class CalvoVo : ICalvoVo, IDisposable
             _log.LogTrace("Inizio pubblicazione multi-negozio");
             var progress = 0;
             UpdateProgress(progress);
-            await remotes.ToAsyncEnumerable().ForEachParallel(async remote =>
+            await remotes.ToAsyncEnumerable().ForEachParallel(WhenAllExceptionPolicy.CollectAll, async remote =>
             {
                 _log.LogTrace("{Title} ({RemoteShop})", title, remote.RemoteShop);
                 var remoteShop = remote.RemoteShop;

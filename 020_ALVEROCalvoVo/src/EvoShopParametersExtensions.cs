@@ -23,5 +23,28 @@ namespace ALVERO.CalvoVo
 				.GetSection("WooCommerce")
 				.GetValue<int>("MaxPerPage", defaultValue);
 		}
+
+		/// <summary>
+		/// Shop settings of the [WooCommerce] section of the shop's ini file (its advanced settings).
+		/// </summary>
+		extension(EvoShopParameters shopParameters)
+		{
+			/// <summary>
+			/// Publishes products without their descriptions and tags.
+			/// </summary>
+			public bool OmitDetails => shopParameters.GetConfiguration().GetSection("WooCommerce").GetValue<bool>("OmitDetails");
+
+			/// <summary>
+			/// Names of the attributes that carry the variant (size) and the colour of the variations.
+			/// </summary>
+			public string AttrVarTaglieNome => shopParameters.GetConfiguration().GetSection("WooCommerce")["AttrVarTaglieNome"] ?? Model.WooProductAttribute.EvoVarAttrName;
+
+			public string AttrColorsNome => shopParameters.GetConfiguration().GetSection("WooCommerce")["AttrColorsNome"] ?? Model.WooProductAttribute.EvoColorAttrName;
+
+			/// <summary>
+			/// Meta data key of the unit of measure of a product.
+			/// </summary>
+			public string UnitàMeta => shopParameters.GetConfiguration().GetSection("WooCommerce")["UnitaMeta"] ?? "evoUnitaMisura";
+		}
 	}
 }

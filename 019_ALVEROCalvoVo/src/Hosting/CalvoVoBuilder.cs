@@ -1,3 +1,5 @@
+using ALVERO.CalvoVo.Shops.Internals;
+using ALVERO.Hosting;
 using PelteVia.Extensions.DependencyInjection;
 
 using Microsoft.Extensions.DependencyInjection;

@@ -6,6 +6,7 @@ using ALVERO.CalvoVo.Data.Evo.Model;
 using ALVERO.CalvoVo.Exceptions;
 using ALVERO.CalvoVo.Shops;
 
+using PelteVia.Data;
 using PelteVia.Exceptions;
 using PelteVia.Linq;
 using PelteVia.Threading;

@@ -29,4 +29,12 @@ public static class BaseEntityExtensions
     /// </param>
     public static Slug GetSlugName(this IBaseLocalizedEntity entity, params IsoCode[] isoCodesPriority)
         => entity.GetSlugName('-', isoCodesPriority);
+
+    /// <summary>
+    /// Restituisce il nome dell'articolo nella prima lingua disponibile; se manca, il codice preferito.
+    /// </summary>
+    public static string GetEvoFullName(this IBaseArticolo articolo, IsoCode[] isoCodesPriority, bool preferAlfanumerico)
+        => articolo.Nome.GetValueOrFallback(isoCodesPriority) is { Length: > 0 } nome
+            ? nome
+            : preferAlfanumerico ? articolo.CodAlfaNumerico : articolo.CodNumerico;
 }

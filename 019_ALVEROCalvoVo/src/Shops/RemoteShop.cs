@@ -281,7 +281,7 @@ public abstract partial class RemoteShop : IBaseEntity
         CancellationToken cancellationToken)
     {
         var scopeOptions = await context.Services.GetRequiredService<IEvoDatabasePool>().Latest
-            .BeginScopeAsync(transactionOptions: MappingTransactionOptions, lockOrmForWrites: true,
+            .BeginScopeAsync(transactionOptions: MappingTransactionOptions,
                 cancellationToken: cancellationToken);
 
         // If building the mapping scope fails, the database scope is disposed here. On success,
@@ -394,7 +394,7 @@ public abstract partial class RemoteShop : IBaseEntity
                                 context.SnapshottedAliquote[remoteId] = remoteAliquota;
                         }
                     },
-                    failureHandler: null);
+                    onException: null);
             }
 
             if (remoteArticoliSnapshot is not null)
@@ -411,7 +411,7 @@ public abstract partial class RemoteShop : IBaseEntity
                                 context.SnapshottedArticoli[remoteId] = remoteArticolo;
                         }
                     },
-                    failureHandler: null);
+                    onException: null);
             }
 
             await OnPublishAsync(context, cancellationToken).ConfigureAwait(false);
@@ -520,7 +520,7 @@ public abstract partial class RemoteShop : IBaseEntity
 
             await ((IShopOperationContext)articoloContext).RunAsync(
                 (_, _) => articoloContext.MappingScope.UnmapArticoloAsync(articolo.LocalId, cancellationToken), 
-                failureHandler: null);
+                onException: null);
         }
 
         // Load and publish run as one retryable unit, so a retry reloads the mapping before
@@ -544,13 +544,13 @@ public abstract partial class RemoteShop : IBaseEntity
                         return await onPublish(entity, (IShopPublishArticoloContext)entityContext, cancellationToken)
                             .ConfigureAwait(false);
                     },
-                    failureHandler: null)
+                    onException: null)
                 .ConfigureAwait(false);
 
             await ((IShopOperationContext)entityContext).RunAsync(
                     (retryContext, _) => RemoteShop.RunDataOperationAsync(
                         retryContext, entityContext, () => onSave(entity, remoteEntity, entityContext, cancellationToken)),
-                    failureHandler: null)
+                    onException: null)
                 .ConfigureAwait(false);
 
             return remoteEntity;

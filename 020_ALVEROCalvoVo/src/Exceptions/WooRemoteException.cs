@@ -31,6 +31,18 @@ public partial class WooRemoteException : HttpRequestException, IPublicException
         : this(DefaultMessage, statusCode, code, remoteMessage, data) { }
 
     /// <summary>
+    /// The public message is the local one; the exception message adds the remote one.
+    /// </summary>
+    protected WooRemoteException(String message, Int32 statusCode, String code, String? remoteMessage, IReadOnlyDictionary<String, Object?>? data)
+        : base(FuseMessages(message, remoteMessage), null, (HttpStatusCode)statusCode)
+    {
+        PublicMessage = message;
+        Code = code;
+        RemoteMessage = remoteMessage;
+        Data = data;
+    }
+
+    /// <summary>
     /// Returns null instead of throwing when the reply is successful, not JSON, or cannot be
     /// parsed, so callers can fall back to their own handling.
     /// </summary>

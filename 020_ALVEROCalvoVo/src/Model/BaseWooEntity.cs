@@ -26,5 +26,5 @@ public abstract record BaseWooEntity([property: JsonInclude] int? Id = default) 
       return result.ToString();
    }
 
-   private EntityString _entityString = null;
+   private EntityString _entityString = default;
 }

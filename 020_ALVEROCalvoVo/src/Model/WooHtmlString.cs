@@ -14,10 +14,10 @@ namespace ALVERO.CalvoVo.Model
 		
 		public WooHtmlString(MarkupString AsMarkupString) => this.AsMarkupString = AsMarkupString;
 		/// <summary>
-		/// Plain strings are HTML-encoded by default, so text given through the implicit string
-		/// conversions is treated as content, not markup.
+		/// Strings are HTML by default, as the shop sends and takes them, so text given through the
+		/// implicit string conversions is kept as markup.
 		/// </summary>
-		public WooHtmlString(string content, MarkupFormat format = MarkupFormat.PlainText) : this(new MarkupString(content, format)) {}
+		public WooHtmlString(string content, MarkupFormat format = MarkupFormat.Html) : this(new MarkupString(content, format)) {}
 		
 		/// <summary>
 		/// A null string yields a null WooHtmlString? rather than an empty one.
@@ -42,7 +42,7 @@ namespace ALVERO.CalvoVo.Model
 					: throw new JsonException();
 			
 			/// <summary>
-			/// Writes the HTML form, so a read-then-write round trip encodes the text received.
+			/// Writes the HTML form, so a read-then-write round trip gives back the text received.
 			/// </summary>
 			public override void Write(Utf8JsonWriter writer, WooHtmlString value, JsonSerializerOptions options)
 				=> writer.WriteStringValue(value.AsMarkupString.ToHtml());

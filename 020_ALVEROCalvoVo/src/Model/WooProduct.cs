@@ -39,6 +39,15 @@ public record WooProduct : BaseWooEntity, IRemoteArticolo, IEquatable<WooProduct
         get => typeof(WooProduct);
     }
 
+    public WooProduct() { }
+
+    [System.Diagnostics.CodeAnalysis.SetsRequiredMembers]
+    public WooProduct(string? Sku, WooHtmlString Name)
+    {
+        this.sku = Sku;
+        this.name = Name;
+    }
+
     [System.Text.Json.Serialization.JsonInclude]
     public required string? Sku
     {
@@ -214,6 +223,18 @@ public record WooProduct : BaseWooEntity, IRemoteArticolo, IEquatable<WooProduct
         get => this.weight;
         init => this.weight = value;
     }
+
+    /// <summary>
+    /// Not compared by Equals, like the dates.
+    /// </summary>
+    [System.Text.Json.Serialization.JsonInclude]
+    public System.Collections.Generic.IList<WooTag>? Tags { get; init; }
+
+    [System.Text.Json.Serialization.JsonInclude]
+    public System.Collections.Generic.IList<int>? CrossSellIds { get; init; }
+
+    [System.Text.Json.Serialization.JsonInclude]
+    public System.Collections.Generic.IList<int>? RelatedIds { get; init; }
 
 
     public virtual bool Equals(WooProduct? other)

@@ -27,6 +27,11 @@ public record WooProductAttribute : IWooProductAttributeBase, IEquatable<WooProd
         visible = true;
     }
 
+    /// <summary>
+    /// An attribute with no options yet.
+    /// </summary>
+    public WooProductAttribute(string Name) : this(Name, new()) { }
+
     protected virtual Type EqualityContract
     {
         get => typeof(WooProductAttribute);
@@ -116,6 +121,12 @@ public record WooProductAttribute : IWooProductAttributeBase, IEquatable<WooProd
     /// </summary>
     internal static string GetVarAttrName(System.String? tipoVariante) =>
         tipoVariante is { Length: > 0 } ? EvoVarAttrNamePrefix + tipoVariante + EvoVarAttrNameSuffix : EvoVarAttrName;
+
+    /// <summary>
+    /// The variant attribute or the colour attribute: the attributes this code writes.
+    /// </summary>
+    internal static bool IsEvoVarAttrOrColors<TAttribute>(TAttribute attr) where TAttribute : IWooProductAttributeBase =>
+        IsEvoVarAttr(attr) || attr.Name == EvoColorAttrName;
 
     internal const string EvoColorAttrName = "Colore";
     internal const string EvoVarAttrName = "Variante";

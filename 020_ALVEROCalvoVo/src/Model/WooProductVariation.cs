@@ -28,6 +28,14 @@ public record WooProductVariation : BaseWooEntity, IRemoteVarianteArticolo
     private readonly WooNumeric weight;
     private IRemoteArticolo? parent;
 
+    public WooProductVariation() { }
+
+    public WooProductVariation(string? Sku, WooHtmlString Description)
+    {
+        sku = Sku;
+        description = Description;
+    }
+
     public virtual bool Equals(WooProductVariation? other)
     {
         if (other is null)

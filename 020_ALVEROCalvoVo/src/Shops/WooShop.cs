@@ -117,15 +117,15 @@ class WooShop : RemoteShop
 		// alter remoteWooProduct. The != comparison further down relies on the remote copy staying
 		// untouched.
 		WooTag[]? currentTags = remoteWooProduct?.Tags is { Count: > 0 }
-			? remoteWooProduct.Tags.Select(t => t with { }).ToArray(remoteWooProduct.Tags.Count)
+			? remoteWooProduct.Tags.Select(t => t with { }).ToArray()
 			: null;
-		WooProduct newWooProduct = (remoteWooProduct ?? new WooProduct(articolo.GetEvoFullName(langOrder, Parameters.PreferAlfanumerico), Parameters.OmitDetails ? string.Empty : articolo.Descrizione.GetValueOrFallback(langOrder)?.ToHtml()))
+		WooProduct newWooProduct = (remoteWooProduct ?? new WooProduct(null, articolo.GetEvoFullName(langOrder, Parameters.PreferAlfanumerico)))
 			with
 		{
 			CrossSellIds = remoteWooProduct?.CrossSellIds is { Count: > 0 }
 				? new List<int>(remoteWooProduct.CrossSellIds)
 				: new List<int>(),
-			Description = Parameters.OmitDetails ? null : articolo.Descrizione.GetValueOrFallback(langOrder)?.ToHtml(),
+			Description = Parameters.OmitDetails ? null : articolo.Descrizione.GetValueOrFallback(langOrder) is { Content: not null } descrizione ? descrizione.ToHtml() : null,
 			MetaData = remoteWooProduct?.MetaData is { } meta
 				? meta.Select(m => m with { }).ToList()
 				: new List<WooMetaData>(),
@@ -170,9 +170,9 @@ class WooShop : RemoteShop
 		{
 			newWooProduct.MetaData.TryAdd(Parameters.FormulaMeta, articolo.Formula);
         }
-        if (articolo.Unità is { Length: > 0 })
+        if (articolo.UnitàMisura is { Length: > 0 })
 		{
-			newWooProduct.MetaData.TryAdd(Parameters.UnitàMeta, articolo.Unità);
+			newWooProduct.MetaData.TryAdd(Parameters.UnitàMeta, articolo.UnitàMisura);
 		}
 		#endregion
 
@@ -180,19 +180,19 @@ class WooShop : RemoteShop
 		{
 			// The check is at Trace level, but the message is logged at Debug, so it appears only
 			// when Trace is enabled.
-			if(cc.Logger.IsEnabled(LogLevel.Trace))
+			if(context.Log.IsEnabled(LogLevel.Trace))
 			{
-				cc.Logger.LogDebug("[{articolo}] MetaData: \"{key}\" -> {value}", articolo.UniqueCode, m.Key, m.Value);
+				context.Log.LogDebug("[{articolo}] MetaData: \"{key}\" -> {value}", articolo.ToCompactString(), m.Key, m.Value);
 			}
 		}
 
 		newWooProduct.Categories.Clear();
         if (remoteWooCategory is not null)
 		{
-			newWooProduct.Categories.Add((WooCategoryMapping)remoteCategoria);
+			newWooProduct.Categories.Add(remoteCategoria.AsWooCategoryMapping());
 		}
 
-		newWooProduct.TaxStatus = remoteAliquota is null ? WooTaxStatus.None : WooTaxStatus.Taxable;
+		newWooProduct = newWooProduct with { TaxStatus = remoteAliquota is null ? WooTaxStatus.None : WooTaxStatus.Taxable };
 		// Attributes created by this code are stripped here. For new products they are added back
 		// below. Existing products keep none of them.
 		newWooProduct.Attributes.RemoveAll(WooProductAttribute.IsEvoVarAttrOrColors);
@@ -446,7 +446,7 @@ class WooShop : RemoteShop
 			Image = img,
 			Slug = remoteWooCategory?.Slug ?? $"{categoria.Id}-{categoria.GetSlugName()}"
 		};
-		newWooCategory.Description = categoria.Descrizione.GetValueOrFallback(langOrder) ?? remoteWooCategory?.Description;
+		newWooCategory = newWooCategory with { Description = categoria.Descrizione.GetValueOrFallback(langOrder) ?? remoteWooCategory?.Description };
 
 		if(remoteWooCategory is null || newWooCategory != remoteWooCategory)
 		{
@@ -464,7 +464,7 @@ class WooShop : RemoteShop
 
 	protected ValueTask<WooImage?> PublishImmagineAsync(WooImage? remoteWooImage, EvoImageFile img, IShopPublishEntityContext context, CancellationToken cancellationToken = default)
 	{
-		DateTimeOffset? remoteImgTimeUtc = WooImageData.TryParse(remoteWooImage, out WooImageData? remoteImgData)
+		DateTimeOffset? remoteImgTimeUtc = WooImageData.TryParse(remoteWooImage, out WooImageData remoteImgData)
 			? remoteImgData.Slug.LastModifiedUtc
 			: remoteWooImage?.DateModifiedGmt;
 
@@ -479,7 +479,7 @@ class WooShop : RemoteShop
 			{
 				ILogger log = context.Log;
 				log.LogInformation($"[{img}]: Upload immagine `{img.File.Name}` ({(img.File.Length / 1024):N1} KiB)...");
-				WooImageData? data = WooImageData.Parse(remoteWooImage);
+				WooImageData data = WooImageData.Parse(remoteWooImage);
 				int? mediaId = data.WpMediaId;
 				WpMedia media = await context.GetWooConnection().PostImageAsync(img, mediaId, cancellationToken).ConfigureAwait(false);
 				// If the stored media id no longer exists remotely, the upload yields a new id.
@@ -778,7 +778,7 @@ class WooShop : RemoteShop
 			if (rordine.LineItems is { Count: > 0 } rowli)
 			{
 				evoOrder.Righe = await rowli.ToAsyncEnumerable()
-					.SelectAwait(mapToEvoLine)
+					.Select((WooOrderLine rol, CancellationToken _) => mapToEvoLine(rol))
 					.ToArrayAsync(cancellationToken)
 					.ConfigureAwait(false);
             }

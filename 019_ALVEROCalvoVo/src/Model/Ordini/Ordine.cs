@@ -34,7 +34,7 @@ public record Ordine(IRemoteOrdine RawOrder, IAnagraficaOrdine AnagraficaFattura
 
     public IAnagraficaOrdine? AnagraficaSpedizione { get; init; }
 
-    public IList<IRigaOrdine> Righe { get; init; } = new List<IRigaOrdine>();
+    public IList<IRigaOrdine> Righe { get; set; } = new List<IRigaOrdine>();
 
     /// <summary>
     /// Righe must hold a collection that also implements IReadOnlyList, as List&lt;T&gt; and arrays
@@ -50,22 +50,22 @@ public record Ordine(IRemoteOrdine RawOrder, IAnagraficaOrdine AnagraficaFattura
     /// <summary>
     /// Orders built without an explicit currency are in euro.
     /// </summary>
-    public IsoCode Valuta { get; init; } = (IsoCode)"EUR";
+    public IsoCode Valuta { get; set; } = (IsoCode)"EUR";
 
 
-    public string? MetodoPagamento { get; init; }
+    public string? MetodoPagamento { get; set; }
 
 
-    public string? CodMetodoPagamento { get; init; }
+    public string? CodMetodoPagamento { get; set; }
 
 
-    public string? RifPagamento { get; init; }
+    public string? RifPagamento { get; set; }
 
 
-    public string? MetodoSpedizione { get; init; }
+    public string? MetodoSpedizione { get; set; }
 
 
-    public string? CodMetodoSpedizione { get; init; }
+    public string? CodMetodoSpedizione { get; set; }
 
 
     public string? RifSpedizione { get; init; }
@@ -74,24 +74,24 @@ public record Ordine(IRemoteOrdine RawOrder, IAnagraficaOrdine AnagraficaFattura
     public string? Nota { get; init; }
 
 
-    public decimal? Totale { get; init; }
+    public decimal? Totale { get; set; }
 
 
     public decimal? TotaleImponibile { get; init; }
 
 
-    public decimal? TotaleImposta { get; init; }
+    public decimal? TotaleImposta { get; set; }
 
 
-    public decimal? ScontoPerImponibile { get; init; }
+    public decimal? ScontoPerImponibile { get; set; }
 
 
-    public decimal? ScontoPerImposta { get; init; }
+    public decimal? ScontoPerImposta { get; set; }
 
 
-    public decimal? ImponibileSpedizione { get; init; }
+    public decimal? ImponibileSpedizione { get; set; }
 
-    public decimal? ImpostaSpedizione { get; init; }
+    public decimal? ImpostaSpedizione { get; set; }
 
     /// <summary>
     /// The EntityString form is built only when RawOrder.ToString() returns null.

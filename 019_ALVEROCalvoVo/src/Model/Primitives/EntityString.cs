@@ -1,3 +1,5 @@
+using ALVERO.CalvoVo.Model.Remote;
+
 namespace ALVERO.CalvoVo.Model.Primitives;
 
 /// <summary>

@@ -12,6 +12,11 @@ public interface IMappedRemoteEntity : IBaseEntity, IRemoteEntity
     /// </summary>
     int LocalId { get; }
 
+    /// <summary>
+    /// False while no local record is linked (a negative LocalId).
+    /// </summary>
+    bool IsMapped => LocalId >= 0;
+
     #region Implementazioni tipizzate di IBaseEntity
 
     /// <summary>

@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using PelteVia;
 
 namespace ALVERO.CalvoVo.Model.Internals;
 

@@ -14,8 +14,8 @@ public static class HttpResponseMessageExtensions
         if (ex == null) return null;
 
         // Keyed by type so callers can retrieve the request and response from Data.
-        ex.Data[typeof(HttpRequestMessage)] = httpRsp.RequestMessage;
-        ex.Data[typeof(HttpResponseMessage)] = httpRsp;
+        ((Exception)ex).Data[typeof(HttpRequestMessage)] = httpRsp.RequestMessage;
+        ((Exception)ex).Data[typeof(HttpResponseMessage)] = httpRsp;
 
         return ex;
     }

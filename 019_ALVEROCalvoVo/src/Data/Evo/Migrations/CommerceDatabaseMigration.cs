@@ -56,7 +56,7 @@ namespace ALVERO.CalvoVo.Data.Evo.Migrations
                 {
                     $"{ColIdEcom} INTEGER NOT NULL",
                     $"LASTUPD TIMESTAMP NOT NULL",
-                    $"RM CHAR(1) NOT NULL DEFAULT 0"
+                    $"RM CHAR(1) DEFAULT 0 NOT NULL"
                 };
                 _constr = new();
             }
@@ -88,13 +88,13 @@ namespace ALVERO.CalvoVo.Data.Evo.Migrations
 
         protected interface ICommerceMigrationContext : FbMigration.IFbMigrationContext
         {
-            FbCommand CreateArticoliMappingTable(string tableName, Action<MappingTableOptions> configure);
+            FbCommand CreateArticoliMappingTable(string mappingTableName, Action<MappingTableOptions> mappingTableOptions);
 
-            FbCommand CreateCategorieMappingTable(string tableName, Action<MappingTableOptions> configure);
+            FbCommand CreateCategorieMappingTable(string mappingTableName, Action<MappingTableOptions> mappingTableOptions);
 
-            FbCommand CreateAliquoteMappingTable(string tableName, Action<MappingTableOptions> configure);
+            FbCommand CreateAliquoteMappingTable(string mappingTableName, Action<MappingTableOptions> mappingTableOptions);
 
-            FbCommand CreateReverseIndex(string tableName, params string[] columnNames);
+            FbCommand CreateReverseIndex(string mappingTableName, params string[] columns);
         }
 
         private sealed class CommerceMigrationContext : ICommerceMigrationContext
@@ -129,11 +129,13 @@ namespace ALVERO.CalvoVo.Data.Evo.Migrations
             /// <summary>
             /// The index name joins the column names with their underscores removed. For ("T",
             /// "ID_AAA") this gives T_IDAAA_IX on (ID_ECOMMERCE, ID_AAA). With no columns it gives
-            /// T__IX on ID_ECOMMERCE alone.
+            /// T__IX on ID_ECOMMERCE alone. A name over Firebird's 31 characters is cut before its
+            /// "_IX".
             /// </summary>
             public FbCommand CreateReverseIndex(string tableName, params string[] colNames)
             {
-                string ixName = tableName + '_' + String.Join('_', colNames.Select(c => c.Replace("_", String.Empty))) + "_IX";
+                string ixName = tableName + '_' + String.Join('_', colNames.Select(c => c.Replace("_", String.Empty)));
+                ixName = ixName[..Math.Min(ixName.Length, 28)] + "_IX";
                 string ixCols = String.Join(", ", colNames.Prepend(MappingTableOptions.ColIdEcom));
                 return _context.CreateCommand($"CREATE DESC INDEX {ixName} ON {tableName} ({ixCols})");
             }

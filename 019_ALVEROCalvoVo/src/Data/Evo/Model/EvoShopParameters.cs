@@ -70,9 +70,9 @@ public record EvoShopParameters
     }
     internal static async Task<EvoShopParameters> CreateAsync(FbDataReader reader, IEvoSession evoSession, CancellationToken cancellationToken)
     {
-        var id = await reader.GetFieldValueAsync<int>("id_ecommerce", cancellationToken).ConfigureAwait(false);
-        var iTipo = await reader.GetFieldValueAsync<int>("tipo", cancellationToken).ConfigureAwait(false);
-        var shopUrl = await reader.GetFieldValueAsync<string>("shopurl", cancellationToken).ConfigureAwait(false);
+        var id = await DbDataReaderExtensions.GetFieldValueAsync<int>(reader, "id_ecommerce", cancellationToken).ConfigureAwait(false);
+        var iTipo = await DbDataReaderExtensions.GetFieldValueAsync<int>(reader, "tipo", cancellationToken).ConfigureAwait(false);
+        var shopUrl = await DbDataReaderExtensions.GetFieldValueAsync<string>(reader, "shopurl", cancellationToken).ConfigureAwait(false);
 
         var shopurl = shopUrl.Split('#', StringSplitOptions.RemoveEmptyEntries).FirstOrDefault() ?? string.Empty;
         UriBuilder? urlBuilder =

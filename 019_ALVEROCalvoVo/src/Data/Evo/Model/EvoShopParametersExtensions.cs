@@ -14,9 +14,8 @@ public static class EvoShopParametersExtensions
     public static int GetMaxParallel(this EvoShopParameters shopParameters)
     {
         var maxParallel = shopParameters.GetConfiguration().GetSection(CalvoVo).GetValue<int?>("MaxParallel") ;
-        // Falls back to a third of CPU-bound concurrency, e.g. 12 gives 4; integer division gives
-        // 0 below 3.
-        return maxParallel ?? TaskQueueWorkload.CpuBound.MaxConcurrency / 3 ;
+        // Falls back to a third of CPU-bound concurrency, e.g. 12 gives 4, and at least 1.
+        return maxParallel ?? Math.Max(1, TaskQueueWorkload.CpuBound.MaxConcurrency / 3) ;
     }
 
     /// <summary>

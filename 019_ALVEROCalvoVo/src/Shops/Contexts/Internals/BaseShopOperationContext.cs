@@ -72,7 +72,7 @@ internal abstract class BaseShopOperationContext : BaseShopContext, IShopInitCon
         DefaultExceptionHandler = new AlveroAsyncProgressExceptionOptions
         { 
             CancellationToken = OperationCanceled,
-            OnDialogOptionsCreated = static ctrl =>
+            OnDialogOptionsCreated = static options => options.OnDialogCreated += static ctrl =>
             {
                 ctrl.Closing += static (sender, args) =>
                 {

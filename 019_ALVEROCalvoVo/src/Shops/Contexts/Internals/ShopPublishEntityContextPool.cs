@@ -201,5 +201,12 @@ internal sealed partial class ShopPublishEntityContextPool : ReusableObjectPool<
             // Null leaves the dialog result to any chained handler.
             return default;
         }
+
+        /// <summary>
+        /// Names the failed entity and attempt in the dialog, unless a handler set the main
+        /// instruction already.
+        /// </summary>
+        private void ShowLastFailedEntityIfNoHandler(AlveroDialogOptions options)
+            => options.MainInstruction ??= $"{Entity?.ToCompactString()}: tentativo #{Attempt} non riuscito";
     }
 }

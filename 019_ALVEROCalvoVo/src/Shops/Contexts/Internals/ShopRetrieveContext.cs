@@ -22,6 +22,17 @@ sealed class ShopRetrieveContext : BaseShopOperationContext, IShopRetrieveContex
         DbScopePool = new FbScopePool<EvoSqlOrderingScope>(databasePool.Latest, scopeOptions => new EvoSqlOrderingScope(in scopeOptions));
     }
 
+    /// <summary>
+    /// One ordering scope (and transaction) per order being written.
+    /// </summary>
+    public FbScopePool<EvoSqlOrderingScope> DbScopePool { get; }
+
+    public override async ValueTask DisposeAsync()
+    {
+        DbScopePool.Dispose();
+        await base.DisposeAsync().ConfigureAwait(false);
+    }
+
     public async ValueTask<IMappedRemoteAliquota?> TryResolveAliquotaAsync(IRemoteAliquota remoteAliquota, CancellationToken cancellationToken)
     {
         // A mapping that already carries a non-negative LocalId skips the lookup; a negative

@@ -259,9 +259,24 @@ namespace ALVERO.CalvoVo.Data.Evo.Internals.Sql
         {
             using var _ = await _scopeLock.LockAsync().ConfigureAwait(continueOnCapturedContext: false);
 
-            await using var scope = await _scopeInitAsync.ConfigureAwait(continueOnCapturedContext: false);
+            // The scope lives until DisposeAsync; a transactional routine is committed, or undone,
+            // on its own, and the transaction stays open for the next one.
+            var scope = await _scopeInitAsync.ConfigureAwait(continueOnCapturedContext: false);
 
-            return await routine(scope).ConfigureAwait(continueOnCapturedContext: false);
+            if (!transactional)
+                return await routine(scope).ConfigureAwait(continueOnCapturedContext: false);
+
+            try
+            {
+                var result = await routine(scope).ConfigureAwait(continueOnCapturedContext: false);
+                await scope.Transaction.CommitRetainingAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+                return result;
+            }
+            catch
+            {
+                await scope.Transaction.RollbackRetainingAsync(cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
+                throw;
+            }
         }
 
         /// <summary>

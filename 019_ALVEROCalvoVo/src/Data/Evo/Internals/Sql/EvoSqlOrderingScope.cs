@@ -71,7 +71,7 @@ internal sealed partial class EvoSqlOrderingScope : FbCommandScope {
 		// lines use that id.
 		return
 			UpsertOrdineCommand
-			.SingleAsync((reader, c) => new ValueTask<int>(reader.GetFieldValueAsync<int>("id", cancellationToken)), cancellationToken);
+			.SingleAsync((reader, c) => new ValueTask<int>(DbDataReaderExtensions.GetFieldValueAsync<int>(reader, "id", cancellationToken)), cancellationToken);
 
 	}
 

@@ -99,7 +99,7 @@ WHERE iva.id_iva = {sqlBuilder.Param("idIva", FbDbType.Integer)}");
     {
         // A missing name becomes an empty string, while a missing rate leaves Valore null.
         var aliquota = new EvoAliquota(
-            id: await reader.GetFieldValueAsync<int>("id_iva", cancellationToken).ConfigureAwait(false))
+            Id: await reader.GetFieldValueAsync<int>("id_iva", cancellationToken).ConfigureAwait(false))
         {
             Nome = await reader.GetNullableFieldValueAsync<string>("iv_a", cancellationToken).ConfigureAwait(false) ?? string.Empty,
             Valore = await reader.GetNullableFieldValueAsync<decimal>("aliva", cancellationToken).ConfigureAwait(false)
@@ -239,7 +239,7 @@ WHERE listini_aaa.id_aaa = {sqlBuilder.Param("id", FbDbType.Integer)}
         // Text columns default to an empty string, except colour and size data, which stay null
         // when the join finds nothing.
         var articolo = new EvoAaa(
-            id: await reader.GetFieldValueAsync<int>("id", ct).ConfigureAwait(false))
+            Id: await reader.GetFieldValueAsync<int>("id", ct).ConfigureAwait(false))
         {
             CodA = await reader.GetNullableFieldValueAsync<string>("codA", ct).ConfigureAwait(false) ?? string.Empty,
             CodN = await reader.GetNullableFieldValueAsync<string>("codN", ct).ConfigureAwait(false) ?? string.Empty,
@@ -302,12 +302,12 @@ WHERE cat_des.id_cat = {sqlBuilder.Param("id", FbDbType.Integer)}")) { MinSize =
         // Each enumeration leases its own command from the pool and holds it until the iterator
         // completes or is disposed. This way two enumerations running at once never share one
         // command.
-        using var lease = _pooledCmdListCat.Acquire(out var cmd).AsDisposable();
+        using var lease = _pooledCmdListCat.Acquire(out var cmd);
 
         // A null idParent is sent to the query as -1, so the parameter never reaches it as NULL.
         // Every yielded category is tagged with that same parent value.
         await foreach (var cat in cmd.Invoke(idParent ?? -1).SelectAsync(async (reader, c) =>
-            new EvoCat(id: await reader.GetFieldValueAsync<int>("id_cat", cancellationToken).ConfigureAwait(false))
+            new EvoCat(Id: await reader.GetFieldValueAsync<int>("id_cat", cancellationToken).ConfigureAwait(false))
             {
                 // Importante: fare partire l'ID parent da -1 e non da 0, altrimenti scavalco le radici dentro il PGH
                 IdPadre = idParent ?? -1
@@ -325,7 +325,7 @@ WHERE cat_des.id_cat = {sqlBuilder.Param("id", FbDbType.Integer)}")) { MinSize =
         [EnumeratorCancellation] CancellationToken cancellationToken)
     {
         // The lease is held for the whole enumeration, as in ListCategoriesAsync.
-        using var lease = _pooledCmdListCatLoc.Acquire(out var cmd).AsDisposable();
+        using var lease = _pooledCmdListCatLoc.Acquire(out var cmd);
 
         await foreach (var loc in cmd.Invoke(idCat).SelectAsync(async (reader, token) =>
         {
