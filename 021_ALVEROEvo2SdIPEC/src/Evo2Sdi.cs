@@ -7,7 +7,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using ALVERO.Evo2SdI.PEC.Internals;
 using ALVERO.Text;
-using ALVERO.UI;
 using ALVERO.UI.Elements;
 using ALVERO.UI.Elements.Dialogs;
 using ALVERO.UI.Elements.Dialogs.Primitives;

@@ -4,7 +4,6 @@ using EvoWorkhorse.Abstractions.Data;
 
 using ALVERO.Bootstrap;
 using ALVERO.Bootstrap.Internals;
-using ALVERO.Data;
 using ALVERO.Hosting;
 
 using Microsoft.Extensions.Logging;

@@ -1,11 +1,9 @@
 using PelteVia.SeTC;
 using PelteVia.Threading;
-using ALVERO.UI.Events;
 using ALVERO.UI.Resilience;
 using ALVERO.UI.Elements.Dialogs.Primitives;
 using Nito.AsyncEx;
 using System.Text.Json.Serialization;
-using ALVERO.Data.Services;
 
 namespace ALVERO.UI.Internals;
 

@@ -2,11 +2,7 @@ using EvoWorkhorse.Abstractions.Data;
 using PelteVia.Extensions.DependencyInjection;
 using ALVERO.Bootstrap;
 using ALVERO.Data.Abstractions;
-using ALVERO.Data.EvoSource;
-using ALVERO.Data.Migration;
 using ALVERO.Hosting;
-using ALVERO.Hosting.Abstractions;
-using ALVERO.Hosting.Builder;
 using Microsoft.Extensions.DependencyInjection;
 
 namespace ALVERO.Data.Backup._Extensions_;
