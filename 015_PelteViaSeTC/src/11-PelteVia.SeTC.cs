@@ -687,10 +687,10 @@ public class SetcPipe :
         }
         catch (Exception ex)
         {
-            // When PrivateExceptions is on, no logger is passed in, so the exception is not logged
-            // here.
+            // When PrivateExceptions is on, the exception is logged here under a reference and only
+            // a stock message goes to the remote side.
             respFailure = SetcRemoteError.Serialize(
-                Options.PrivateExceptions ? null : Options.Logger,
+                Options.PrivateExceptions ? Options.Logger : null,
                 LogLevel.Warning,
                 ex, null);
 

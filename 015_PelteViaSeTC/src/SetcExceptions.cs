@@ -18,7 +18,7 @@ namespace PelteVia.SeTC
         /// The message and inner exception come from the pipe's CloseReason when the writer is also
         /// an ISetcPipe; otherwise the fixed default message is used with no inner exception.
         /// </summary>
-        public SetcPipeClosedException(ISetcPipeWriter originalPipe, ISetcRequest originalRequest)
+        public SetcPipeClosedException(ISetcPipeWriter originalPipe, ISetcRequest originalRequest = null)
             : base((originalPipe as ISetcPipe)?.CloseReason?.Message ?? DefaultMsg,
                   (originalPipe as ISetcPipe)?.CloseReason)
         {
@@ -144,6 +144,14 @@ namespace PelteVia.SeTC
     [Serializable]
     public class SetcUnsupportedResponseException : Exception
     {
+        public SetcUnsupportedResponseException(ISetcRequest originalRequest, SetcPayload gotResponse)
+            : base($"Risposta SeTC non supportata: attesa {originalRequest?.ExpectedResponseConvention ?? "?"}" +
+                    $" ({originalRequest?.ExpectedResponseType}), ricevuta {gotResponse?.ToString() ?? "null"}.")
+        {
+            OriginalRequest = originalRequest;
+            GotResponse = gotResponse;
+        }
+
         protected SetcUnsupportedResponseException(SerializationInfo info, StreamingContext context)
             : base(info, context)
         { }

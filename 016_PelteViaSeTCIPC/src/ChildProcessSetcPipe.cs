@@ -14,8 +14,6 @@ using PelteVia.SeTC.Options;
 using PelteVia.Threading;
 
 using Microsoft.Extensions.Logging;
-using PelteVia.SeTC.Payload.Exceptions;
-using PelteVia.SeTC.Resolvers;
 
 namespace PelteVia.SeTC.IPC;
 

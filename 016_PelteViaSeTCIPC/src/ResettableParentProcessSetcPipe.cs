@@ -2,7 +2,6 @@ using PelteVia.Exceptions;
 using PelteVia.SeTC.IPC.Options;
 using PelteVia.SeTC.IPC.Exceptions;
 using PelteVia.SeTC.Resettable;
-using PelteVia.SeTC.Payload;
 using PelteVia.SeTC.Options;
 
 using Microsoft.Extensions.Logging;

@@ -10,6 +10,7 @@ using Microsoft.Extensions.Logging.Console;
 
 using PelteVia.Extensions.DependencyInjection;
 using PelteVia.Extensions.Options;
+using PelteVia.SeTC.Options;
 
 using PelteVia.SeTC.IPC.Hosting;
 

@@ -3,7 +3,6 @@ using System.Threading;
 using System.Threading.Tasks;
 
 namespace PelteVia.SeTC.Internals;
-using PelteVia.SeTC.Exceptions;
 using PelteVia.SeTC.Internals.IO;
 
 /// <summary>
@@ -52,10 +51,10 @@ internal sealed class SetcTransaction : IDisposable
 
         // Errors carrying the unsupported-request convention become their own exception type, so
         // callers can catch them apart from other failures.
-        if (err?.Convention == SetcConvention<Exceptions.SetcUnsupportedRequestException>.Default)
-            _tcs.TrySetException(new Exceptions.SetcUnsupportedRequestException(sender, OriginalRequest));
+        if (err?.Convention == SetcConvention<SetcUnsupportedRequestException>.Default)
+            _tcs.TrySetException(new SetcUnsupportedRequestException(sender, OriginalRequest));
         else
-            _tcs.TrySetException(new Exceptions.SetcRequestFailedException(sender, OriginalRequest, err));
+            _tcs.TrySetException(new SetcRequestFailedException(sender, OriginalRequest, err));
     }
 
     public void MarkAsCanceled() => _tcs.TrySetCanceled();
@@ -81,7 +80,7 @@ internal sealed class SetcTransaction : IDisposable
             // When the pipe has already closed, the cancellation is reported as a closed-pipe
             // error instead of a plain cancel.
             if (sender.IsClosed)
-                throw new Exceptions.SetcPipeClosedException(sender, OriginalRequest);
+                throw new SetcPipeClosedException(sender, OriginalRequest);
 
             throw;
         }

@@ -53,8 +53,8 @@ namespace PelteVia.SeTC.Options
                 }
                 catch (SetcRequestFailedException ex)
                 {
-                    // With PrivateExceptions set, no logger is passed to SetError.
-                    ctx.SetError(opts.PrivateExceptions ? null : opts.Logger, ex, ex.Convention);
+                    // With PrivateExceptions set, SetError logs the exception and sends a stock message.
+                    ctx.SetError(opts.PrivateExceptions ? opts.Logger : null, ex, ex.Convention);
                 }
                 catch(SetcPipeClosedException)
                 {

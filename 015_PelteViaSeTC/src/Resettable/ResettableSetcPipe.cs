@@ -4,6 +4,7 @@ using System.Threading;
 using System.Threading.Tasks;
 using PelteVia.Exceptions;
 using PelteVia.Threading;
+using PelteVia.SeTC.Options;
 
 namespace PelteVia.SeTC.Resettable
 {
@@ -61,6 +62,18 @@ namespace PelteVia.SeTC.Resettable
                 //eccezione inghiottita: verrà tentata al prossimo utilizzo
             }
         }
+
+        /// <summary>
+        /// Costruisce un'istanza di <see cref="ResettableSetcPipe{TPipe}"/> creando subito il primo pipe.
+        /// </summary>
+        /// <param name="asyncDispose">Se true, il pipe sostituito da un reset viene liberato in background senza attenderne la chiusura.</param>
+        protected ResettableSetcPipe(Func<TPipe> pipeFactory, bool asyncDispose)
+            : this(pipeFactory, DefaultPreinitialize)
+        {
+            _asyncDispose = asyncDispose;
+        }
+
+        private readonly bool _asyncDispose;
 
         public ValueTask<TPipe> GetCurrentAsync()
             => GetCurrentAsync(null);
@@ -134,7 +147,8 @@ namespace PelteVia.SeTC.Resettable
                 return default;
             // WhenComplete waits for disposal whatever its outcome, so a failing dispose of the
             // old pipe does not fail the reset.
-            return oldPipe.DisposeAsync().WhenComplete().AsValueTask();
+            var disposing = oldPipe.DisposeAsync().WhenComplete().AsValueTask();
+            return _asyncDispose ? default : disposing;
         }
 
         protected virtual TPipe OnCreatePipe()

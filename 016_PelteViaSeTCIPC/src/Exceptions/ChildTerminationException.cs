@@ -4,7 +4,6 @@ using System.Text.Json;
 
 using PelteVia.Exceptions;
 using PelteVia.RPC.Json;
-using PelteVia.SeTC.Payload.Exceptions;
 using System.Diagnostics;
 
 namespace PelteVia.SeTC.IPC.Exceptions;

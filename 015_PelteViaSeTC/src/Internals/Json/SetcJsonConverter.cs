@@ -1,4 +1,3 @@
-using PelteVia.SeTC.Exceptions;
 using PelteVia.SeTC.Internals.IO;
 using System;
 using System.Text.Json;
