@@ -18,5 +18,10 @@ public enum BlobRepresentation {
     /// <summary>
     /// Represents the Base64 blob representation.
     /// </summary>
-    Base64 = 2
+    Base64 = 2,
+
+    /// <summary>
+    /// XML Schema's base64Binary, the same text as <see cref="Base64"/>.
+    /// </summary>
+    Xml = Base64
 }

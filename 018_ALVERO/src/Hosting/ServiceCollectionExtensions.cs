@@ -7,6 +7,7 @@ using ALVERO.Data.Internals;
 using ALVERO.Data.Internals.Bootstrap;
 using ALVERO.Data.Internals.Bootstrap.Migrations;
 using ALVERO.Data.Internals.Evo;
+using ALVERO.Text;
 using ALVERO.UI.Hosting;
 using ALVERO.UI.Hosting.Internals;
 using EvoWorkhorse.Abstractions;
@@ -48,6 +49,7 @@ public static class ServiceCollectionExtensions
         // Registers a boot migration as EvoDatabaseBootMigration; each call adds another
         // registration rather than replacing one.
         serviceCollection.AddEvoBootMigration<EvoDbBoot_0_1>();
+        serviceCollection.AddEvoBootMigration<EvoDbBoot_1_2>();
 
         // BACKUP MANAGER
         serviceCollection.AddSingleton<AlveroBackupManager>();
@@ -59,6 +61,8 @@ public static class ServiceCollectionExtensions
         serviceCollection.TryAddSingleton<AlveroUIProcessFactory>(services => new AlveroUIProcessFactory(() => services.Activate<AlveroUIProcess>()));
         // TryAdd leaves any earlier registration of IAlveroUIProcess in place.
         serviceCollection.TryAddSwappableScoped<IAlveroUIProcess>(services => services.Activate<AlveroUIProcess>());
+        // Secrets are encoded through the UI process, so the encoder lives as long as it does.
+        serviceCollection.TryAddScoped<IAlveroSecretEncoder, AlveroSecretEncoder>();
 
     }
 

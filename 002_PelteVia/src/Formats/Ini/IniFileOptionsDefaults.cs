@@ -12,5 +12,10 @@ public enum IniFileOptionsDefaults {
     /// <summary>
     /// Utilizza le opzioni di default compatibili con l'ecosistema scritto in Object Pascal.
     /// </summary>
-    Pascal
+    Pascal,
+
+    /// <summary>
+    /// The files of the Evo ERP, a Pascal program: the same as <see cref="Pascal"/>.
+    /// </summary>
+    Evolution = Pascal
 }

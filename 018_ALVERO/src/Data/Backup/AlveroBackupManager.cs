@@ -1,3 +1,4 @@
+using EvoWorkhorse.Abstractions;
 using EvoWorkhorse.Abstractions.Data;
 using EvoWorkhorse.Abstractions.Data.Abstractions;
 using PelteVia.Data.Firebird.Serialization;

@@ -28,6 +28,17 @@ internal class AlveroUIProcess : ResettableParentProcessSetcPipe, IAlveroUIProce
     internal readonly ConditionalWeakTable<IAlveroWindowContainer, AsyncLock> DialogLocks = [];
 
     /// <summary>
+    /// The helper process is started from the shared pipe options, configured by every registered
+    /// delegate; the callback mappers are kept to route the helper's events to their windows.
+    /// </summary>
+    public AlveroUIProcess(IServiceProvider services, IEnumerable<AlveroUIPipeOptionsDelegate> optionDelegates)
+        : base(PostConfigure(services, out var dialogMapper, out var progressMapper, optionDelegates))
+    {
+        DialogMapper = dialogMapper;
+        ProgressMapper = progressMapper;
+    }
+
+    /// <summary>
     /// Works on the single shared Instance. The built-in dialog and progress mappers are registered
     /// first, then each delegate runs in order, so delegates see them already in place.
     /// </summary>
@@ -48,7 +59,7 @@ internal class AlveroUIProcess : ResettableParentProcessSetcPipe, IAlveroUIProce
 
     public async LibValueTask<IAlveroDialog> CreateDialogAsync(AlveroDialogOptions options, CancellationToken cancellationToken)
     {
-        AlveroUIDialogService dialogHost = new(hostingProcess: this);
+        AlveroUIDialogService dialogHost = new(pipeWriter: this);
         uint id = await dialogHost.CreateDialogWndAsync(options.Serialize(), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         // The window is stored under the helper's id before OnDialogCreated runs, so the handler
         // finds it already in ActiveWindows.
@@ -59,14 +70,14 @@ internal class AlveroUIProcess : ResettableParentProcessSetcPipe, IAlveroUIProce
 
     public async LibValueTask<IAlveroProgressWindow> CreateProgressAsync(AlveroProgressWindowOptions options, CancellationToken cancellationToken)
     {
-        AlveroUIProgressService dialogHost = new(hostingProcess: this);
+        AlveroUIProgressService dialogHost = new(pipeWriter: this);
         uint id = await dialogHost.CreateProgressWndAsync(options.Serialize(), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         return ProgressMapper.ActiveWindows[id] = new AlveroProgressWindow(this, id, options);
     }
 
     public async LibValueTask<IAlveroBatchProgressWindow<TKey>> CreateBatchProgressAsync<TKey>(AlveroBatchProgressWindowOptions<TKey> options, CancellationToken cancellationToken)
     {
-        AlveroUIProgressService dialogHost = new(hostingProcess: this);
+        AlveroUIProgressService dialogHost = new(pipeWriter: this);
         // Batch windows are created through the same progress call as plain progress windows.
         uint id = await dialogHost.CreateProgressWndAsync(options.Serialize(), cancellationToken).ConfigureAwait(continueOnCapturedContext: false);
         // ActiveWindows holds base progress windows, so the cast recovers the typed interface of

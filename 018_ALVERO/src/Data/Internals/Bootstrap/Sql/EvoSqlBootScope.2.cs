@@ -2,7 +2,6 @@ using PelteVia.Data;
 using PelteVia.Data.Firebird;
 using PelteVia.IO;
 using FirebirdSql.Data.FirebirdClient;
-using System.Data;
 
 namespace ALVERO.Data.Internals.Bootstrap.Sql;
 

@@ -74,7 +74,7 @@ internal class AlveroDialog : BaseAlveroWindow, IAlveroDialog, IAlveroWindow, IA
         this.EnsureParentBoundary(options);
         this._options = options;
         // The initial checkbox state comes from the flag; later host events overwrite it.
-        this.VerificationChecked = options.Flags.Contains(AlveroDialogFlag.UseVerificationChecked);
+        this.VerificationChecked = options.Flags.Contains(AlveroDialogFlag.VerificationFlagChecked);
     }
 
     public AlveroDialogButton? Button

@@ -19,5 +19,9 @@ public enum AlveroDialogResult
     Continue    = 11,
     All         = 12,
     NoToAll     = 13,
-    YesToAll    = 14
+    YesToAll    = 14,
+    /// <summary>
+    /// Stopping the operation is aborting it.
+    /// </summary>
+    Stop        = Abort
 }
