@@ -96,7 +96,7 @@ public abstract class BaseAppBuilder : IAppBuilder
         if (!registerDefaultServices) return;
         appBuilder.Logging.AddEvoDebug();
         appBuilder.Logging.AddEvoConsole(appBuilder.Configuration);
-        appBuilder.Logging.AddEvoRelational();
+        appBuilder.Logging.AddZalreviaRelational();
     }
 
     internal static void ConfigureEvoContainer(

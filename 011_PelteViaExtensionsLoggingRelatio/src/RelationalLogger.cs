@@ -105,6 +105,7 @@ namespace PelteVia.Extensions.Logging.Relational
 				using (var exitScope = new LogDbSessionScope(connection.BeginScope()))
 				{
 					exitScope.SetSessionClosed(sessionId, null);
+					exitScope.Dispose(true);
 				}
 			}
 		}
@@ -121,6 +122,8 @@ namespace PelteVia.Extensions.Logging.Relational
 			// state; the exception is kept in its own rows.
 			var message = formatter(state, null);
 			var relScope = RelationalLogScope.GetOrAdd(scope);
+			if (relScope is not null)
+				transaction.WriterScope.UpsertEntryScope(relScope);
 			var entryId = transaction.WriterScope.InsertEntry(category, relScope, timestamp, logLevel, message, exceptionId);
 
 			if (state is not IEnumerable<KeyValuePair<string, object>> kvState)

@@ -47,8 +47,8 @@ internal sealed partial class LogDbSessionScope : SqliteCommandScope
     /// The insert returns the new row, and Single expects exactly one row with its id.
     /// </summary>
     public long InsertSession(in RelationalLogSession session)
-        => InsertSession(_cmdInsertSession, vName: session.Name, vTimestamp: session.Timestamp)
-            .Single(reader => reader.GetFieldValue<long>("id"));
+        => InsertSession(_cmdInsertSession, vName: session.Name, vTimestamp: session.Timestamp.ToUnixTimeMilliseconds())
+            .Single(reader => DbDataReaderExtensions.GetFieldValue<long>(reader, "id"));
 
     /// <summary>
     /// Returns true when at least one row was affected.

@@ -32,7 +32,7 @@ internal sealed partial class LogDbWriterScope : SqliteCommandScope {
 		/// instead of adding one.
 		/// </summary>
 		public void UpsertEntryScope(in RelationalLogScope scope) {
-			DbCommand cmd = UpsertEntryScope(_cmdUpsertEntryScope, SessionId, scope.Id, scope.Name, scope.Timestamp);
+			DbCommand cmd = UpsertEntryScope(_cmdUpsertEntryScope, SessionId, scope.Id, scope.Name, scope.Timestamp.ToUnixTimeMilliseconds());
 			cmd.ExecuteNonQuery();
 		}
 		#endregion

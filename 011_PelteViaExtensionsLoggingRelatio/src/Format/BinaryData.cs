@@ -92,6 +92,19 @@ public readonly record struct BinaryData(IEnumerable<byte>? Data, BinaryDataKind
     }
 
     /// <summary>
+    /// Integers become Int64 (a ulong past long.MaxValue, Double), the other numbers Double, bools the
+    /// shared JSON literals; anything else its invariant text.
+    /// </summary>
+    public static BinaryData Capture(object value) => value switch
+    {
+        bool b => b ? JsTrue : JsFalse,
+        sbyte or short or int or long or byte or ushort or uint => new BinaryData(Convert.ToInt64(value)),
+        ulong u when u <= long.MaxValue => new BinaryData((long)u),
+        float or double or decimal or ulong => new BinaryData(Convert.ToDouble(value, CultureInfo.InvariantCulture)),
+        _ => new BinaryData(Convert.ToString(value, CultureInfo.InvariantCulture) ?? string.Empty),
+    };
+
+    /// <summary>
     /// Only text and numeric kinds convert; JSON and binary return null. Numbers use the invariant
     /// culture, so 1.5 reads "1.5" in any locale.
     /// </summary>

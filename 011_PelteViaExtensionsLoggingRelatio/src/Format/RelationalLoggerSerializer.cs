@@ -11,8 +11,9 @@ public sealed class RelationalLoggerSerializer : IRelationalLoggerSerializer
     public void Serialize(IDictionary<string, BinaryData?> data, string propertyKey, object? propertyValue)
     {
         var quote = false;
+        var verbatim = propertyKey.StartsWith('@');
         // The second test runs only when the key has no '@', so '$' is never checked after '@'.
-        if (propertyKey.StartsWith('@') is var verbatim || (quote = propertyKey.StartsWith('$')))
+        if (verbatim || (quote = propertyKey.StartsWith('$')))
         {
             propertyKey = propertyKey[1..];
         }

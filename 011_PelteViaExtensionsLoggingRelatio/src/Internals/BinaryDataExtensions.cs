@@ -1,4 +1,5 @@
 using PelteVia.Extensions.Logging.Relational.Format;
+using PelteVia.Linq;
 using System;
 
 namespace PelteVia.Extensions.Logging.Relational.Internals
@@ -9,7 +10,7 @@ namespace PelteVia.Extensions.Logging.Relational.Internals
 		/// <summary>
 		/// A null value becomes DBNull, so the column is stored as SQL NULL.
 		/// </summary>
-		public static object ToDbValue(this BinaryData? binaryData) => binaryData?.Data ?? DBNull.Value;
+		public static object ToDbValue(this BinaryData? binaryData) => binaryData?.Data?.AsArray() ?? (object)DBNull.Value;
 
 		public static int ToDbValueKind(this BinaryData binaryData) => (int)binaryData.DataKind;
 		/// <summary>

@@ -13,6 +13,8 @@ namespace PelteVia.Extensions.Logging.Relational.Internals
 	{
 		public RelationalLoggerOptions Options { get; set; }
 
+		public LogDbWriterScope WriterScope { get; set; }
+
 		public void AddSerializedData(string propertyKey, object? propertyValue) =>
 			Options.Serializer.Serialize(Data, propertyKey, propertyValue);
 

@@ -21,7 +21,7 @@ namespace PelteVia.Extensions.Logging.Relational.Options
 
 		public RelationalLoggerOptions(PathString? path) 
 			=> _path = (path ?? InheritedPath)?.ToString() ?? string.Empty;
-		public RelationalLoggerOptions() : this(null) { }
+		public RelationalLoggerOptions() : this((PathString?)null) { }
 
 		public PathString Path
 		{
