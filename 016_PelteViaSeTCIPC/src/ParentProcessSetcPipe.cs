@@ -86,7 +86,8 @@ public class ParentProcessSetcPipe
     /// <summary>
     /// Chiude il processo figlio e ne attende la terminazione per il tempo specificato da <see cref="IParentProcessSetcPipeOptions.ProcessKillTimeout"/>, altrimenti forza la terminazione
     /// </summary>
-    private void CloseChildProcess(Process? process = default)
+    /// <returns>The watchdog that waits for the child, or <see langword="null"/> when there is none.</returns>
+    private Task? CloseChildProcess(Process? process = default)
     {
         // Usa il processo specificato
         process ??= Interlocked.CompareExchange(ref _childProcess, default, default);
@@ -94,8 +95,12 @@ public class ParentProcessSetcPipe
 
         // No process, or a process that has already exited, leaves nothing to close.
         if (process?.HasExited is true or null)
-            return;
+            return null;
 
+        // Only the first call sends the empty line and starts the watchdog: a later one (Dispose
+        // after Close) finds the child's stdin already closed with the pipe's output.
+        if (Interlocked.Exchange(ref _closeSent, 1) == 1)
+            return _watchdog;
 
         // A negative timeout, such as Timeout.InfiniteTimeSpan, skips the watchdog, so the child
         // is never killed.
@@ -103,13 +108,14 @@ public class ParentProcessSetcPipe
         {
 
             // Attendi terminazione sotto-processo con timeout importato da opzioni
-            _ = Task.Run(async () =>
+            _watchdog = Task.Run(async () =>
             {
-                // Chiudi stdout e attendi terminazione processo
-                await process.WaitForExitAsync().WaitAsync(_killTimeout).ConfigureAwait(false);
-
-
-                if (!process.HasExited)
+                // WaitAsync throws TimeoutException when the child outlives the timeout.
+                try
+                {
+                    await process.WaitForExitAsync().WaitAsync(_killTimeout).ConfigureAwait(false);
+                }
+                catch (TimeoutException)
                 {
                     // Notifica
                     Options.Logger.LogWarning($"Terminazione forzata del processo #{process.Id} per superamento del timeout.");
@@ -126,7 +132,11 @@ public class ParentProcessSetcPipe
 
         // Invia chiusura su processo figlio
         process.StandardInput.WriteLine();
+        return _watchdog;
     }
+
+    private int _closeSent;
+    private Task? _watchdog;
 
     /// <summary>
     /// Dealloca l'istanza del processo figlio utilizzata da questa pipe e ne forza la terminazione
@@ -137,10 +147,13 @@ public class ParentProcessSetcPipe
         var process = Interlocked.Exchange(ref _childProcess, null);
 
         // Chiudi SetcPipe e subprocesso (con kill timeout)
-        CloseChildProcess(process);
+        var watchdog = CloseChildProcess(process);
 
-        // Libera processo figlio
-        process?.Dispose();
+        // Libera processo figlio, once the watchdog has seen it exit or killed it
+        if (watchdog is null)
+            process?.Dispose();
+        else
+            _ = watchdog.ContinueWith(_ => process!.Dispose(), TaskScheduler.Default);
     }
 
     /// <summary>
