@@ -49,7 +49,6 @@ public static class ServiceCollectionExtensions
         // Registers a boot migration as EvoDatabaseBootMigration; each call adds another
         // registration rather than replacing one.
         serviceCollection.AddEvoBootMigration<EvoDbBoot_0_1>();
-        serviceCollection.AddEvoBootMigration<EvoDbBoot_1_2>();
 
         // BACKUP MANAGER
         serviceCollection.AddSingleton<AlveroBackupManager>();
