@@ -10,6 +10,10 @@ internal sealed class TestFirebird : IDisposable
 {
     public static string Password => Environment.GetEnvironmentVariable("EvoFbSrvPassword") ?? "masterkey";
 
+    // As the program does before its first connection: Firebird's client maps charsets such as
+    // WIN1252 only to the encodings registered when it first loads them.
+    static TestFirebird() => System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+
     public TestFirebird()
     {
         Folder = Directory.CreateTempSubdirectory("alvero-fb-").FullName;
