@@ -1,0 +1,23 @@
+// Child process for the IPC tests: serves Sum and a failing Boom over its stdin/stdout, the way
+// ALVERO's Program.cs serves its services; Callback asks the parent the convention it names.
+using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using Microsoft.Extensions.Hosting;
+using PelteVia.Extensions.Hosting;
+using PelteVia.SeTC;
+using PelteVia.SeTC.IPC;
+using PelteVia.SeTC.Options;
+
+var app = new AppBuilder(args);
+app.AddSetcSink(ipc => ipc
+    .Map<Sum, SumResult>((req, _) => Task.FromResult(new SumResult(req.Left + req.Right)))
+    .Map<Boom, SumResult>((_, _) => Task.FromException<SumResult>(new InvalidOperationException("boom")))
+    .Map<Callback>((req, ct) => ChildProcessSetcPipe.Instance.SendAsync(req.Body, ct, req.Convention)));
+using var host = app.Build();
+host.Services.GetRequiredService<ChildProcessSetcPipe>();
+host.Run();
+
+public record Sum(int Left, int Right);
+public record SumResult(int Total);
+public record Boom;
+public record Callback(string Convention, JsonElement Body);
