@@ -39,12 +39,13 @@ internal class AlveroUIProcess : ResettableParentProcessSetcPipe, IAlveroUIProce
     }
 
     /// <summary>
-    /// Works on the single shared Instance. The built-in dialog and progress mappers are registered
-    /// first, then each delegate runs in order, so delegates see them already in place.
+    /// Works on a copy of the shared Instance, so each process routes callbacks to its own mappers.
+    /// The built-in dialog and progress mappers are registered first, then each delegate runs in
+    /// order, so delegates see them already in place.
     /// </summary>
     private static AlveroUIPipeOptions PostConfigure(IServiceProvider services, out AlveroUIDialogCallbackServiceMapper dialogMapper, out AlveroUIProgressCallbackServiceMapper progressMapper, IEnumerable<AlveroUIPipeOptionsDelegate> optionDelegates)
     {
-        AlveroUIPipeOptions options = AlveroUIPipeOptions.Instance;
+        AlveroUIPipeOptions options = AlveroUIPipeOptions.Instance with { };
 
         options.MapAlveroUIDialogCallbackService(new AlveroUIDialogCallbackServiceMapper().ToVar(out dialogMapper));
         options.MapAlveroUIProgressCallbackService(new AlveroUIProgressCallbackServiceMapper().ToVar(out progressMapper));
