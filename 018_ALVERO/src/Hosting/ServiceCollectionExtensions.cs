@@ -7,6 +7,7 @@ using ALVERO.Data.Internals;
 using ALVERO.Data.Internals.Bootstrap;
 using ALVERO.Data.Internals.Bootstrap.Migrations;
 using ALVERO.Data.Internals.Evo;
+using ALVERO.Text;
 using ALVERO.UI.Hosting;
 using ALVERO.UI.Hosting.Internals;
 using EvoWorkhorse.Abstractions;
@@ -59,6 +60,8 @@ public static class ServiceCollectionExtensions
         serviceCollection.TryAddSingleton<AlveroUIProcessFactory>(services => new AlveroUIProcessFactory(() => services.Activate<AlveroUIProcess>()));
         // TryAdd leaves any earlier registration of IAlveroUIProcess in place.
         serviceCollection.TryAddSwappableScoped<IAlveroUIProcess>(services => services.Activate<AlveroUIProcess>());
+        // Secrets are encoded through the UI process, so the encoder lives as long as it does.
+        serviceCollection.TryAddScoped<IAlveroSecretEncoder, AlveroSecretEncoder>();
 
     }
 
