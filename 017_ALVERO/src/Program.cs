@@ -8,6 +8,8 @@ using ALVERO.Data.Backup;
 using ALVERO.Data.Backup.Internals;
 using ALVERO.CalvoVo.Hosting;
 using ALVERO.CalvoVo.Internals;
+using ALVERO.Evo2SdI.PEC.Hosting;
+using ALVERO.Evo2SdI.PEC.Internals;
 using ALVERO.Hosting;
 using ALVERO.IPC;
 using Microsoft.Extensions.DependencyInjection;
@@ -15,13 +17,14 @@ using Microsoft.Extensions.Hosting;
 
 internal class Program {
     private static void Main(string[] args) {
-        var appBuilder = new AppBuilder(null);
+        var appBuilder = new AppBuilder(args);
 
         // These must stay registered: the sink setup below resolves each with GetRequiredService,
         // which throws when a registration is missing.
         appBuilder.Services.AddSingleton<AlveroBootServiceMapper>();
         appBuilder.Services.AddSingleton<AlveroBackupService>();
         appBuilder.Services.AddSingleton<AlveroCommerceService>();
+        appBuilder.Services.AddSingleton<AlveroSdiService>();
 
         appBuilder.AddSetcSink((services, ipc) =>
         {
@@ -30,6 +33,7 @@ internal class Program {
             ipc.MapAlveroBootService(services.GetRequiredService<AlveroBootServiceMapper>());
             ipc.MapAlveroBackupService(services.GetRequiredService<AlveroBackupService>());
             ipc.MapAlveroCommerceService(services.GetRequiredService<AlveroCommerceService>());
+            ipc.MapAlveroSdiService(services.GetRequiredService<AlveroSdiService>());
         });
 
         appBuilder.Services.AddAlveroCore();
@@ -38,6 +42,8 @@ internal class Program {
         {
             commerce.AddWooCommerce();
         });
+
+        appBuilder.Services.AddEvo2Sdi();
 
         appBuilder.Services.AddSingleton<IAlveroBootStage, AlveroIpcBootStage>();
         

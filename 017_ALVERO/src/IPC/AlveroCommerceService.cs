@@ -32,11 +32,11 @@ class AlveroCommerceService : BaseAlveroCommerceServiceMapper
     }
 
     /// <summary>
-    /// The advanced UI opens the shop window on the web portal view.
+    /// The advanced UI opens the shop's advanced settings.
     /// </summary>
     protected override Task OnShowAdvUIAsync(int idNegozio, CancellationToken cancellationToken = default)
     {
-        return _calvoVo.ShowUIAsync(idNegozio, ShopWindowIntent.PortaleWeb, cancellationToken);
+        return _calvoVo.ShowUIAsync(idNegozio, ShopWindowIntent.Advanced, cancellationToken);
     }
 
     /// <summary>
