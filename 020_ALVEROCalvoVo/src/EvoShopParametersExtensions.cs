@@ -45,6 +45,16 @@ namespace ALVERO.CalvoVo
 			/// Meta data key of the unit of measure of a product.
 			/// </summary>
 			public string UnitàMeta => shopParameters.GetConfiguration().GetSection("WooCommerce")["UnitaMeta"] ?? "evoUnitaMisura";
+
+			/// <summary>
+			/// Meta data key of the formula of a product.
+			/// </summary>
+			public string FormulaMeta => shopParameters.GetConfiguration().GetSection("WooCommerce")["FormulaMeta"] ?? "evoFormula";
+
+			/// <summary>
+			/// How the shop shows the variants of its products (by size or by colour).
+			/// </summary>
+			public Model.ModelloTaglieColori ModelliTaglieColori => shopParameters.GetConfiguration().GetSection("WooCommerce").GetValue("ModelliTaglieColori", Model.ModelloTaglieColori.Nessuno);
 		}
 	}
 }

@@ -192,6 +192,15 @@ public sealed record Articolo(int Id, Categoria Categoria) : BaseLocalizedEntity
         init => _colore = value;
     }
     
+    string? IArticolo.Taglia => NomeVariante;
+
+    public bool Scorporo { get; init; }
+    public string? ISBN { get; init; }
+    public string? CodMatricola { get; init; }
+    public string? CodFisc { get; init; }
+    public int? CollectionId { get; init; }
+    public string? Formula { get; init; }
+
     // Implementazione IArticolo.
     IReadOnlyList<IVarianteArticolo> IArticolo.Varianti => Varianti; // cast
     /// <summary>

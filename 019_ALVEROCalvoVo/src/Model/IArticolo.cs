@@ -23,4 +23,20 @@ public interface IArticolo : IBaseArticolo
     ///     Se l'articolo ha varianti di colore.
     /// </summary>
     bool HasColori => Varianti.Any(v => v.Colore != null);
+
+    /// <summary>
+    /// The article's own size and colour, when it is one of a model's variants.
+    /// </summary>
+    string? Taglia { get; }
+    string? Colore { get; }
+
+    /// <summary>
+    /// ERP data that ALVERO's queries do not read: left unset unless a loader fills them.
+    /// </summary>
+    bool Scorporo { get; }
+    string? ISBN { get; }
+    string? CodMatricola { get; }
+    string? CodFisc { get; }
+    int? CollectionId { get; }
+    string? Formula { get; }
 }

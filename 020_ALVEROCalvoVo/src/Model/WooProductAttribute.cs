@@ -30,7 +30,12 @@ public record WooProductAttribute : IWooProductAttributeBase, IEquatable<WooProd
     /// <summary>
     /// An attribute with no options yet.
     /// </summary>
-    public WooProductAttribute(string Name) : this(Name, new()) { }
+    public WooProductAttribute(string Name) : this(Name, new List<string>()) { }
+
+    /// <summary>
+    /// An attribute with its one option, when there is one.
+    /// </summary>
+    public WooProductAttribute(string Name, string? Option) : this(Name, Option is { Length: > 0 } ? [Option] : new List<string>()) { }
 
     protected virtual Type EqualityContract
     {

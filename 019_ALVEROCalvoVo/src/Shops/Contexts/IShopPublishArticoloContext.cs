@@ -1,3 +1,4 @@
+using ALVERO.CalvoVo.Data.Evo.Model;
 using System.Collections.Generic;
 
 using ALVERO.CalvoVo.Model;
@@ -13,5 +14,10 @@ public interface IShopPublishArticoloContext : IShopPublishEntityContext
 	/// Mutable, so each published variant's remote counterpart can be recorded.
 	/// </summary>
 	IDictionary<IVarianteArticolo, IRemoteVarianteArticolo> Varianti { get; }
+
+	/// <summary>
+	/// The catalogue the article is published from: the shop's ERP parameters.
+	/// </summary>
+	EvoShopParameters Catalog => ShopParameters;
 	#endregion
 }
