@@ -1,7 +1,8 @@
 // A stand-in for the ERP desktop program, not the real thing: it starts the built ALVERO as its child
 // over ALVERO's own ParentProcessSetcPipe (the child inherits this environment: Evo*, AlveroUIBin, LOG,
 // LOGX...), sends each `<convention> <json body>` pair of its command line in turn, prints each reply as
-// one line, prints each OrdineWasUpserted ALVERO sends (answering ok) and exits 1 on a failed reply.
+// one line, prints each OrdineWasUpserted ALVERO sends (answering ok) and exits 1 when a reply failed
+// (after sending the rest, so that what ALVERO does after a failure shows).
 // Usage: EvoHost [ALVERO.dll or exe, else env AlveroBin] (<convention> <json body>)...
 using System.Diagnostics;
 using System.Text.Json;
@@ -23,6 +24,7 @@ await using var alvero = new ParentProcessSetcPipe(new ParentProcessSetcPipeOpti
         return Task.CompletedTask;
     }, OrdineWasUpserted)));
 
+var exitCode = 0;
 for (var i = first; i < args.Length; i += 2)
 {
     try
@@ -33,7 +35,7 @@ for (var i = first; i < args.Length; i += 2)
     catch (Exception ex)
     {
         Console.WriteLine($"fail {ex.GetType().Name}: {ex.Message}");
-        return 1;
+        exitCode = 1;
     }
 }
-return 0;
+return exitCode;
