@@ -14,7 +14,7 @@ public class IpcTests
 
     // tests/SetcChild, built beside this project (a ProjectReference that references no assembly).
     static ParentProcessSetcPipeOptions Child(Action<ParentProcessSetcPipeOptions>? configure = null) =>
-        new(new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory.Replace("ALVERO.Tests", "SetcChild"), "SetcChild.dll")]), configure);
+        new(new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory.Replace("ALVERO.Tests", "SetcChild"), "SetcChild.dll")]) { Environment = { ["LOGX"] = TestAlvero.NewLogFile() } }, configure);
 
     [Fact]
     public async Task Parent_GetsTypedReply_UnsupportedAndHandlerFailures()

@@ -23,7 +23,7 @@ internal sealed class TestAlvero : IAsyncDisposable
     public TestAlvero(params (string Name, string Value)[] environment)
     {
         _ = TestEvoRoot.Root;
-        var start = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "ALVERO.dll")]);
+        var start = new ProcessStartInfo("dotnet", [Path.Combine(AppContext.BaseDirectory, "ALVERO.dll")]) { Environment = { ["LOGX"] = NewLogFile() } };
         foreach (var (name, value) in environment)
             start.Environment[name] = value;
 
@@ -42,4 +42,9 @@ internal sealed class TestAlvero : IAsyncDisposable
         => (await Pipe.SendAsync(JsonDocument.Parse(json).RootElement, convention: convention))?.Value is JsonElement body ? body : null;
 
     public ValueTask DisposeAsync() => Pipe.DisposeAsync();
+
+    /// <summary>
+    /// A SQLite log of its own for each child, so that children never wait on each other's log.
+    /// </summary>
+    public static string NewLogFile() => Path.Combine(Path.GetTempPath(), $"alvero-test-{Guid.NewGuid():N}.logx");
 }
