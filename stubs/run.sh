@@ -1,12 +1,14 @@
 #!/usr/bin/env bash
 # Starts ALVERO as the ERP does, with the stand-ins of stubs/: the Firebird server up, the sample
-# install at $EvoRoot (default /tmp/alvero-root, laid by evo-root.sh on first use), the UI helper's
+# install at $EvoRoot (default /tmp/alvero-root, laid by evo-root.sh unless the server's alias Az0Dati
+# already points there), the UI helper's
 # stand-in, then EvoHost sending the `<convention> <json body>` pairs given.
 set -euo pipefail
 HERE=$(cd "$(dirname "$0")" && pwd); REPO=$(dirname "$HERE")
 bash "$HERE/firebird.sh"
 export EvoRoot=${EvoRoot:-/tmp/alvero-root} EvoFbSrv=${EvoFbSrv:-127.0.0.1} EvoAz=${EvoAz:-0}
-[ -f "$EvoRoot/Az0/Dati/EVOLUTION.FDB" ] || bash "$HERE/evo-root.sh" "$EvoRoot" 1 >/dev/null
+grep -qx "Az0Dati = $EvoRoot/Az0/Dati/EVOLUTION.FDB" /etc/firebird/3.0/databases.conf \
+  || bash "$HERE/evo-root.sh" "$EvoRoot" 1 >/dev/null
 dotnet build "$REPO/ALVERO.sln" -v q -nologo >/dev/null
 export AlveroUIBin=${AlveroUIBin:-$HERE/AlveroUI/bin/Debug/net10.0/AlveroUI}
 exec dotnet "$HERE/EvoHost/bin/Debug/net10.0/EvoHost.dll" "$REPO/bin/Debug/net10.0/ALVERO.dll" "$@"
