@@ -70,7 +70,7 @@ public class Evo2Sdi
     {
       // Configura il messaggio da inviare
       using var smtp = new SmtpClient();
-      MimeMessage smtpMessage = new MimeMessage();
+      using MimeMessage smtpMessage = new MimeMessage();
       smtpMessage.From.Add(InternetAddress.Parse(sdiParameters.Email));
       smtpMessage.To.Add(InternetAddress.Parse(sdiParameters.EmailSdI));
       smtpMessage.Subject = message.Subject;
@@ -144,7 +144,7 @@ public class Evo2Sdi
         {
           // With no dialog options, or any answer other than Retry, the exception is rethrown to
           // the outer handler.
-          AlveroDialogOptions? options = ex.ToAlveroDialogOptions();
+          AlveroDialogOptions? options = ex.ToAlveroDialogOptions(new AlveroExceptionData() { AllowRetry = true });
           if (options is not null
             && (await progress.ShowDialogAsync(options, cancellationToken)).Result is AlveroDialogResult.Retry)
           {
