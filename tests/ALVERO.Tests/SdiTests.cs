@@ -103,9 +103,8 @@ public sealed class SdiTests : IDisposable
         Assert.Contains("Autenticazione con il server SMTP/S non riuscita", auth.Message);
         Assert.Contains("[ALVERO] Pulsanti: Retry, Cancel", Shown);
         Assert.Contains("[ALVERO] -> Cancel (Cancel)", Shown);
-        // Not a public exception: the reply carries the stock message, the progress window names the file.
-        await Assert.ThrowsAsync<SetcRequestFailedException>(() => alvero.SendAsync(Invia, Message(xml, Path.Combine(dir, "mancante.xml"))));
-        Assert.Contains(Shown, l => l.Contains("Impossibile allegare `mancante.xml`"));
+        var missing = await Assert.ThrowsAsync<SetcRequestFailedException>(() => alvero.SendAsync(Invia, Message(xml, Path.Combine(dir, "mancante.xml"))));
+        Assert.Contains("Impossibile allegare `mancante.xml`", missing.Message);
         Assert.NotNull(await alvero.SendAsync("SetcRemoteConventionsReq"));
         Assert.Empty(Sent);
     }

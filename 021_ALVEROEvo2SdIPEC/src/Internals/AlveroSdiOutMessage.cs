@@ -1,3 +1,4 @@
+using PelteVia.Exceptions;
 using PelteVia.IO;
 
 namespace ALVERO.Evo2SdI.PEC.Internals {
@@ -36,8 +37,9 @@ namespace ALVERO.Evo2SdI.PEC.Internals {
 				try {
 					stream = new(path, FileMode.Open, FileAccess.Read, FileShare.Read, 4096, FileOptions.SequentialScan | FileOptions.Asynchronous);
 				} catch (Exception ex) {
-					// The message names only the file, not its directory.
-					throw new IOException("Impossibile allegare `" + new PathString(path).GetFileName() + "`: " + ex.Message, ex);
+					// The message names only the file, not its directory; it is meant for the user, so
+					// it reaches the caller even when exceptions are private.
+					throw new PublicException("Impossibile allegare `" + new PathString(path).GetFileName() + "`: " + ex.Message, ex);
 				}
 				// Null for unrecognized extensions.
 				var typeName = AlveroSdiOutAttachment.GetMimeType(Path.GetExtension(path.AsSpan()));
