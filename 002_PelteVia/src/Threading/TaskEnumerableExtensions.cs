@@ -146,7 +146,7 @@ public static class TaskEnumerableExtensions
 			// Handle exceptions:
 			if (exceptionPolicy == WhenAllExceptionPolicy.ThrowSingleOrAggregate)
 				exceptions.AggregateAndThrowSimplified();
-			else
+			else if (exceptions.Count > 0)
 				exceptions.AggregateAndThrow();
 		}
 	}
@@ -215,7 +215,7 @@ public static class TaskEnumerableExtensions
 			// Handle exceptions:
 			if (exceptionPolicy == WhenAllExceptionPolicy.ThrowSingleOrAggregate)
 				exceptions.AggregateAndThrowSimplified();
-			else
+			else if (exceptions.Count > 0)
 				exceptions.AggregateAndThrow();
 			return values;
 		}

@@ -37,5 +37,5 @@ internal sealed class ShopLogger(IEvoSession evoSession, ILoggerFactory loggerFa
 	/// Null unless the shop parameters are in debugging mode, so no traffic file is written.
 	/// </summary>
 	public PathString? CreateDebugHar(RemoteShop shop, [CallerMemberName] string? operationName = null) =>
-		shop.Parameters.IsDebugging() ? CreateHar(shop, operationName) : null;
+		shop.Parameters.IsDebugging() ? CreateHar(shop, operationName) : (PathString?)null;
 }

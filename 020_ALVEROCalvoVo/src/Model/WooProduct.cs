@@ -46,6 +46,7 @@ public record WooProduct : BaseWooEntity, IRemoteArticolo, IEquatable<WooProduct
     {
         this.sku = Sku;
         this.name = Name;
+        (this.attributes, this.categories, this.images) = ([], [], []);
     }
 
     [System.Text.Json.Serialization.JsonInclude]

@@ -17,6 +17,7 @@ public record WooProductAttribute : IWooProductAttributeBase, IEquatable<WooProd
     /// Attributes built in code are both variation and visible by default; only deserialised or
     /// later changed instances can differ.
     /// </summary>
+    [System.Text.Json.Serialization.JsonConstructor]
     public WooProductAttribute(string Name, System.Collections.Generic.List<string> Options)
     {
         // The options list is kept as passed, not copied, so later changes by the caller show up
