@@ -105,7 +105,6 @@ class WooShop : RemoteShop
 		IRemoteArticolo? remoteEntity = await RetrieveArticoloAsync(articolo, context, cancellationToken).ConfigureAwait(false);
 		WooProduct? remoteWooProduct = remoteEntity as WooProduct;
         IRemoteCategoria remoteCategoria = await RetrieveCategoriaAsync(articolo.Categoria, context, cancellationToken).ConfigureAwait(false);
-		WooCategory? remoteWooCategory = remoteCategoria as WooCategory;
         // The tax rate is looked up only for an existing remote product, and only when Scorporo is
         // false or the mapping is not yet established. Otherwise it stays null, which leaves
         // TaxClass unset and sets TaxStatus to None.
@@ -187,7 +186,7 @@ class WooShop : RemoteShop
 		}
 
 		newWooProduct.Categories.Clear();
-        if (remoteWooCategory is not null)
+        if (remoteCategoria is not null)
 		{
 			newWooProduct.Categories.Add(remoteCategoria.AsWooCategoryMapping());
 		}
@@ -364,11 +363,12 @@ class WooShop : RemoteShop
                     newWooProductVar.Attributes.RemoveAll("Colore");
                 }
 
+				context.Varianti[variante] = newWooProductVar;
 				if(variation is null || newWooProductVar != variation)
 				{
 					// Posts run concurrently and are awaited together at the end. The closure
-					// reassigns newWooProductVar after the post, but context.Varianti below is set
-					// before the post completes, so it holds the pre-post object.
+					// stores the posted variation (with its shop id) in context.Varianti once the
+					// post completes.
 					tasks.Add(PublishSingleVariantAsync());
 					async Task PublishSingleVariantAsync()
 					{
@@ -377,6 +377,7 @@ class WooShop : RemoteShop
 							context.Log.LogDebug("[{articolo}, {variante}] {nomeCompleto}", articolo.ToCompactString(), variante.ToCompactString(), variante.ToString(true));
 							WooProductVariation postedVar = await context.GetWooConnection().PostProductVariationAsync(wooProduct, newWooProductVar, cancellationToken).ConfigureAwait(false);
 							newWooProductVar = postedVar;
+							context.Varianti[variante] = postedVar;
 
 							context.Log.LogInformation("[{articolo}, {variante}] Caricamento completato: {mapping}", articolo.ToCompactString(), variante.ToCompactString(), newWooProductVar);
 						}
@@ -391,7 +392,6 @@ class WooShop : RemoteShop
 				{
 					context.Log.LogInformation("[{articolo}, {variante}] Versione remota e locale coincidono", articolo.ToCompactString(), variante.ToCompactString());
 				}
-				context.Varianti[variante] = newWooProductVar;
 			}
 			catch(Exception ex)
 			{
@@ -572,7 +572,7 @@ class WooShop : RemoteShop
 		}
 		// As a fallback, a snapshotted rate is matched when its class equals the slug of the local
 		// name.
-		return context.SnapshottedAliquote.Values.OfType<WooTaxRate>().FirstOrDefault(taxRate => taxRate.Class == Slug.Generate(aliquota.Nome));
+		return context.SnapshottedAliquote.Values.OfType<WooTaxRate>().FirstOrDefault(taxRate => taxRate.Class == Slug.Generate(aliquota.Nome).TrimEnd('-'));
     }
 
 	protected override IAsyncEnumerable<IRemoteArticolo> OnRetrieveArticoliAsync(IRemoteCategoria categoria, IShopOperationContext context, CancellationToken cancellationToken)
@@ -707,7 +707,7 @@ class WooShop : RemoteShop
 			IMappedRemoteAliquota? aliquota = rol.TaxClass is { } _taxClass
 				? await context.TryResolveAliquotaAsync(new WooRemoteTaxRate(_taxClass), cancellationToken).ConfigureAwait(false)
 				: null;
-            IMappedRemoteArticolo? articolo = await context.TryResolveArticoloAsync(new WooRemoteProduct(rol.ProductId), cancellationToken).ConfigureAwait(false);
+            IMappedRemoteArticolo? articolo = await context.TryResolveArticoloAsync(new WooRemoteProduct(rol.ProductId) { VariationId = rol.VariationId is > 0 and var v ? v : null }, cancellationToken).ConfigureAwait(false);
 
 			return new RigaOrdine(aliquota, articolo)
 			{

@@ -15,6 +15,7 @@ internal sealed partial class WooMappingScope
 {
     private const string WooId = "WOO_ID";
     private const string WooClass = "WOO_CLASS";
+    private const string WooIdV = "WOO_IDV";
 
     private readonly FbParameterTemplate _wooIdParam = new("@woo_id", FbDbType.Integer);
     private readonly FbParameterTemplate _wooIdVarParam = new("@woo_idv", FbDbType.Integer);

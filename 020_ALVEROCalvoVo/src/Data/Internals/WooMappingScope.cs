@@ -91,12 +91,16 @@ internal sealed partial class WooMappingScope : Evo.Sql.BaseEvoCommerceMappingSc
         _wooIdParam.Value = wooRemoteProd.Id;
 
         return ListArticoliMappingsCommand
-        .SelectAsync<IMappedRemoteArticolo>(ParseMappedProductAsync, cancellationToken)
+        .SelectAsync<IMappedRemoteArticolo?>(ParseMappedProductAsync, cancellationToken)
         .WhereNotNull();
 
-        async ValueTask<IMappedRemoteArticolo> ParseMappedProductAsync(FirebirdSql.Data.FirebirdClient.FbDataReader reader, CancellationToken _)
+        // The product's rows are its own (no WOO_IDV) and its variants': only the one of the variation asked
+        // for matches, so a product with mapped variants still resolves to one article.
+        async ValueTask<IMappedRemoteArticolo?> ParseMappedProductAsync(FirebirdSql.Data.FirebirdClient.FbDataReader reader, CancellationToken _)
         {
             var mappedEntity = await MappedEntityReader.ParseArticoloAsync(reader, cancellationToken);
+            if (await reader.GetNullableFieldValueAsync<int?>(WooIdV, cancellationToken).ConfigureAwait(false) != wooRemoteProd.VariationId)
+                return null;
 
             return new WooMappedRemoteProduct(wooRemoteProd.Id, mappedEntity.EvoId, mappedEntity.LastUpdate);
         }

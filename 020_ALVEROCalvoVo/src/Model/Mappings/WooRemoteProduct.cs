@@ -17,6 +17,12 @@ public record WooRemoteProduct(int Id) : BaseWooRemoteEntity(Id), IRemoteArticol
 
     public override string ToString() => base.ToString();
 
+    /// <summary>
+    /// The variation of the product (e.g. ordered in an order line), or null for the product itself.
+    /// </summary>
+    [JsonIgnore]
+    public int? VariationId { get; init; }
+
     [JsonIgnore]
     public IReadOnlyCollection<IMappedRemoteVarianteArticolo>? Varianti
     {
