@@ -8,6 +8,7 @@ HERE=$(cd "$(dirname "$0")" && pwd)
 mkdir -p "$1"; ROOT=$(cd "$1" && pwd); ANNO=${2:-}
 PW=${EvoFbSrvPassword:-masterkey} CONF=/etc/firebird/3.0/databases.conf
 [ -d "$HERE/root" ] && cp -a "$HERE/root/." "$ROOT/"
+mkdir -p "$ROOT/Az0/eCommerce"  # the shops' settings, CalvoVo[id].ini
 mkfdb() { # alias, folder
   local dir="$ROOT/Az0/$2" f="$ROOT/Az0/$2/EVOLUTION.FDB"
   mkdir -p "$dir"; chown -R firebird:firebird "$ROOT"; rm -f "$f"

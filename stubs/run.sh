@@ -10,5 +10,5 @@ export EvoRoot=${EvoRoot:-/tmp/alvero-root} EvoFbSrv=${EvoFbSrv:-127.0.0.1} EvoA
 grep -qx "Az0Dati = $EvoRoot/Az0/Dati/EVOLUTION.FDB" /etc/firebird/3.0/databases.conf \
   || bash "$HERE/evo-root.sh" "$EvoRoot" 1 >/dev/null
 dotnet build "$REPO/ALVERO.sln" -v q -nologo >/dev/null
-export AlveroUIBin=${AlveroUIBin:-$HERE/AlveroUI/bin/Debug/net10.0/AlveroUI}
+export AlveroUIBin=${AlveroUIBin:-$HERE/AlveroUI/bin/Debug/net10.0/AlveroUI} PATH="$HERE:$PATH"  # xdg-open: the desktop's editor
 exec dotnet "$HERE/EvoHost/bin/Debug/net10.0/EvoHost.dll" "$REPO/bin/Debug/net10.0/ALVERO.dll" "$@"

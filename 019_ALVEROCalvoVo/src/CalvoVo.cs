@@ -109,7 +109,8 @@ internal class CalvoVo : ICalvoVo, IDisposable
                 {
                     FileName = shop.ConfigurationPath!,
                     UseShellExecute = true,
-                    Verb = "edit"
+                    // Off Windows .NET knows only the "open" verb (xdg-open on Linux)
+                    Verb = OperatingSystem.IsWindows() ? "edit" : "open"
                 };
                 Process.Start(processInfo);
                 break;
