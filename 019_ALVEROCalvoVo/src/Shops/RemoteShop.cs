@@ -635,17 +635,14 @@ public abstract partial class RemoteShop : IBaseEntity
         var mappedAliquota = aliquota.Mapping;
 
         var pubContext = context as ShopPublishContext ?? (context as IPooledShopPublishEntityContext)?.RootContext;
-        if (mappedAliquota is not null)
+        // Only a publish that has already completed successfully is reused (also for a rate mapped
+        // by it in this run). A running or faulted one is never awaited here, and the lookup falls
+        // through to the snapshot or the shop.
+        if (context is IShopPublishContext pc &&
+            pc.UploadedAliquote.TryGetValue(aliquota, out var publishTask) &&
+            publishTask.IsCompletedSuccessfully)
         {
-            // Only a publish that has already completed successfully is reused. A running or
-            // faulted one is never awaited here, and the lookup falls through to the snapshot or
-            // the shop.
-            if (context is IShopPublishContext pc &&
-                pc.UploadedAliquote.TryGetValue(aliquota, out var publishTask) &&
-                publishTask.IsCompletedSuccessfully)
-            {
-                return await publishTask.ConfigureAwait(false);
-            }
+            return await publishTask.ConfigureAwait(false);
         }
 
         var remoteId = mappedAliquota?.RemoteId;

@@ -105,10 +105,10 @@ class WooShop : RemoteShop
 		IRemoteArticolo? remoteEntity = await RetrieveArticoloAsync(articolo, context, cancellationToken).ConfigureAwait(false);
 		WooProduct? remoteWooProduct = remoteEntity as WooProduct;
         IRemoteCategoria remoteCategoria = await RetrieveCategoriaAsync(articolo.Categoria, context, cancellationToken).ConfigureAwait(false);
-        // The tax rate is looked up only for an existing remote product, and only when Scorporo is
-        // false or the mapping is not yet established. Otherwise it stays null, which leaves
-        // TaxClass unset and sets TaxStatus to None.
-        IRemoteAliquota? remoteAliquota = remoteEntity is not null && (articolo.Scorporo == false || remoteEntity is IMappedRemoteEntity { IsMapped: false })
+        // The tax rate is looked up for a new remote product, or when Scorporo is false or the
+        // mapping is not yet established. Otherwise it stays null, which leaves TaxClass unset and
+        // sets TaxStatus to None.
+        IRemoteAliquota? remoteAliquota = remoteEntity is null || articolo.Scorporo == false || remoteEntity is IMappedRemoteEntity { IsMapped: false }
 			? await RetrieveAliquotaAsync(articolo.Aliquota, context, cancellationToken).ConfigureAwait(false)
 			: null;
 
