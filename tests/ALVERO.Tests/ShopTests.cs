@@ -252,6 +252,7 @@ internal sealed class TestWooShop : IAsyncDisposable
 
     public static async Task<TestWooShop> StartAsync()
     {
+        _ = TestEvoRoot.Root;
         var listener = new TcpListener(IPAddress.Loopback, 0);
         listener.Start();
         var port = ((IPEndPoint)listener.LocalEndpoint).Port;
