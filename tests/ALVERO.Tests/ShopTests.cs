@@ -141,17 +141,24 @@ public class ShopTests
         var path = $"{Path.Combine(TestEvoRoot.RepoRoot, "stubs")}:{Environment.GetEnvironmentVariable("PATH")}";
         await using var shop = await TestWooShop.StartAsync();
         await using var alvero = await StartAsync(("PATH", path), ("XDG_OPEN_LOG", log));
+        // The editor runs on its own: wait for the n-th file it records.
+        async Task<string[]> OpenedAsync(int n)
+        {
+            for (var i = 0; i < 100 && (!File.Exists(log) || File.ReadAllLines(log).Length < n); i++)
+                await Task.Delay(100);
+            return File.ReadAllLines(log);
+        }
         try
         {
             await alvero.SendAsync(Commerce + "ShowAdvUI", """{"idNegozio":1}""");
-            Assert.Equal([Ini], File.ReadAllLines(log));
+            Assert.Equal([Ini], await OpenedAsync(1));
             Assert.StartsWith("[CalvoVo]", File.ReadAllText(Ini));
 
             Erp("UPDATE ECOMMERCE SET HOSTPASSWORD = @p0 WHERE ID_ECOMMERCE = 1", "wrong");
             // The connection dialog offers Retry and Cancel: the stand-in UI answers Cancel, which aborts the job.
             await Assert.ThrowsAnyAsync<OperationCanceledException>(() => ShowUIAsync(alvero));
             await alvero.SendAsync(Commerce + "ShowAdvUI", """{"idNegozio":1}""");
-            Assert.Equal(2, File.ReadAllLines(log).Length);
+            Assert.Equal([Ini, Ini], await OpenedAsync(2));
             Assert.Empty((await shop.GetAsync("wc/v3/products")).AsArray());
         }
         finally
