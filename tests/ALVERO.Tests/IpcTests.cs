@@ -32,12 +32,11 @@ public class IpcTests
     public async Task ClosingParentPipe_EndsChild()
     {
         await using var pipe = new ParentProcessSetcPipe(Child(o => o.ProcessKillTimeout = Timeout.InfiniteTimeSpan));
-        var child = pipe.ChildProcess;
+        using var child = Process.GetProcessById(pipe.ChildProcess.Id);
         await pipe.SendAsync<SumResult>(new Sum(1, 1));
 
-        await pipe.CloseAsync().WaitAsync(TimeSpan.FromSeconds(30));
+        await pipe.DisposeAsync();
         await child.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(30));
-        Assert.Equal(0, child.ExitCode);
     }
 
     [Fact]

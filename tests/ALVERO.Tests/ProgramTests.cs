@@ -63,8 +63,8 @@ public class ProgramTests
         Assert.Equal("ALVERO.Nope", unsupported.Convention);
         Assert.Contains(Boot + "GetBootInfo", (await alvero.SendAsync("SetcRemoteConventionsReq")).Value.GetProperty("conventions").EnumerateArray().Select(c => c.GetString()));
 
-        var child = alvero.Pipe.ChildProcess;
-        await alvero.Pipe.CloseAsync().WaitAsync(TimeSpan.FromSeconds(30));
+        using var child = System.Diagnostics.Process.GetProcessById(alvero.Pipe.ChildProcess.Id);
+        await alvero.DisposeAsync();
         await child.WaitForExitAsync().WaitAsync(TimeSpan.FromSeconds(30));
     }
 }
