@@ -9,7 +9,6 @@ namespace ALVERO.Tests;
 [Collection(nameof(TestEvoRoot))]
 public class ProgramTests
 {
-    private const string PreBoot = """{"preParams":{"evoPiva":"01234567890","evoLic":"LIC","fbUser":"SYSDBA","fbPswd":"masterkey","fbSysPswd":"masterkey"}}""";
 
     private static int CountTables(string database, string prefix)
     {

@@ -18,7 +18,6 @@ namespace ALVERO.Tests;
 [Collection(nameof(TestEvoRoot))]
 public class ShopTests
 {
-    private const string PreBoot = """{"preParams":{"evoPiva":"01234567890","evoLic":"LIC","fbUser":"SYSDBA","fbPswd":"masterkey","fbSysPswd":"masterkey"}}""";
     private static readonly string Ini = Path.Combine(TestEvoRoot.Root, "Az0", "eCommerce", "CalvoVo[1].ini");
 
     private static async Task<TestAlvero> StartAsync(params (string, string)[] environment)

@@ -16,6 +16,7 @@ internal sealed class TestAlvero : IAsyncDisposable
     public const string Boot = "ALVERO.Bootstrap.Internals.AlveroBootService.";
     public const string Backup = "ALVERO.Data.Backup.Internals.AlveroBackupService.";
     public const string Commerce = "ALVERO.CalvoVo.Internals.AlveroCommerceService.";
+    public const string PreBoot = """{"preParams":{"evoPiva":"01234567890","evoLic":"LIC","fbUser":"SYSDBA","fbPswd":"masterkey","fbSysPswd":"masterkey"}}""";
 
     public readonly List<string> Callbacks = [];
     public readonly ParentProcessSetcPipe Pipe;
