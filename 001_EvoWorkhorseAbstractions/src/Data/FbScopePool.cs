@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Data.Common;
 
 using PelteVia;
@@ -19,6 +20,7 @@ public sealed class FbScopePool<TFbScope> : IDisposable
 	where TFbScope : FbCommandScope
 {
 	private readonly ReusableObjectPool<Task<TFbScope>> _pool;
+	private readonly ConcurrentDictionary<Task<TFbScope>, byte> _leased = new();
 
 	public FbScopePool(IDatabasePool evoDbPool, Func<DbCommandScopeOptions, TFbScope> scopeFactory)
 	{
@@ -26,11 +28,8 @@ public sealed class FbScopePool<TFbScope> : IDisposable
 		{
 			var connectionOwnership = await evoDbPool.BeginScopeAsync();
 			var instance = scopeFactory(connectionOwnership);
-			// With a pool size of zero nothing is kept, so the new scope is disposed before it is
-			// returned.
-			if (pool.MaxSize == 0)
-				await instance.DisposeAsync();
-
+			// With a pool size of zero nothing is kept, so the scope is disposed when it is handed
+			// back and the pool refuses it.
 			return instance;
 		});
 
@@ -44,6 +43,7 @@ public sealed class FbScopePool<TFbScope> : IDisposable
 
 		// The scope is awaited before wrapping, so Scope never blocks on an unfinished task.
 		await scopeTask.ConfigureAwait(false);
+		_leased.TryAdd(scopeTask, 0);
 		return new PooledQueryScope(this, scopeTask);
 	}
 
@@ -66,14 +66,17 @@ public sealed class FbScopePool<TFbScope> : IDisposable
 		/// </summary>
 		public async LibValueTask DisposeAsync(bool? commitTransaction, CancellationToken cancellationToken = default)
 		{
-			// Exchanging the owner to null makes a second dispose take this branch; it also runs
-			// if the pool has been collected, and then the scope is disposed, committing only when
+			// A second dispose is caught by the pool's lease set; this branch runs if the owner is
+			// gone or the pool has been collected, and then the scope is disposed, committing only when
 			// the flag is true.
 			if (Interlocked.Exchange(ref _owner, null) is not { }  owner || !owner.TryGetTarget(out var scopePool))
 			{
 				await Scope.DisposeAsync(commitTransaction == true, cancellationToken);
 				return;
 			}
+
+			if (!scopePool._leased.TryRemove(_completedTask, out _))
+				return;
 
 			if (Scope.Transaction is { } transaction)
 			{
