@@ -56,9 +56,10 @@ public sealed class AnonymousAsyncDisposable : IAsyncDisposable
         }
         catch (Exception e)
         {
-            // The exception goes to the completion source instead of propagating, so concurrent
-            // and later callers observe it as well.
+            // The exception also goes to the completion source, so concurrent and later callers
+            // observe it as well.
             _vtcs.SetException(e);
+            throw;
         }
     }
 
