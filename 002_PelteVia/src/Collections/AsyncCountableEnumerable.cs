@@ -90,7 +90,9 @@ public class AsyncCountableEnumerable<T> : IAsyncCountableEnumerable<T>
                     if (Interlocked.CompareExchange(ref _cacheData, null, act) is not CountDelegate) continue;
 
                     // Only the claiming caller runs the count, using its own cancellation token.
-                    var countAction = act(_baseEnumerable, cancellationToken).AsTask();
+                    Task<long> countAction;
+                    try { countAction = act(_baseEnumerable, cancellationToken).AsTask(); }
+                    catch (Exception ex) { countAction = Task.FromException<long>(ex); }
                     // Publishes the task so concurrent callers wait on it instead of counting
                     // again.
                     Interlocked.Exchange(ref _cacheData, countAction);
