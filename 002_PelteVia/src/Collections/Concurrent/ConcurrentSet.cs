@@ -51,10 +51,10 @@ public class ConcurrentSet<T> : ICollection<T> {
         // A known-empty source skips the Select projection.
         var pairs = count == 0
             ? Array.Empty<KeyValuePair<T, Empty>>()
-            : enumerable.Select(item => new KeyValuePair<T, Empty>(item, default));
+            : enumerable.Distinct(comparer).Select(item => new KeyValuePair<T, Empty>(item, default));
 
-        // A level below 1 means default concurrency. Building from pairs throws ArgumentException
-        // on a duplicate key under the comparer; it does not collapse duplicates the way Add does.
+        // A level below 1 means default concurrency. Duplicates under the comparer are collapsed
+        // before building from pairs, the way Add ignores them.
         _internalDict = concurrencyLevel < 1
             ? count == 0
                 ? new ConcurrentDictionary<T, Empty>(comparer)
