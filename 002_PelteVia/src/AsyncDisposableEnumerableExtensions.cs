@@ -81,9 +81,9 @@ public static class AsyncDisposableEnumerableExtensions
         {
             exceptions?.AggregateAndThrowSimplified();
         }
-        else if (exceptionPolicy == WhenAllExceptionPolicy.ThrowStrictAggregate)
+        else if (exceptionPolicy == WhenAllExceptionPolicy.ThrowStrictAggregate && exceptions is { Count: > 0 })
         {
-            exceptions?.AggregateAndThrow();
+            exceptions.AggregateAndThrow();
         }
     }
 

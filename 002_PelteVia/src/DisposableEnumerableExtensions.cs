@@ -112,9 +112,9 @@ public static class DisposableEnumerableExtensions
         {
             exceptions?.AggregateAndThrowSimplified();
         }
-        else if (exceptionPolicy == WhenAllExceptionPolicy.ThrowStrictAggregate)
+        else if (exceptionPolicy == WhenAllExceptionPolicy.ThrowStrictAggregate && exceptions is { Count: > 0 })
         {
-            exceptions?.AggregateAndThrow();
+            exceptions.AggregateAndThrow();
         }
     }
     /// <summary>

@@ -19,6 +19,8 @@ public static class DisposeAllAsyncHintsExtensions
             hints |= DisposeAllAsyncHints.SuppressExceptions;
         if (exceptionPolicy == WhenAllExceptionPolicy.ThrowFirst)
             hints |= DisposeAllAsyncHints.ThrowFirstException;
+        if (exceptionPolicy == WhenAllExceptionPolicy.ThrowStrictAggregate)
+            hints |= DisposeAllAsyncHints.StrictlyAggregateExceptions;
     }
     public static (bool parallel, WhenAllExceptionPolicy policy) ToParameters(this DisposeAllAsyncHints hints)
     {
