@@ -129,9 +129,9 @@ public class IniFile : MemIniFile
     {
         if (!IsWindows)
             return base.OnListKeys( entries, sectionName );
-        // A section deleted but not yet flushed is reported as having no keys, even though the
-        // file still holds them.
-        if (_deletedSects.Contains( sectionName, IniValueKey.StringComparer ))    return Array.Empty<String>();
+        // A section deleted but not yet flushed reports only the keys written since, even though
+        // the file still holds the old ones.
+        if (_deletedSects.Contains( sectionName, IniValueKey.StringComparer ))    return entries.GetKeys( sectionName );
 
         IEnumerable<String> ts = WinListKeys( base.Path, sectionName, this.Options );
         // In-memory keys come first; Distinct drops those that also appear in the file, compared
@@ -158,7 +158,7 @@ public class IniFile : MemIniFile
         if (!entries.IsEmpty)
             ts = entries.GetSectionNames().Concat( ts ).Distinct( IniValueKey.StringComparer );
 
-        return ts.Except( _deletedSects, IniValueKey.StringComparer );
+        return ts.Except( _deletedSects.Except( entries.GetSectionNames(), IniValueKey.StringComparer ), IniValueKey.StringComparer );
     }
 
     /// <inheritdoc />
@@ -174,9 +174,11 @@ public class IniFile : MemIniFile
     /// <exception cref="Win32Exception">An error occurred when calling the Windows API.</exception>
     protected override Boolean OnWrite( ConcurrentDictionary<IniValueKey, String> entries, in IniValueKey iniKey, ReadOnlySpan<Char> rawValue )
     {
-        // Writing revives a section or key marked deleted; otherwise the next flush would delete
-        // it again.
-        _deletedSects.Remove( iniKey.Section );
+        // Writing revives a key marked deleted; otherwise the next flush would delete it again. On
+        // Windows with changes held in memory a deleted section stays marked, and the flush clears
+        // it before writing the new entries.
+        if (!IsWindows || AutoFlush)
+            _deletedSects.Remove( iniKey.Section );
         _deletedKeys.Remove( iniKey );
         if (!IsWindows || !AutoFlush)
             return base.OnWrite( entries, in iniKey, rawValue );
@@ -314,16 +316,16 @@ public class IniFile : MemIniFile
     /// <exception cref="Win32Exception">An error occurred when calling the Windows API.</exception>
     private void WinFlush()
     {
-        // Writes come before deletions, so an entry kept in memory is lost if its section or key
-        // is also marked deleted.
-        foreach (KeyValuePair<IniValueKey, String> pair in Entries)
-            WinWrite( this.Path, pair.Key.Section, pair.Key.EntryKey, pair.Value );
-
+        // Deletions come before writes, so entries written after their section was marked deleted
+        // survive the flush.
         foreach (String section in _deletedSects)
             WinDeleteSection( this.Path, section );
 
         foreach (IniValueKey deletedKey in _deletedKeys)
             WinDelete( this.Path, deletedKey.Section, deletedKey.EntryKey );
+
+        foreach (KeyValuePair<IniValueKey, String> pair in Entries)
+            WinWrite( this.Path, pair.Key.Section, pair.Key.EntryKey, pair.Value );
     }
 
     #endregion
