@@ -161,7 +161,7 @@ public readonly struct IniValue
     /// DateTimeOptions of the options, not with the representation chosen for writing, so Unix
     /// timestamp text does not come back as a date.
     /// </summary>
-    public DateTime? AsDateTime => TryAsConvertible() is { } convertible ? convertible.ToDateTime( this.OptionsOrDefault.FormatProvider ) : DateTime.TryParse( this.AsString, this.OptionsOrDefault.FormatProvider, this.OptionsOrDefault.DateTimeOptions, out var parseResult ) ? parseResult : default;
+    public DateTime? AsDateTime => TryAsConvertible() is { } convertible ? convertible.ToDateTime( this.OptionsOrDefault.FormatProvider ) : DateTime.TryParse( this.AsString, this.OptionsOrDefault.FormatProvider, this.OptionsOrDefault.DateTimeOptions, out var parseResult ) ? parseResult : default( DateTime? );
 
     /// <summary>
     /// Any stored byte sequence is wrapped in a new Blob; otherwise the string form is handed to
@@ -261,7 +261,7 @@ public readonly struct IniValue
             DateTime value                       => options.DateTimeFormat switch
             {
                 IniDateTimeRepresentation.Iso8601                => EnsureEncoding( value.ToString( "O", options.FormatProvider ), options ),
-                IniDateTimeRepresentation.Rfc1123                => EnsureEncoding( value.ToString( "R", options.FormatProvider ), options ),
+                IniDateTimeRepresentation.Rfc1123                => EnsureEncoding( value.ToUniversalTime().ToString( "R", options.FormatProvider ), options ),
                 IniDateTimeRepresentation.PascalDateTimeString   => value.ToString( "G", options.FormatProvider ),
                 IniDateTimeRepresentation.PascalDateTimeUtcString=> value.ToUniversalTime().ToString( "G", options.FormatProvider ),
                 IniDateTimeRepresentation.UnixMilliseconds       => ( new DateTimeOffset( value ) ).ToUnixTimeMilliseconds().ToString( options.FormatProvider ),
