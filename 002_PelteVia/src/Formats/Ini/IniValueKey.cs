@@ -15,9 +15,9 @@ public readonly record struct IniValueKey( string Section, string EntryKey ) : I
 
     public bool Equals( IniValueKey other )
     {
-        // A key with a null Section never equals anything, itself included, while the hash treats
+        // A null Section equals only another null Section, while the hash treats
         // null as empty.
-        return Section is not null &&
+        return
             StringComparer.Equals( Section,  other.Section ) &&
             StringComparer.Equals( EntryKey, other.EntryKey ) ;
     }
