@@ -67,13 +67,13 @@ public class JsonContainer : IConcurrentJsonContainerReader, IConcurrentJsonCont
 
     public void Dispose()
     {
-        GetReader()?.Release();
+        Interlocked.Exchange(ref _mmf, null)?.Release();
         _fileStream.Dispose();
     }
 
     public ValueTask DisposeAsync()
     {
-        GetReader()?.Release();
+        Interlocked.Exchange(ref _mmf, null)?.Release();
         return _fileStream.DisposeAsync();
     }
 
@@ -102,7 +102,7 @@ public class JsonContainer : IConcurrentJsonContainerReader, IConcurrentJsonCont
 
     /// <summary>
     /// Reference-counted map. The count starts at 1 for the container's own reference, and the map
-    /// is disposed when the count drops below zero.
+    /// is disposed when the count drops to zero.
     /// </summary>
     private sealed class MmfReader(FileStream fileStream)
     {
@@ -113,20 +113,24 @@ public class JsonContainer : IConcurrentJsonContainerReader, IConcurrentJsonCont
         
         public bool TryAcquire()
         {
-            // Once Release has taken the count below zero the map is already disposed. The
-            // increment is then undone and the caller has to fetch the newer map.
-            if (Interlocked.Increment(ref _acq) > 0)
+            // Once Release has taken the count to zero the map is already disposed, and the caller
+            // has to fetch the newer map.
+            int current;
+            do
             {
-                return true;
-            }
+                current = Volatile.Read(ref _acq);
+                if (current < 1)
+                {
+                    return false;
+                }
+            } while (Interlocked.CompareExchange(ref _acq, current + 1, current) != current);
 
-            Interlocked.Decrement(ref _acq);
-            return false;
+            return true;
         }
 
         public void Release()
         {
-            if (Interlocked.Decrement(ref _acq) < 0)
+            if (Interlocked.Decrement(ref _acq) == 0)
             {
                 Instance.Dispose();
             }
