@@ -9,9 +9,9 @@ internal class BlobJsonConverter : JsonConverter<Blob> {
     /// the byte[] deserializer.
     /// </summary>
     public override Blob Read(ref Utf8JsonReader reader, Type typeToConvert, JsonSerializerOptions options)
-        => new Blob(reader.TryGetBytesFromBase64(out byte[]? bytes)
+        => new Blob(reader.TokenType == JsonTokenType.String && reader.TryGetBytesFromBase64(out byte[]? bytes)
             ? bytes
-            : JsonSerializer.Deserialize<byte[]>(ref reader, options));
+            : JsonSerializer.Deserialize<List<byte>>(ref reader, options)?.ToArray());
 
     /// <summary>
     /// Always writes Base64, whatever form was read.
