@@ -49,17 +49,22 @@ public static class ExtractLinqMethods
 
 		// The source is materialized once, so a lazy sequence is enumerated only a single time.
 		var sourceCollection = source.AsCollection();
+		var remaining = new List<T>();
 		foreach (var item in sourceCollection)
 		{
 			if (filter(item))
 			{
 				extracted.Add(item);
 			}
+			else
+			{
+				remaining.Add(item);
+			}
 		}
 
-		// Except is a set operation: duplicates are removed from the result and any item equal to
-		// an extracted one is dropped, so { 1, 1, 6 } with x > 5 returns { 1 }, not { 1, 1 }.
-		return sourceCollection.Except(extracted);
+		// The non-matching items are kept in source order, duplicates included,
+		// so { 1, 1, 6 } with x > 5 returns { 1, 1 }.
+		return remaining;
 	}
 
 	/// <summary>
