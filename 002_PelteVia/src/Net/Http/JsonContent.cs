@@ -61,7 +61,7 @@ public class JsonContent : HttpContent
 		SerializerOptions = serializerOptions ?? DefaultSerializerOptions;
 		// Setting MediaType writes straight into the Content-Type header, so the header always
 		// exists after construction.
-		MediaType = mediaType ?? DefaultMediaType;
+		MediaType = mediaType ?? (MediaTypeHeaderValue)((ICloneable)DefaultMediaType).Clone();
 		CancellationToken = cancellationToken;
 	}
 
