@@ -55,7 +55,7 @@ public class RelativeUriBuilder
 		var fragment = pathAndQuery.Length > 1 ? pathAndQuery[1].Split(Hash, 2) : url.OriginalString.Split(Hash, 2);
 		Query = new UriQueryParametersBuilder(pathAndQuery.Length > 1 ? fragment[0] : string.Empty);
 		_fragment = fragment.Length > 1 ? HttpUtility.UrlDecode(fragment[1]) : null;
-		_path = HttpUtility.UrlDecode(pathAndQuery.Length > 1 ? pathAndQuery[0] : fragment[0]);
+		_path = Uri.UnescapeDataString(pathAndQuery.Length > 1 ? pathAndQuery[0] : fragment[0]);
 	}
 
 	/// <summary>
