@@ -57,9 +57,13 @@ namespace PelteVia.Threading
 			if (TryDequeue(out T? result))
 				return (true, result!);
 			// No: wait until something reaches the queue.
-			if (TryGetSem() is { } sem)
+			while (TryGetSem() is { } sem)
+			{
 				await sem.WaitAsync(cancellationToken)
 					.ConfigureAwait(false);
+				if (_queue.TryDequeue(out result!))
+					return (true, result!);
+			}
 			// Get the requested result:
 			bool resOk = _queue.TryDequeue(out result!);
 			// After Dispose releases all waiters the queue may be empty, so a false flag with a
@@ -186,10 +190,16 @@ namespace PelteVia.Threading
 		public T[] ToArray() => _queue.ToArray();
 
 		/// <summary>
-		/// Adding through this path bypasses the semaphore, so waiters are not woken for such
+		/// Adding through this path also releases the semaphore, so waiters are woken for such
 		/// items.
 		/// </summary>
-		public bool TryAdd(T item) => ((IProducerConsumerCollection<T>)_queue).TryAdd(item);
+		public bool TryAdd(T item)
+		{
+			bool added = ((IProducerConsumerCollection<T>)_queue).TryAdd(item);
+			if (added)
+				TryGetSem()?.Release();
+			return added;
+		}
 
 		/// <summary>
 		/// Routed through TryDequeue so the semaphore count stays in step.
