@@ -137,7 +137,8 @@ public static class TaskEnumerableExtensions
 				{
 					// Several wrappers can fault concurrently on different threads, and List is
 					// not thread-safe.
-					exceptions.Add(ExceptionDispatchInfo.Capture(ex));
+					lock (exceptions)
+						exceptions.Add(ExceptionDispatchInfo.Capture(ex));
 				}
 			}
 			// Every wrapper swallows its exception, so this await only returns after all tasks
@@ -205,7 +206,8 @@ public static class TaskEnumerableExtensions
 				}
 				catch (Exception ex)
 				{
-					exceptions.Add(ExceptionDispatchInfo.Capture(ex));
+					lock (exceptions)
+						exceptions.Add(ExceptionDispatchInfo.Capture(ex));
 					// The slot for a failed task holds default(T); it is never returned because
 					// the throw below runs first whenever any task failed.
 					return default;
