@@ -22,10 +22,10 @@ namespace PelteVia.Threading {
             // NullReferenceException, not ArgumentNullException.
             if (task is null) throw new System.ArgumentNullException(nameof(task));
 
-            // This relies on the numeric order of TaskStatus, where Created, WaitingForActivation
-            // and WaitingToRun sort before Running. Any status from Running onward, including
-            // every completed state, returns false without a call to Start.
-            bool ok = (int)task.Status < (int)TaskStatus.Running;
+            // Only a task in the Created state can be started. Any other status, including
+            // promise-style, already scheduled, running and every completed state, returns false
+            // without a call to Start.
+            bool ok = task.Status == TaskStatus.Created;
             // Start is attempted only when the status check passed, so a task that is already
             // running or finished is never started twice through this path.
             if (ok) task.Start();
@@ -178,8 +178,8 @@ namespace PelteVia.Threading {
                 // GetResult rethrows the source's own exception. A fault propagates out and is
                 // rethrown by the second continuation. A cancellation of this very task cancels
                 // the token instead, so the returned task ends Canceled.
-                try { task.GetAwaiter().GetResult(); } catch(TaskCanceledException ex)
-                when(ex.Task == finishedTask) { cts.Cancel(); }
+                try { task.GetAwaiter().GetResult(); } catch(OperationCanceledException)
+                when(finishedTask.IsCanceled) { cts.Cancel(); }
             }, Immediate)
             .ContinueWith(continuation => continuation.GetAwaiter().GetResult(),
                 cts.Token, Immediate, TaskScheduler.Default);
@@ -210,8 +210,8 @@ namespace PelteVia.Threading {
                 if (predicate(finishedTask)) return fallbackValue;
                 // After the token is cancelled, the returned fallbackValue is never observed. The
                 // second continuation is cancelled and its result is discarded.
-                try { return finishedTask.GetAwaiter().GetResult(); } catch(TaskCanceledException ex)
-                when(ex.Task == finishedTask) { cts.Cancel(); return fallbackValue; }
+                try { return finishedTask.GetAwaiter().GetResult(); } catch(OperationCanceledException)
+                when(finishedTask.IsCanceled) { cts.Cancel(); return fallbackValue; }
             }, Immediate)
             .ContinueWith(continuation => continuation.GetAwaiter().GetResult(),
                 cts.Token, Immediate, TaskScheduler.Default);
