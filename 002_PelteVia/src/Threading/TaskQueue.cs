@@ -72,7 +72,7 @@ public class TaskQueue : IManualTaskQueue {
       using CancellationTokenSource cts = CancellationTokenSource.CreateLinkedTokenSource(_cts.Token, cancellationToken);
       try {
         tcs.TrySetResult(await taskFactory(cts.Token).ConfigureAwait(false));
-      } catch (TaskCanceledException) {
+      } catch (OperationCanceledException) {
         tcs.TrySetCanceled(cts.Token);
         // The exception is rethrown after the returned task is completed, so the block runner also
         // sees the job's failure.
@@ -120,10 +120,11 @@ public class TaskQueue : IManualTaskQueue {
   public async ValueTask DisposeAsync(bool cancel) {
     // Cancelling first means queued jobs still run, but each one receives a token that is already
     // cancelled.
-    if (cancel)
+    if (cancel && !_cts.IsDisposed)
       _cts.Cancel();
 
     await RunToCompletionAsync().ConfigureAwait(false);
+    _cts.Dispose();
     GC.SuppressFinalize(this);
   }
 
