@@ -19,10 +19,10 @@ public static class WaitHandleExtensions
             return ValueTaskCompletionSource.FromCanceled(cancellationToken);
         }
 
-        // A zero timeout cancels at once without checking whether the handle is already signaled.
-        if (timeout == TimeSpan.Zero) // no chance in getting signaled
+        // A zero timeout only polls the handle once and cancels if it is not already signaled.
+        if (timeout == TimeSpan.Zero) // no chance in getting signaled later
         {
-            return ValueTaskCompletionSource.FromCanceled(ETimeoutCancellation);
+            return waitHandle.WaitOne(0) ? default : ValueTaskCompletionSource.FromCanceled(ETimeoutCancellation);
         }
 
         // normally it will return Rent, but if WaitHandle overrides Acquire/Rent, it will be called:
