@@ -1,6 +1,7 @@
 using PelteVia.Async.Linq.Internals;
 using PelteVia.Threading;
 using System.Linq;
+using System.Runtime.CompilerServices;
 using System.Threading.Channels;
 
 namespace PelteVia.Async.Linq;
@@ -58,6 +59,10 @@ public static class SelectManyParallelLinq
         // The output is unbounded, so TryWrite from the workers never fails while the channel is
         // open; a slow consumer lets output build up in memory.
         var outChannel = Channel.CreateUnbounded<TOut>(OutChannelOpts);
+        // Stops the reader and the workers when the consumer stops, also when a worker's failure
+        // ends its reading.
+        var linkedCts = CancellationTokenSource.CreateLinkedTokenSource(cancellationToken);
+        var workToken = linkedCts.Token;
 
         // Viene inizializzato il Task per la lettura dell'enumerable.
         _ = Task.Run(async () =>
@@ -66,8 +71,8 @@ public static class SelectManyParallelLinq
             // error, so workers see it when they read and pass it to the output.
             try
             {
-                await foreach (var inputItem in source.WithCancellation(cancellationToken).ConfigureAwait(false))
-                    await inChannel.Writer.WriteAsync(inputItem, cancellationToken).ConfigureAwait(false);
+                await foreach (var inputItem in source.WithCancellation(workToken).ConfigureAwait(false))
+                    await inChannel.Writer.WriteAsync(inputItem, workToken).ConfigureAwait(false);
             }
             catch (Exception ex)
             {
@@ -78,7 +83,7 @@ public static class SelectManyParallelLinq
 
             // Completa l'inChannel.
             inChannel.Writer.Complete();
-        }, cancellationToken);
+        }, workToken);
 
         /*
          * Per ogni worker viene inizializzato un Task, alla fine viene inizializzato un task di completamento di outChannel.
@@ -94,7 +99,7 @@ public static class SelectManyParallelLinq
                 {
                     // Each worker drains every item that is available before waiting again, and
                     // leaves the loop when the input is completed and empty.
-                    while (await inChannel.Reader.WaitToReadAsync(cancellationToken).ConfigureAwait(false))
+                    while (await inChannel.Reader.WaitToReadAsync(workToken).ConfigureAwait(false))
                         while (inChannel.Reader.TryRead(out var inputItem))
                         {
                             // Indices are handed out in the order workers take items, so they
@@ -117,10 +122,10 @@ public static class SelectManyParallelLinq
                 // so no worker can try to write to an already closed channel.
                 if (Interlocked.Decrement(ref pendingTasks) <= 0)
                     outChannel.Writer.TryComplete();
-            }, cancellationToken);
+            }, workToken);
 
         // Avvio il read asincrono.
-        return outChannel.Reader.ReadAllAsync(cancellationToken);
+        return ReadAllThenCancel(outChannel.Reader, linkedCts, cancellationToken);
     }
 
     #region Overload Action
@@ -168,7 +173,7 @@ public static class SelectManyParallelLinq
         // With a single worker the sequential SelectMany avoids the channel and task overhead and
         // keeps source order.
         if (maxDegreeOfParallelism == 1)
-            return source.SelectMany(selector);
+            return WithToken(source.SelectMany(selector), cancellationToken);
 
         // Each inner sequence is copied to the shared output, so items from different sources can
         // interleave.
@@ -242,6 +247,31 @@ public static class SelectManyParallelLinq
             => source.SelectManyParallel(maxDegreeOfParallelism, outputBuilder.ToAsyncAction(), cancellationToken);
 
     #endregion Overload Action no index
+
+    private static async IAsyncEnumerable<T> ReadAllThenCancel<T>(
+        ChannelReader<T> reader,
+        CancellationTokenSource workCts,
+        [EnumeratorCancellation] CancellationToken cancellationToken = default)
+    {
+        try
+        {
+            await foreach (var item in reader.ReadAllAsync(cancellationToken).ConfigureAwait(false))
+                yield return item;
+        }
+        finally
+        {
+            workCts.Cancel();
+            workCts.Dispose();
+        }
+    }
+
+    private static async IAsyncEnumerable<T> WithToken<T>(
+        IAsyncEnumerable<T> source,
+        [EnumeratorCancellation] CancellationToken cancellationToken = default)
+    {
+        await foreach (var item in source.WithCancellation(cancellationToken).ConfigureAwait(false))
+            yield return item;
+    }
 
     #endregion Methods
 }
