@@ -19,7 +19,7 @@ public record DbImportContext(IDbSerializationScope Scope, IDbSerializationOptio
     public ValueTask<bool> ImportAsync(
         Func<DbImportationSqlArgs, string>? sqlGenerator,
         CancellationToken cancellationToken = default)
-        => Scope.ImportAsync(Record, null, cancellationToken);
+        => Scope.ImportAsync(Record, sqlGenerator, cancellationToken);
 
     /// <summary> Importa il record <see cref="Record"/> nel database </summary>
     public ValueTask<bool> ImportAsync(CancellationToken cancellationToken = default)
