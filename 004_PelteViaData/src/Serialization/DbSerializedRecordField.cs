@@ -44,7 +44,7 @@ public class DbSerializedRecordField
         {
             // A base64 string is tried first, then an array of numbers each in 0 to 255; anything
             // else throws FormatException.
-            if (jse.TryGetBytesFromBase64(out var bytes))
+            if (jse.ValueKind == JsonValueKind.String && jse.TryGetBytesFromBase64(out var bytes))
                 return bytes;
 
             if (jse.ValueKind != JsonValueKind.Array)
@@ -171,7 +171,7 @@ public class DbSerializedRecordField
 
     internal static object GetBinaryValue(JsonElement jse)
     {
-        if (jse.TryGetBytesFromBase64(out var bytes))
+        if (jse.ValueKind == JsonValueKind.String && jse.TryGetBytesFromBase64(out var bytes))
             return bytes;
 
         if (jse.ValueKind != JsonValueKind.Array)
