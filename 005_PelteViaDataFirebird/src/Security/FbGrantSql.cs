@@ -13,6 +13,12 @@ namespace PelteVia.Data.Firebird.Security
 		{
 		string? _asSql;
 
+		FbIdentifier _grantedBy;
+
+		FbIdentifier _fbUser;
+
+		FbTablePermission[] _tablePermissions;
+
 		/// <summary>
 		/// Grantee used by the constructor that takes no user.
 		/// </summary>
@@ -37,13 +43,13 @@ namespace PelteVia.Data.Firebird.Security
 
     public FbIdentifier GrantedBy 
       { 
-      readonly get;
-      init;
+      readonly get => _grantedBy;
+      init { _grantedBy = value; _asSql = null; }
       }
 
-    public FbIdentifier FbUser { get; init; }
+    public FbIdentifier FbUser { readonly get => _fbUser; init { _fbUser = value; _asSql = null; } }
 
-    public FbTablePermission[] TablePermissions { get; init; }
+    public FbTablePermission[] TablePermissions { readonly get => _tablePermissions; init { _tablePermissions = value; _asSql = null; } }
     
 
     public override string? ToString()
@@ -72,6 +78,12 @@ namespace PelteVia.Data.Firebird.Security
 			sb.Append("TO ");
 
 			sb.Append((string)FbUser);
+
+			if (GrantedBy.Validate())
+				{
+				sb.Append(" GRANTED BY ");
+				sb.Append((string)GrantedBy);
+				}
 
 			asSql = sb.ToString();
 
