@@ -58,6 +58,8 @@ public static class SqliteConnectionExtensions
         // The lambda runs after the helper opens the connection, so BeginTransaction always sees
         // an open connection. With deferred null the two-argument overload is skipped and the
         // provider's default deferred mode applies.
+        if (isolationLevel == default)
+            isolationLevel = IsolationLevel.Unspecified;
         return connection.OpenWithTransaction<SqliteTransaction>(() => (deferred is not null)
             ? connection.BeginTransaction(isolationLevel, deferred.Value)
             : connection.BeginTransaction(isolationLevel)
