@@ -38,6 +38,8 @@ public static class SqliteConnectionStringBuilderExtensions
         // The connection is built but not opened here; the SqliteConnection overload opens it
         // before starting the transaction.
         SqliteConnection connection = builder.Build();
+        if (isolationLevel == default)
+            isolationLevel = IsolationLevel.Unspecified;
 
         // The returned transaction is the only handle to the new connection, so whoever disposes
         // the transaction must also close transaction.Connection.
@@ -48,7 +50,8 @@ public static class SqliteConnectionStringBuilderExtensions
     /// <inheritdoc cref="IsolationLevel" path="/summary/node()"/>
     public static Task<SqliteTransaction> OpenWithTransactionAsync(this SqliteConnectionStringBuilder builder, CancellationToken cancellationToken)
     {
-        // Passes default for the isolation level, which is IsolationLevel.Unspecified (zero).
+        // Passes default for the isolation level, which the overload above takes as
+        // IsolationLevel.Unspecified.
         return OpenWithTransactionAsync(builder, default, cancellationToken);
     }
 
@@ -92,6 +95,8 @@ public static class SqliteConnectionStringBuilderExtensions
         // Build, not the public Open, is used because the generic OpenWithTransaction helper opens
         // the connection itself; opening it here first would open it twice.
         SqliteConnection connection = builder.Build();
+        if (isolationLevel == default)
+            isolationLevel = IsolationLevel.Unspecified;
         return connection.OpenWithTransaction<SqliteTransaction>(() => (deferred is not null)
             ? connection.BeginTransaction(isolationLevel, deferred.Value)
             : connection.BeginTransaction(isolationLevel)
