@@ -66,9 +66,9 @@ public abstract class BackgroundLoggerProvider : ILoggerProvider
         // than wait for ever.
         Thread thread = EnsureThreadStarted();
 
-        // Tokens are per thread, so this is the calling thread's source. It is cancelled only if
-        // this same thread's worker body fails.
-        CancellationToken threadTermination = GetThreadTerminationSource().Token;
+        // Tokens are per thread, so this is the worker thread's source. It is cancelled only if
+        // that worker's body fails.
+        CancellationToken threadTermination = GetThreadTerminationSource(thread).Token;
 
         ExceptionDispatchInfo exceptionDispatchInfo = default!;
         try
@@ -196,8 +196,8 @@ public abstract class BackgroundLoggerProvider : ILoggerProvider
                 catch (Exception ex)
                 {
                     // Records the failure against the worker thread so Flush can rethrow it.
-                    GetThreadTerminationSource(Thread.CurrentThread).Cancel();
                     ThreadExceptions.AddOrUpdate(Thread.CurrentThread, ExceptionDispatchInfo.Capture(ex));
+                    GetThreadTerminationSource(Thread.CurrentThread).Cancel();
                 }
             });
 
@@ -279,7 +279,14 @@ class BackgroundLoggerQueue : IBackgroundLoggerQueue
         // Reset comes before the write so a waiter never sees the queue as empty while a task is
         // being added.
         _mre.Reset();
-        return _channel.Writer.TryWrite(task);
+        if (_channel.Writer.TryWrite(task))
+            return true;
+
+        // A write after the channel completed is dropped; the event is set again, so a Flush
+        // does not wait for it.
+        if (_channel.Reader.Completion.IsCompleted)
+            _mre.Set();
+        return false;
     }
 
     /// <summary>
