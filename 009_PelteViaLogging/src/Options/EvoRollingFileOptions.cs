@@ -26,7 +26,7 @@ public class EvoRollingFileOptions
         "{Timestamp:yyyy-MM-dd HH:mm:ss.fff zzz} [{Level:u3}] {Message:lj}{NewLine}{Exception}";
 
     /// <summary>Rolling interval granularity.</summary>
-    public EvoRollingInterval RollingInterval = EvoRollingInterval.Daily;
+    public EvoRollingInterval RollingInterval { get; set; } = EvoRollingInterval.Daily;
 
     /// <summary>Optional format provider for date/time and numeric formatting in the template/Serilog.</summary>
     public IFormatProvider? FormatProvider { get; set; }
