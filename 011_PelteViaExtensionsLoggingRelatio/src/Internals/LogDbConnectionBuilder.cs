@@ -22,6 +22,7 @@ namespace PelteVia.Extensions.Logging.Relational.Internals
 			set => base.DataSource = value switch
 			{
 				null or "" or ":memory" => string.Empty,
+				":memory:" => ":memory:",
 				string str => SanitizePath(str)
 			};
 		}
