@@ -58,9 +58,14 @@ internal class HarFileWriter : IAsyncDisposable
     public async ValueTask FlushAsync(CancellationToken cancellationToken = default)
     {
         // The loop checks the count again after each wake, because the event may be set between a
-        // queue becoming empty and a new entry arriving.
-        while (_queue.Count > 0)
-            await _queueEvent.WaitAsync(cancellationToken).ConfigureAwait(false);
+        // queue becoming empty and a new entry arriving. The writer sets the event only after the
+        // entry it took is written; a writer that has ended never sets it again, so its end also
+        // ends the wait.
+        while ((!_queueEvent.IsSet || _queue.Count > 0) && !_writerTask.IsCompleted)
+        {
+            cancellationToken.ThrowIfCancellationRequested();
+            await Task.WhenAny(_queueEvent.WaitAsync(cancellationToken), _writerTask).ConfigureAwait(false);
+        }
     }
 
     private async Task BackgroundWriterAsync()
