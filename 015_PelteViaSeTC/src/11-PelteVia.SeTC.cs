@@ -541,14 +541,16 @@ public class SetcPipe :
                         // Aggiungo l'attività alla collezione notificandone
                         // al contempo la rimozione al termine della procedura
                         // per mantenere pulita la collection
-                        tasks.Add(InternalNotifyAsync(packet, stoppingToken)
+                        Task continuation = null;
+                        continuation = InternalNotifyAsync(packet, stoppingToken)
                             .ContinueWith((t) =>
                             {
                                 // A task removes itself when done whether it failed or not, and
                                 // the continuation swallows its errors, so the WhenAll below never
                                 // throws because of a handler.
-                                lock (tasks) tasks.Remove(t);
-                            }, TaskScheduler.Current));
+                                lock (tasks) tasks.Remove(continuation);
+                            }, TaskScheduler.Current);
+                        tasks.Add(continuation);
                     }
                 } //FINE: Ciclo ascolto canale
             }
