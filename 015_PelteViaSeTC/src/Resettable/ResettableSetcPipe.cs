@@ -171,9 +171,10 @@ namespace PelteVia.SeTC.Resettable
                 CancellationToken cancellationToken = default)
         {
             Exception? lastEx = null;
+            int resets = 0;
             // Retries only when the send failed because the pipe closed. Any other failure, or a
             // send failure on an open pipe, escapes the filter and reaches the caller. The number
-            // of resets is bounded by ResetPolicy inside GetCurrentAsync.
+            // of retries is bounded by ResetPolicy, counted across loop passes.
             while (true)
             {
                 var current = await GetCurrentAsync(lastEx)
@@ -188,6 +189,8 @@ namespace PelteVia.SeTC.Resettable
                 {
                     //se il pipe è chiuso, allora la causa è chiudersi del canale di riferimento
                     lastEx = ex;
+                    if (!ResetPolicy(resets++, ex))
+                        throw;
                 }
             }
         }
@@ -199,6 +202,7 @@ namespace PelteVia.SeTC.Resettable
         public async Task<TResponse> SendAsync<TResponse>(ISetcRequest request, CancellationToken cancellationToken = default)
         {
             Exception? lastEx = null;
+            int resets = 0;
             while (true)
             {
                 var current = await GetCurrentAsync(lastEx)
@@ -212,6 +216,8 @@ namespace PelteVia.SeTC.Resettable
                 catch (Exception ex) when (current.IsClosed)
                 {
                     lastEx = ex;
+                    if (!ResetPolicy(resets++, ex))
+                        throw;
                 }
             }
         }
