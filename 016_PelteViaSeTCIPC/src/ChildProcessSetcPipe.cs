@@ -108,12 +108,13 @@ public sealed class ChildProcessSetcPipe : SetcPipe
         var reasonExCast = reason as ChildTerminationException ?? new ChildTerminationException(reason);
 
         // Annulla chiusura eseguita da evento 'Closed'
+        var instance = Instance;
         lock (__instance!)
-            Instance.CloseReason = reasonExCast;
+            instance.CloseReason = reasonExCast;
 
 
         // Esegui chiusura async
-        return Instance.CloseAsyncCore(reasonExCast, cancellationToken);
+        return instance.CloseAsyncCore(reasonExCast, cancellationToken);
     }
     #endregion
     #region PRIVATE STATIC MEMBERS
