@@ -71,10 +71,15 @@ public abstract class BaseFbDatabasePool : IDatabasePool, IDisposable
 	{
 		// Credentials are read from the session on every open, so changes take effect on the next
 		// connection; this writes to the shared builder.
-		Builder.UserID = EvoSession.FbSrvUser;
-		Builder.Password = EvoSession.FbSrvPassword;
+		string connStr;
+		lock (Builder)
+		{
+			Builder.UserID = EvoSession.FbSrvUser;
+			Builder.Password = EvoSession.FbSrvPassword;
+			connStr = Builder.ConnectionString;
+		}
 
-		var fb = new FbConnection(Builder.ConnectionString);
+		var fb = new FbConnection(connStr);
 
 		try
 		{
@@ -109,7 +114,10 @@ public abstract class BaseFbDatabasePool : IDatabasePool, IDisposable
 	/// </summary>
 	protected string GetSysConnectionString()
 	{
-		var sysConnStr = new FbConnectionStringBuilder(Builder.ConnectionString)
+		string baseConnStr;
+		lock (Builder)
+			baseConnStr = Builder.ConnectionString;
+		var sysConnStr = new FbConnectionStringBuilder(baseConnStr)
 		{
 			UserID = "SYSDBA",
 			Password = EvoSession.FbSrvSysPassword,
@@ -141,19 +149,38 @@ public abstract class BaseFbDatabasePool : IDatabasePool, IDisposable
 	private async Task<Empty> MigrateAsync()
 	{
 		var ct = _disposeCts.Token;
-		// The SYSDBA connection is opened while boot runs; it is awaited only if at least one
-		// migrator exists.
+		// The SYSDBA connection is opened while boot runs; it is used only if at least one
+		// migrator exists, and is always closed at the end.
 		var fbSysTask = OpenSysConnectionAsync(ct);
 
-		await _alveroHost.Bootstrapper.BootAsync(ct).ConfigureAwait(false);
-
-		foreach (var migrator in Migrators)
+		try
 		{
-			var sysDb = await fbSysTask.ConfigureAwait(false);
-			await migrator.RunAsync(sysDb, ct).ConfigureAwait(false);
+			await _alveroHost.Bootstrapper.BootAsync(ct).ConfigureAwait(false);
+
+			foreach (var migrator in Migrators)
+			{
+				var sysDb = await fbSysTask.ConfigureAwait(false);
+				await migrator.RunAsync(sysDb, ct).ConfigureAwait(false);
+			}
+		}
+		finally
+		{
+			await DisposeSysConnectionAsync(fbSysTask).ConfigureAwait(false);
 		}
 
 		return default;
+	}
+
+	private static async Task DisposeSysConnectionAsync(Task<FbConnection> fbSysTask)
+	{
+		try
+		{
+			var fb = await fbSysTask.ConfigureAwait(false);
+			await fb.DisposeAsync().ConfigureAwait(false);
+		}
+		catch
+		{
+		}
 	}
 
 	public virtual void Dispose()
