@@ -28,7 +28,7 @@ internal sealed partial class AlveroSqlBootScope : FbCommandScope
         SelectHintedGuidCommand = DefineSelectCommand((sqlBuilder) =>
         {
             var az = sqlBuilder.Param("az", FbDbType.SmallInt);
-            var hash = sqlBuilder.Param("hash", FbDbType.Integer);
+            var hash = sqlBuilder.Param("hash", FbDbType.Binary);
 
             // A hint is keyed by the pair of hint code and path hash, so each pair selects at most
             // the one row this read expects.
@@ -38,8 +38,8 @@ internal sealed partial class AlveroSqlBootScope : FbCommandScope
         UpsertHintedGuidCommand = DefineCommand((sqlBuilder) =>
         {
             var az = sqlBuilder.Param("az", FbDbType.SmallInt);
-            var hash = sqlBuilder.Param("hash", FbDbType.Integer);
-            var data = sqlBuilder.Param("data", FbDbType.Integer);
+            var hash = sqlBuilder.Param("hash", FbDbType.Binary);
+            var data = sqlBuilder.Param("data", FbDbType.Binary);
 
             // UPDATE OR INSERT matches on the table's key, so writing the same hint code and hash
             // again replaces the stored data instead of adding a second row.
