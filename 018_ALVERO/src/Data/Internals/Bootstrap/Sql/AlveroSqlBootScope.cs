@@ -33,7 +33,7 @@ internal sealed partial class AlveroSqlBootScope : FbCommandScope
         SelectHintedGuidCommand = DefineSelectCommand(static sqlBuilder =>
         {
             var az = sqlBuilder.Param("az", FbDbType.SmallInt);
-            var hash = sqlBuilder.Param("hash", FbDbType.Integer);
+            var hash = sqlBuilder.Param("hash", FbDbType.Binary);
             return $"SELECT b.data FROM {TableName} b WHERE b.az = {az} AND b.hash = {hash}";
         });
 
@@ -42,8 +42,8 @@ internal sealed partial class AlveroSqlBootScope : FbCommandScope
         UpsertHintedGuidCommand = DefineCommand(static sqlBuilder =>
         {
             var az = sqlBuilder.Param("az", FbDbType.SmallInt);
-            var hash = sqlBuilder.Param("hash", FbDbType.Integer);
-            var data = sqlBuilder.Param("data", FbDbType.Integer);
+            var hash = sqlBuilder.Param("hash", FbDbType.Binary);
+            var data = sqlBuilder.Param("data", FbDbType.Binary);
             return $"""
             UPDATE OR INSERT INTO {TableName} (az, hash, data)
             VALUES ({az}, {hash}, {data})
