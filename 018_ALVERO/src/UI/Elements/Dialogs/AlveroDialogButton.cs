@@ -46,6 +46,19 @@ public record AlveroDialogButton(string Caption, AlveroDialogResult? ModalResult
 		Interlocked.Increment(ref __lastBtnEventId);
 
 	/// <summary>
+	/// Creates a copy of another button instance with its own unique <see cref="EventId"/>.
+	/// </summary>
+	/// <param name="original">The button instance to copy.</param>
+	protected AlveroDialogButton(AlveroDialogButton original)
+	{
+		this.Caption = original.Caption;
+		this.ModalResult = original.ModalResult;
+		this.Description = original.Description;
+		this.Clicked = original.Clicked;
+		this.EventId = Interlocked.Increment(ref __lastBtnEventId);
+	}
+
+	/// <summary>
 	/// An optional brief description of the changes or actions that might result from this button
 	/// being chosen.
 	/// </summary>
