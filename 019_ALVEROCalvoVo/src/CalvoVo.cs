@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Runtime.ExceptionServices;
 using System.Threading;
 using System.Threading.Channels;
 using System.Threading.Tasks;
@@ -105,9 +106,14 @@ internal class CalvoVo : ICalvoVo, IDisposable
                     }
                 }
 
+                if (shop.ConfigurationPath is null)
+                {
+                    break;
+                }
+
                 var processInfo = new ProcessStartInfo
                 {
-                    FileName = shop.ConfigurationPath!,
+                    FileName = shop.ConfigurationPath,
                     UseShellExecute = true,
                     // Off Windows .NET knows only the "open" verb (xdg-open on Linux)
                     Verb = OperatingSystem.IsWindows() ? "edit" : "open"
@@ -186,6 +192,9 @@ internal class CalvoVo : ICalvoVo, IDisposable
                 _scopeFactory, new AlveroBatchProgressWindowOptions<RemoteShop>("Recupero ordini", true));
         try
         {
+            // A failed listing is reported by the catch below, like a failed retrieval.
+            if (remotesFetchEx is not null)
+                ExceptionDispatchInfo.Throw(remotesFetchEx);
             await remotes
                 .ToAsyncEnumerable()
                 .ForEachParallel(WhenAllExceptionPolicy.CollectAll,
