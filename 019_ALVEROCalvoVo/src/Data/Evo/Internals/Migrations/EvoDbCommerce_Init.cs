@@ -199,8 +199,8 @@ namespace ALVERO.CalvoVo.Data.Evo.Internals.Migrations {
             // This view uses the same two passes as the order view, and adds unit values and
             // ratios. A missing unit value is the subtotal over QTA, so SUBTOT_NETTO 30 with QTA 3
             // gives 10, and a QTA of 0 makes the query fail for such rows. UNIT_IMPOSTA_PERCENT
-            // prefers the joined IVA rate divided by 100, then tax over gross per unit, then tax
-            // over gross per subtotal. The DELTA_*_PERCENT columns are ratios, not differences:
+            // prefers the joined IVA rate divided by 100, then tax over net per unit, then tax
+            // over net per subtotal. The DELTA_*_PERCENT columns are ratios, not differences:
             // SUBTOT 100 and TOT 90 give 0.9. They use only first-pass values, so a TOT known only
             // as SUBTOT plus DELTA leaves them null, and a zero subtotal fails the query.
             yield return context.CreateCommand(@"CREATE VIEW QEWH_E2C_ORDROW AS
@@ -211,7 +211,7 @@ namespace ALVERO.CalvoVo.Data.Evo.Internals.Migrations {
         COALESCE(ordRow.UNIT_LORDO_AUTO, ordRow.SUBTOT_LORDO_AUTO / ordRow.QTA) AS UNIT_LORDO,
         COALESCE(ordRow.UNIT_NETTO_AUTO, ordRow.SUBTOT_NETTO_AUTO / ordRow.QTA) AS UNIT_NETTO,
         COALESCE(ordRow.UNIT_IMPOSTA_AUTO, ordRow.SUBTOT_IMPOSTA_AUTO / ordRow.QTA) AS UNIT_IMPOSTA,
-        COALESCE(ordRow.IVA$ALIVA / 100, ordRow.UNIT_IMPOSTA_AUTO / ordRow.UNIT_LORDO_AUTO, ordRow.SUBTOT_IMPOSTA_AUTO / ordRow.SUBTOT_LORDO_AUTO) AS UNIT_IMPOSTA_PERCENT,
+        COALESCE(ordRow.IVA$ALIVA / 100, ordRow.UNIT_IMPOSTA_AUTO / ordRow.UNIT_NETTO_AUTO, ordRow.SUBTOT_IMPOSTA_AUTO / ordRow.SUBTOT_NETTO_AUTO) AS UNIT_IMPOSTA_PERCENT,
         COALESCE(ordRow.TOT_LORDO_AUTO, ordRow.SUBTOT_LORDO_AUTO + ordRow.DELTA_LORDO_AUTO) AS TOT_LORDO,
         COALESCE(ordRow.TOT_NETTO_AUTO, ordRow.SUBTOT_NETTO_AUTO + ordRow.DELTA_NETTO_AUTO) AS TOT_NETTO,
         COALESCE(ordRow.TOT_IMPOSTA_AUTO, ordRow.SUBTOT_IMPOSTA_AUTO + ordRow.DELTA_IMPOSTA_AUTO) AS TOT_IMPOSTA,
