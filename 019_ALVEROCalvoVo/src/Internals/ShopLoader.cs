@@ -107,13 +107,27 @@ internal sealed class ShopLoader(
 
                 shopClient.Logger = shopLogger.CreateLogger(shopClient);
                 // Replacing an outdated client starts its disposal without awaiting it.
-                _shopCache.AddOrUpdate(shopParameters.Id, shopClient, (shopId, oldShop) =>
+                while (true)
                 {
-                    _ = oldShop.DisposeAsync();
-                    return shopClient;
-                });
+                    if (_shopCache.TryGetValue(shopParameters.Id, out var oldShop))
+                    {
+                        if (oldShop.Parameters == shopParameters)
+                        {
+                            _ = shopClient.DisposeAsync();
+                            return oldShop;
+                        }
 
-                return _shopCache[shopParameters.Id] = shopClient;
+                        if (_shopCache.TryUpdate(shopParameters.Id, shopClient, oldShop))
+                        {
+                            _ = oldShop.DisposeAsync();
+                            return shopClient;
+                        }
+                    }
+                    else if (_shopCache.TryAdd(shopParameters.Id, shopClient))
+                    {
+                        return shopClient;
+                    }
+                }
             }
             catch (Exception ex)
             {
