@@ -34,25 +34,30 @@ public readonly record struct EvoImageSlug(Guid EvoGuid, string MediaName, DateT
         // Every false return leaves slug as default.
         slug = default;
 
-        // Find the first '-' to separate MediaName from the rest
-        if ((span.IndexOf('-')).ToVar(out int idx) < 0)
-            return false;
+        // MediaName may itself contain '-': it ends at the first '-' whose following segment
+        // parses as a Guid.
+        ReadOnlySpan<char> mediaName;
+        Guid evoGuid;
+        int idx;
+        var rest = span;
+        do
+        {
+            // Find the next '-' to separate MediaName from the rest
+            if ((rest.IndexOf('-')).ToVar(out idx) < 0)
+                return false;
 
-        // MediaName ends at the first '-', so only a name without '-' parses back the way ToString
-        // wrote it.
-        var mediaName = span[..idx];
-        span = span[(idx + 1)..];
+            rest = rest[(idx + 1)..];
+            mediaName = span[..(span.Length - rest.Length - 1)];
 
-        // Find the next '-' for the GUID portion
-        if ((span.IndexOf('-')).ToVar(out idx) < 0)
-            return false;
+            // Find the next '-' for the GUID portion
+            if ((rest.IndexOf('-')).ToVar(out idx) < 0)
+                return false;
 
-        // ToString writes the Guid in "N" form, with no hyphens. A hyphenated Guid would be cut at
-        // its first '-' and fail here.
-        if (!Guid.TryParse(span[..idx], out var evoGuid))
-            return false;
+            // ToString writes the Guid in "N" form, with no hyphens. A hyphenated Guid would be cut
+            // at its first '-' and fail here.
+        } while (!Guid.TryParse(rest[..idx], out evoGuid));
 
-        span = span[(idx + 1)..];
+        span = rest[(idx + 1)..];
 
         // Without a further '-', the timestamp runs to the end; anything after a further '-' is
         // ignored.
