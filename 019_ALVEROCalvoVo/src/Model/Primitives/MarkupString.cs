@@ -41,5 +41,6 @@ public readonly record struct MarkupString(string Content, MarkupFormat Format)
         return ToString() == other.ToString(); 
     }
 
-    public override int GetHashCode() => HashCode.Combine(Content, Format);
+    // Equality may compare rendered output across formats, so no field can be hashed consistently.
+    public override int GetHashCode() => 0;
 }
