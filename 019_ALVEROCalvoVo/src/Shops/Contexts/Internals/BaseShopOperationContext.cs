@@ -178,10 +178,10 @@ internal abstract class BaseShopOperationContext : BaseShopContext, IShopInitCon
     {
         try
         {
-            // Connection throws if initialisation never set it, skipping flush and scope disposal;
-            // the snapshots are cleared regardless. The flush ignores cancellation so logs are
+            // The flush is skipped if initialisation never set the connection; the snapshots are
+            // cleared regardless. The flush ignores cancellation so logs are
             // written after an abort.
-            if (Connection.HttpClient is LoggedHttpClient lc)
+            if (InitConnection?.HttpClient is LoggedHttpClient lc)
                 await lc.FlushAsync(CancellationToken.None).ConfigureAwait(false);
 
             await MappingScope.DisposeAsync();
