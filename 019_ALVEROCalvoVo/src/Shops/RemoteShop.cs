@@ -132,6 +132,19 @@ public abstract partial class RemoteShop : IBaseEntity
         }
 
         var newClient = OnInitializeConnection(context);
+        if (!renew)
+        {
+            // Another caller may have cached a client meanwhile; that one is kept and shared.
+            var cachedClient = Interlocked.CompareExchange(ref _cachedClient, newClient, null);
+            if (cachedClient is not null)
+            {
+                _ = newClient.DisposeAsync();
+                return cachedClient;
+            }
+
+            return newClient;
+        }
+
         // The new client is published before the old one is released, so later callers never get a
         // client that is being disposed. The old client's disposal is not awaited.
         var oldClient = Interlocked.Exchange(ref _cachedClient, newClient);
@@ -533,7 +546,7 @@ public abstract partial class RemoteShop : IBaseEntity
             Func<TLocal, TRemote, IShopPublishEntityContext, CancellationToken, Task> onSave)
             where TLocal : IBaseEntity
         {
-            var entityContext = contextFactory.Acquire(entity);
+            using var entityContext = contextFactory.Acquire(entity);
 
             TRemote remoteEntity = await ((IShopOperationContext)entityContext).RunAsync(
                     async (retryContext, _) =>
