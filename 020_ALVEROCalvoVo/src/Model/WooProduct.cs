@@ -284,27 +284,25 @@ public record WooProduct : BaseWooEntity, IRemoteArticolo, IEquatable<WooProduct
     }
 
     /// <summary>
-    /// Hashes Description, RegularPrice and the dates, and adds the lists by reference, while
-    /// Equals treats them more loosely. Two products equal under Equals can therefore hash
-    /// differently, so these values are unreliable as dictionary or set keys.
+    /// Hashes only what Equals compares strictly: lists contribute their counts, RegularPrice is
+    /// skipped for variable products, and Description and the dates are left out, so products
+    /// equal under Equals hash the same.
     /// </summary>
     public override int GetHashCode()
     {
         var hash = new HashCode();
-        hash.Add(this.Attributes);
+        hash.Add(this.Attributes?.Count);
         hash.Add(this.CatalogVisibility);
-        hash.Add(this.Categories);
-        hash.Add(this.DateCreatedGmt);
-        hash.Add(this.DateModifiedGmt);
-        hash.Add(this.Description);
+        hash.Add(this.Categories?.Count);
+        hash.Add(this.Images?.Count);
         hash.Add(this.ExternalUrl);
         hash.Add(this.Featured);
         hash.Add(this.Id);
         hash.Add(this.ManageStock);
-        hash.Add(this.MetaData);
+        hash.Add(this.MetaData?.Count);
         hash.Add(this.Name);
         hash.Add(this.Permalink);
-        hash.Add(this.RegularPrice);
+        hash.Add(this.Type == WooProductType.Variable ? null : this.RegularPrice);
         hash.Add(this.ShippingClassId);
         hash.Add(this.ShortDescription);
         hash.Add(this.Sku);
