@@ -90,13 +90,16 @@ public record WooProductAttribute : IWooProductAttributeBase, IEquatable<WooProd
     public override string ToString() => $"{this.Name} [{string.Join(", ", Options)}]";
 
     /// <summary>
-    /// Only Options goes into the hash, added as a list reference. Two equal attributes with
-    /// distinct but identical option lists can therefore hash differently.
+    /// Name, flags and each option in order go into the hash, so equal attributes hash alike.
     /// </summary>
     public override int GetHashCode()
     {
         var hash = new HashCode();
-        hash.Add(Options);
+        hash.Add(Name);
+        hash.Add(Variation);
+        hash.Add(Visible);
+        foreach (var option in Options ?? Enumerable.Empty<string>())
+            hash.Add(option);
 
         return hash.ToHashCode();
     }
