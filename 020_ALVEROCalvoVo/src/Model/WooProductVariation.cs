@@ -227,24 +227,20 @@ public record WooProductVariation : BaseWooEntity, IRemoteVarianteArticolo
     }
 
     /// <summary>
-    /// Includes the dates and the exact description, which Equals does not compare, so two equal
-    /// variants may still hash differently.
+    /// Leaves out the dates, the description and the Sku, which Equals does not compare exactly,
+    /// so two equal variants always hash alike.
     /// </summary>
     public override int GetHashCode()
     {
         var hashCode = default(HashCode);
-        hashCode.Add(Attributes);
-        hashCode.Add(DateCreatedGmt);
-        hashCode.Add(DateModifiedGmt);
-        hashCode.Add(Description);
+        hashCode.Add(Attributes?.Count);
         hashCode.Add(Id);
         hashCode.Add(Image);
         hashCode.Add(ManageStock);
-        hashCode.Add(MetaData);
+        hashCode.Add(MetaData?.Count);
         hashCode.Add(Permalink);
         hashCode.Add(RegularPrice);
         hashCode.Add(ShippingClassId);
-        hashCode.Add(Sku);
         hashCode.Add(Status);
         hashCode.Add(StockQuantity);
         hashCode.Add(TaxClass);
