@@ -30,6 +30,21 @@ namespace ALVERO.CalvoVo.Model
       private Primitives.IsoCode[] _langIsoOrder;
 
       /// <summary>
+      /// Compares the record's data members, leaving out the cached language order.
+      /// </summary>
+      public virtual bool Equals(WooSystemStatus other) =>
+         other is not null && (ReferenceEquals(this, other) || (EqualityContract == other.EqualityContract
+            && EqualityComparer<IReadOnlyList<PluginData>>.Default.Equals(ActivePlugins, other.ActivePlugins)
+            && EqualityComparer<EnvironmentData>.Default.Equals(Environment, other.Environment)
+            && EqualityComparer<SettingsData>.Default.Equals(Settings, other.Settings)
+            && EqualityComparer<SecurityData>.Default.Equals(Security, other.Security)));
+
+      /// <summary>
+      /// Hashes the record's data members, leaving out the cached language order.
+      /// </summary>
+      public override int GetHashCode() => HashCode.Combine(EqualityContract, ActivePlugins, Environment, Settings, Security);
+
+      /// <summary>
       /// The ISO code corresponding to the store's default language.
       /// </summary>
       /// <returns>
