@@ -296,7 +296,11 @@ internal class WooShopClient : RemoteShopClient
 
             var nextRsTask = GetPaginatedAsync_Rq(1, requestOptions, cancellationToken);
 
+            var nextRsPending = false;
+
+            try {
             for (var page = 1; page <= totalPages; page++) {
+                nextRsPending = false;
                 var rs = await nextRsTask.ConfigureAwait(false);
 
                 try {
@@ -307,10 +311,11 @@ internal class WooShopClient : RemoteShopClient
 
                     // The next page is requested before this body is deserialized, so two
                     // responses can be open at once. On the last page no request is made and the
-                    // task stays default, which is never awaited because the loop ends.
+                    // task stays default, which yields an empty response when awaited.
                     nextRsTask = page >= totalPages
                         ? default
                         : GetPaginatedAsync_Rq(page + 1, requestOptions, cancellationToken);
+                    nextRsPending = true;
 
                     // A page number past the end produces a response with no stream (see
                     // GetPaginatedAsync_Rq). It yields nothing, but the prefetch above has already
@@ -336,6 +341,18 @@ internal class WooShopClient : RemoteShopClient
                     // Runs even when the caller stops enumerating early, so the response and
                     // stream of the current page are always released.
                     await rs.DisposeAsync();
+                }
+            }
+            }
+
+            finally {
+                // A prefetched page that was never consumed is awaited and released here.
+                if (nextRsPending) {
+                    try {
+                        await (await nextRsTask.ConfigureAwait(false)).DisposeAsync();
+                    }
+
+                    catch (Exception) {}
                 }
             }
         }
