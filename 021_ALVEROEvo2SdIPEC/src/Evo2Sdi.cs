@@ -196,7 +196,10 @@ public class Evo2Sdi
         {
           await smtp.ConnectAsync(host = sdiParameters.SmtpsHost, sdiParameters.SmtpsPort, SecureSocketOptions.Auto, cancellationToken);
           if (!smtp.IsSecure)
+          {
+            await smtp.DisconnectAsync(false, CancellationToken.None);
             throw new SecurityException("La connessione alla PEC deve avvenire mediante protocollo cifrato TLS o STARTTLS.");
+          }
           return;
         }
         catch (SslHandshakeException ex)
