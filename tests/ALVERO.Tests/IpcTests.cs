@@ -11,6 +11,7 @@ public class IpcTests
     public record Sum(int Left, int Right);
     public record SumResult(int Total);
     public record Boom;
+    public record Die;
 
     // tests/SetcChild, built beside this project (a ProjectReference that references no assembly).
     static ParentProcessSetcPipeOptions Child(Action<ParentProcessSetcPipeOptions>? configure = null) =>
@@ -51,5 +52,16 @@ public class IpcTests
         await first.WaitForExitAsync();
         Assert.Equal(3, (await pipe.SendAsync<SumResult>(new Sum(1, 2))).Total);
         Assert.NotEqual(firstId, pipe.Current.ChildProcess.Id);
+    }
+
+    [Fact]
+    public async Task Resettable_GivesUp_WhenEveryNewChildDiesOnTheRequest()
+    {
+        await using var pipe = new ResettableParentProcessSetcPipe(Child());
+
+        var failure = await Record.ExceptionAsync(() => pipe.SendAsync<SumResult>(new Die()).WaitAsync(TimeSpan.FromSeconds(30)));
+        Assert.NotNull(failure);
+        Assert.IsNotType<TimeoutException>(failure);
+        Assert.Equal(2, (await pipe.SendAsync<SumResult>(new Sum(1, 1))).Total);
     }
 }
