@@ -57,6 +57,18 @@ public class CommerceTests
             Assert.Equal(1, Convert.ToInt32(Scalar(connection, $"SELECT COUNT(*) FROM RDB$RELATIONS WHERE RDB$RELATION_NAME = '{name}'")));
         Assert.Empty(await new EvoDbCommerceMigrator().RunAsync(connection));
         Assert.Empty(await new WooDbMigrator(NullLogger<WooDbMigrator>.Instance).RunAsync(connection));
+
+        // A line with no IVA takes its rate from tax over net: 22 on 100 is 0.22.
+        Scalar(connection, "INSERT INTO ALVERO_E2C_ORD (ID, RID, RIF, DATA_INS, DATA_MOD, ID_ECOMMERCE, FATT_DENOM) VALUES (-1, '-1', 'x', 0, 0, 1, 'x')");
+        Scalar(connection, "INSERT INTO ALVERO_E2C_ORDROW (ID_PARENT, POS, NOME, QTA, UNIT_NETTO, UNIT_IMPOSTA) VALUES (-1, 1, 'x', 1, 100, 22)");
+        try
+        {
+            Assert.Equal(0.22m, Convert.ToDecimal(Scalar(connection, "SELECT UNIT_IMPOSTA_PERCENT FROM QEWH_E2C_ORDROW WHERE ID_PARENT = -1")));
+        }
+        finally
+        {
+            Scalar(connection, "DELETE FROM ALVERO_E2C_ORD WHERE ID = -1");
+        }
     }
 
     [Fact]
