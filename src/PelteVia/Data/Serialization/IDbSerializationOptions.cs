@@ -1,31 +1,72 @@
+using System.ComponentModel;
 using System.Data.Common;
+using System.Text.Json;
 
 namespace PelteVia.Data.Serialization;
+#pragma warning disable IDE0079
+#pragma warning disable S3261
+#pragma warning disable SA1623
+#pragma warning disable SA1633
+#pragma warning disable SA1642
+#pragma warning disable SA1643
 
 /// <summary>
-/// Un <see cref="IDbSerializationOptions"/> la cui istanziazione può essere fatta
-/// conoscendo a priori le funzionalità del <see cref="DbConnection"/> che gestirà
-/// la relativa sessione
+/// A collection of serialization components.
 /// </summary>
-public interface IDbSerializationOptions<TConnection, out TAgent> : IDbSerializationOptions
-    where TConnection : DbConnection
-    where TAgent : IDbSerializationAgent
+public interface IDbSerializationOptions
 {
     /// <summary>
-    /// The connection the session runs on, typed so options can use provider-specific features.
+    /// Serialization agents which are used with priority given
+    /// to those which are inserted before earlier.
     /// </summary>
-    TConnection                     Connection { get; }
+    IEnumerable<IDbSerializationAgent> Agents { get; }
 
     /// <summary>
-    /// Builds the command scope options asynchronously from the typed connection, honoring
-    /// cancellation.
+    /// Underlying connection.
     /// </summary>
-    Func<TConnection, CancellationToken, ValueTask<DbCommandScopeOptions>>  ScopeConfiguration { get; }
-    new IEnumerable<TAgent>         Agents { get; }
+    DbConnection Connection { get; }
 
     /// <summary>
-    /// Default bridge that exposes the typed agents through the untyped interface, so implementers
-    /// declare the agents only once.
+    /// JSON serializer options.
     /// </summary>
-    IEnumerable<IDbSerializationAgent> IDbSerializationOptions.Agents => this.Agents.Cast<IDbSerializationAgent>();
+    JsonSerializerOptions JsonOptions { get; }
+
+    /// <summary>
+    /// Optional database command scope configuration function.
+    /// </summary>
+    /// <param name="connection">Connection used when constructing this command scope.</param>
+    /// <param name="cancellationToken">Cancellation request to be forwarded to any underlying operation.</param>
+    /// <returns>Options to apply when constructing the scope.</returns>
+    Func<DbConnection, CancellationToken, ValueTask<DbCommandScopeOptions>> ScopeConfiguration { get; }
+
+    /// <summary>
+    /// Table names to include.
+    /// </summary>
+    /// <remarks>
+    /// To filter a single table name, prefer <see cref="TablesFilter"/>. This one is meant for batch filtering.
+    /// </remarks>
+    IEnumerable<string> TableNames { get; }
+
+    /// <summary>
+    /// Table names filter, applied to <see cref="TableNames"/>.
+    /// </summary>
+    Predicate<string> TablesFilter { get; }
+
+    /// <inheritdoc cref="Exported"/>
+    [EditorBrowsable(EditorBrowsableState.Never)]
+    EventHandler<DbSerializationEventArgs> OnExported { get; }
+
+    /// <inheritdoc cref="Imported"/>
+    [EditorBrowsable(EditorBrowsableState.Never)]
+    EventHandler<DbSerializationEventArgs> OnImported { get; }
+
+    /// <summary>
+    /// Raised after serializing a record for a dataset on an external stream.
+    /// </summary>
+    event EventHandler<DbSerializationEventArgs> Exported;
+
+    /// <summary>
+    /// Raised after importing a record from a dataset of an external stream.
+    /// </summary>
+    event EventHandler<DbSerializationEventArgs> Imported;
 }

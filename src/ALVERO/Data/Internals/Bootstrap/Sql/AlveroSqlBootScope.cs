@@ -1,67 +1,109 @@
-using System;
-using System.Collections.Generic;
-using System.Data;
-using System.Threading;
-using System.Threading.Tasks;
 using PelteVia.Data;
 using PelteVia.Data.Firebird;
 using FirebirdSql.Data.FirebirdClient;
 
 namespace ALVERO.Data.Internals.Bootstrap.Sql;
 
+/// <summary>
+/// Represents a boot database command scope based on native SQL commands.
+/// </summary>
 internal sealed partial class AlveroSqlBootScope : FbCommandScope
 {
-    /// <summary>
-    /// Same exclusive, waiting write lock as the other boot scope, so the lookup and the upsert of
-    /// a hint do not interleave with another writer.
-    /// </summary>
     static AlveroSqlBootScope()
     {
-        TransactionOptions = new FbTransactionOptions
+        // Same locking rules as the other boot scope: wait, exclusive access, and a protected
+        // write lock on this table for the whole transaction.
+        TransactionOptions = new()
         {
-            TransactionBehavior = FbTransactionBehavior.Exclusive | FbTransactionBehavior.Wait,
-            LockTables = new Dictionary<string, FbTransactionBehavior>
+            TransactionBehavior = FbTransactionBehavior.Wait | FbTransactionBehavior.Exclusive,
+            LockTables = new Dictionary<string, FbTransactionBehavior>()
             {
-                [TableName] = FbTransactionBehavior.Protected | FbTransactionBehavior.LockWrite
+                [TableName] = FbTransactionBehavior.LockWrite | FbTransactionBehavior.Protected
             }
         };
     }
 
-    public AlveroSqlBootScope(in DbCommandScopeOptions options) : base(options)
+    public AlveroSqlBootScope(in DbCommandScopeOptions options) : base(in options)
     {
-        // Rows are keyed by the az and hash pair; data holds the stored identifier.
-        SelectHintedGuidCommand = DefineSelectCommand(static sqlBuilder =>
+        SelectHintedGuidCommand = DefineSelectCommand((sqlBuilder) =>
         {
             var az = sqlBuilder.Param("az", FbDbType.SmallInt);
             var hash = sqlBuilder.Param("hash", FbDbType.Binary);
+
+            // A hint is keyed by the pair of hint code and path hash, so each pair selects at most
+            // the one row this read expects.
             return $"SELECT b.data FROM {TableName} b WHERE b.az = {az} AND b.hash = {hash}";
         });
 
-        // UPDATE OR INSERT matches on the table's primary key, so writing an existing az and hash
-        // pair replaces its data instead of adding a row.
-        UpsertHintedGuidCommand = DefineCommand(static sqlBuilder =>
+        UpsertHintedGuidCommand = DefineCommand((sqlBuilder) =>
         {
             var az = sqlBuilder.Param("az", FbDbType.SmallInt);
             var hash = sqlBuilder.Param("hash", FbDbType.Binary);
             var data = sqlBuilder.Param("data", FbDbType.Binary);
-            return $"""
-            UPDATE OR INSERT INTO {TableName} (az, hash, data)
-            VALUES ({az}, {hash}, {data})
-            """;
+
+            // UPDATE OR INSERT matches on the table's key, so writing the same hint code and hash
+            // again replaces the stored data instead of adding a second row.
+            return
+                $"UPDATE OR INSERT INTO {TableName} (az, hash, data)\r\nVALUES ({az}, {hash}, {data})";
         });
     }
 
+    /// <summary>
+    /// Tries to read a hinted unique identifier from the hint database.
+    /// </summary>
+    /// <param name="az">
+    /// The hint code.
+    /// </param>
+    /// <param name="hash">
+    /// The target's path hash code.
+    /// </param>
+    /// <param name="cancellationToken">
+    /// An optional cancellation token to propagate notification that the operation should be canceled.
+    /// </param>
+    /// <returns>
+    /// An awaitable asynchronous operation that returns the specified <see cref="Guid"/>. Or, <see langword="null"/> if hint cannot be found.
+    /// </returns>
     public async ValueTask<Guid?> TryReadHintedGuidAsync(byte az, Guid hash, CancellationToken cancellationToken)
     {
-        // Both the hash and the stored identifier are handled as their 16-byte ToByteArray form.
-        var guid = await SelectHintedGuidCommand([az, hash.ToByteArray()]).SingleAsync(async (reader, ct)
-            => new Guid(await reader.GetFieldValueAsync<byte[]>("data", cancellationToken).ConfigureAwait(false)), cancellationToken).ConfigureAwait(false);
-        // An all-zero stored identifier is reported as no hint, the same as a missing one.
-        return guid != Guid.Empty ? guid : null;
+        // The hash is passed as its 16-byte array form, the same form the upsert writes, so both
+        // operations key the row the same way.
+        var guid = await SelectHintedGuidCommand
+            .Invoke(az, hash.ToByteArray())
+            .SingleAsync(async (reader, ct) =>
+            {
+                var hintHashStream = await reader.GetFieldValueAsync<byte[]>("data", cancellationToken).ConfigureAwait(false);
+
+                // The stored bytes must be exactly 16 long, or the Guid constructor throws.
+                return new Guid(hintHashStream);
+            }, cancellationToken).ConfigureAwait(false);
+
+        // An all-zero identifier is reported as absent, so a stored Guid.Empty is
+        // indistinguishable from a missing hint.
+        return guid != Guid.Empty ? guid : default(Guid?);
     }
 
+    /// <summary>
+    /// Upserts a hinted path to a unique identifier mapping to the hint database.
+    /// </summary>
+    /// <param name="az">
+    /// The hint code.
+    /// </param>
+    /// <param name="hash">
+    /// The target's path hash code.
+    /// </param>
+    /// <param name="guid">
+    /// The unique identifier to upsert.
+    /// </param>
+    /// <param name="cancellationToken">
+    /// An optional cancellation token to propagate notification that the operation should be canceled.
+    /// </param>
+    /// <returns>
+    /// An awaitable asynchronous operation.
+    /// </returns>
     public Task UpsertHintedGuidAsync(byte az, Guid hash, Guid guid, CancellationToken cancellationToken)
     {
-        return UpsertHintedGuidCommand([az, hash.ToByteArray(), guid.ToByteArray()]).ExecuteNonQueryAsync(cancellationToken);
+        // The hash and identifier are both written as 16-byte arrays, matching the form the read
+        // expects.
+        return UpsertHintedGuidCommand.Invoke(az, hash.ToByteArray(), guid.ToByteArray()).ExecuteNonQueryAsync(cancellationToken);
     }
 }
