@@ -281,7 +281,7 @@ public abstract class DbCommandScope
 			exceptions.Add(ex);
 		}
 	}
-	#region explicit imploementation
+	#region explicit implementation
 
 	IDbConnection IDbCommandScope.Connection => Connection;
 	IDbTransaction IDbCommandScope.Transaction => Transaction;

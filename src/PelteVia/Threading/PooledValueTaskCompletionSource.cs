@@ -14,7 +14,7 @@ namespace PelteVia.Threading;
 /// or when disposed by hand.
 /// </summary>
 public class PooledValueTaskCompletionSource<T> : ValueTaskCompletionSource<T>, IPooledValueTaskCompletionSource<T>, Reusability.Specialized.ISupportsReusabilityEvents {
-    private PooledVctsHelper<PooledValueTaskCompletionSource<T>> _poolHelper;
+    private PooledVtcsHelper<PooledValueTaskCompletionSource<T>> _poolHelper;
     protected internal PooledValueTaskCompletionSource(Reusability.IReusableObjectPool<PooledValueTaskCompletionSource<T>> pool) {
         _poolHelper = new(pool);
     }

@@ -107,9 +107,9 @@ public sealed record AlveroAsyncProgressExceptionOptions
                         ?? AlveroDialogResult.Retry;
 
                 if (await GetPartialResultAsync(OnExceptionDialogAsync, OnExceptionDialog)
-                    is { } overridenResult)
+                    is { } overriddenResult)
                 {
-                    dialogResult = overridenResult;
+                    dialogResult = overriddenResult;
                 }
                 else
                 {

@@ -130,7 +130,7 @@ namespace PelteVia.Formats.Ini
         /// </summary>
         public IEnumerable<string> GetKeys() => _parent?.ListKeys(Name) ?? [];
         /// <inheritdoc cref="GetKeys" />
-        public BaseIniFile.AsyncEnumerable<string> GeyKeysAsync(System.Threading.CancellationToken cancellationToken = default) => _parent?.ListKeysAsync(Name, cancellationToken) ?? default;
+        public BaseIniFile.AsyncEnumerable<string> GetKeysAsync(System.Threading.CancellationToken cancellationToken = default) => _parent?.ListKeysAsync(Name, cancellationToken) ?? default;
         /// <inheritdoc cref="BaseIniFile.Read(string, string)" />
         public IniValue this[string key]
         {
@@ -254,7 +254,7 @@ namespace PelteVia.Formats.Ini
                 _currentValue = IniValueHeapPool.Acquire();
                 _section = section;
                 _cancellationToken = cancellationToken;
-                _sourceEnumerator = section.GeyKeysAsync(cancellationToken).GetAsyncEnumerator(cancellationToken);
+                _sourceEnumerator = section.GetKeysAsync(cancellationToken).GetAsyncEnumerator(cancellationToken);
             }
             /// <inheritdoc cref="Enumerator.Current" cref="IniValue" />
             public IniSectionValuePair Current

@@ -13,11 +13,11 @@ namespace PelteVia.Threading.Internals;
 public class PooledValueTaskCompletionSource
 	: ValueTaskCompletionSource, IPooledValueTaskCompletionSource
 {
-	private PooledVctsHelper<PooledValueTaskCompletionSource> _poolHelper;
+	private PooledVtcsHelper<PooledValueTaskCompletionSource> _poolHelper;
 
 	protected internal PooledValueTaskCompletionSource(IReusableObjectPool<PooledValueTaskCompletionSource> pool)
 	{
-		_poolHelper = new PooledVctsHelper<PooledValueTaskCompletionSource>(pool);
+		_poolHelper = new PooledVtcsHelper<PooledValueTaskCompletionSource>(pool);
 	}
 
 	/// <summary>

@@ -42,7 +42,7 @@ public abstract partial class BaseEvoCommerceMappingScope : FbCommandScope
 		=> UnmapCategoriaCommand.Value.ExecuteNonQueryAsync(cancellationToken);
 	protected virtual Task OnUnmapArticoloAsync(int evoId, CancellationToken cancellationToken)
 		=> UnmapArticoloCommand.Value.ExecuteNonQueryAsync(cancellationToken);
-	protected virtual Task OnUnmapVaruabteArticoloAsync(int evoId, CancellationToken cancellationToken)
+	protected virtual Task OnUnmapVarianteArticoloAsync(int evoId, CancellationToken cancellationToken)
 		=> UnmapVarianteArticoloCommand.Value.ExecuteNonQueryAsync(cancellationToken);
 
 	

@@ -50,7 +50,7 @@ namespace ALVERO.UI.Elements.Progress.Batch.Internals
             Controllers.Clear();
         }
 
-        private static string DefaultFormatter(ref LogLevel severity, TKey controllerKEy, string message) => message;
+        private static string DefaultFormatter(ref LogLevel severity, TKey controllerKey, string message) => message;
         
         private sealed class Controller(TKey key, AlveroBatchProgressWindow<TKey> owner) : IAlveroProgressController
         {

@@ -12,7 +12,7 @@ namespace PelteVia.Threading.Internals;
 /// Arbitrates between the awaiter reading the result and a manual Dispose, so the source returns to
 /// its pool exactly once.
 /// </summary>
-internal struct PooledVctsHelper<TVtcs>
+internal struct PooledVtcsHelper<TVtcs>
 	where TVtcs : class, IPooledVtcs
 {
 	private ReusableObjectState<TVtcs> _reusableState;
@@ -27,7 +27,7 @@ internal struct PooledVctsHelper<TVtcs>
 	private const int SDisposeRequested = 2;
 	private const int SDisposed = -1;
 
-	public PooledVctsHelper(IReusableObjectPool<TVtcs> pool)
+	public PooledVtcsHelper(IReusableObjectPool<TVtcs> pool)
 	{
 		_status = SNone;
 		_reusableState = new ReusableObjectState<TVtcs>(pool);
