@@ -45,12 +45,12 @@ namespace ALVERO.CalvoVo.Shops;
 /// </summary>
 class WooShop : RemoteShop
 {
-	IAlveroHost cc;
+	IAlveroHost _alveroHost;
 
     internal const int EvoTypeId = 11;
 
 	public WooShop(EvoShopParameters parameters, ShopLoader shopLoader, IAlveroHost alveroHost)
-		: base(parameters, shopLoader) => cc = alveroHost;
+		: base(parameters, shopLoader) => _alveroHost = alveroHost;
 
 	protected override async Task OnConnectAsync(IShopContext context, CancellationToken cancellationToken)
 	{
@@ -154,13 +154,13 @@ class WooShop : RemoteShop
 		context.Log.LogInformation($"Immagini: {articolo.Immagini.Count}");
 
 		#region MetaData
-        string guidApp = $"{cc.Bootstrapper.DatabaseGuid:N}";
+        string guidApp = $"{_alveroHost.Bootstrapper.DatabaseGuid:N}";
 		// TryAdd keeps any value already present from the remote copy. Keys read back from an
 		// existing product therefore win over the local values.
 		newWooProduct.MetaData.TryAdd("cf", articolo.CodFisc ?? "");
         newWooProduct.MetaData.TryAdd("it.evolution.Evo4.id", $"{articolo.Id}");
         newWooProduct.MetaData.TryAdd("it.evolution.Evo4.guid.app", guidApp);
-        newWooProduct.MetaData.TryAdd("it.evolution.Evo4.guid.db", $"{cc.Bootstrapper.DatabaseGuid:B}");
+        newWooProduct.MetaData.TryAdd("it.evolution.Evo4.guid.db", $"{_alveroHost.Bootstrapper.DatabaseGuid:B}");
         newWooProduct.MetaData.TryAdd("it.evolution.Evo4.collection_id", $"{articolo.CollectionId}");
         newWooProduct.MetaData.TryAdd("evoCodNumerico", articolo.CodNumerico);
         newWooProduct.MetaData.TryAdd("evoCodAlfaNumerico", articolo.CodAlfaNumerico);
@@ -199,8 +199,8 @@ class WooShop : RemoteShop
         #region Immagini
 
         var evoImages = articolo.Immagini
-            .Select(img => articolo.GetModelloTaglieColoriOptions(context.Catalog).ReferencingDatabaseGuid is { } baboGuid && baboGuid != cc.Bootstrapper.DatabaseGuid
-                ? img with { File = new CloningFileInfoWrapper(img.File, baboGuid) }
+            .Select(img => articolo.GetModelloTaglieColoriOptions(context.Catalog).ReferencingDatabaseGuid is { } referencingDbGuid && referencingDbGuid != _alveroHost.Bootstrapper.DatabaseGuid
+                ? img with { File = new CloningFileInfoWrapper(img.File, referencingDbGuid) }
                 : img
             );
         await PublishImmaginiAsync(newWooProduct.Images, evoImages, context, cancellationToken).ConfigureAwait(false);
@@ -260,7 +260,7 @@ class WooShop : RemoteShop
 			// stored database GUID equals the local one. Variations without the keys, or created
 			// from another database, never enter the dictionary, so they are neither updated nor
 			// deleted as orphans.
-			if(v.MetaData?.GetValueOrDefault("it.evolution.Evo4.id")?.Value?.ToString() is { Length: >0 } id && v.MetaData.GetValueOrDefault("it.evolution.Evo4.guid.db")?.Value?.ToString() is { Length: >0 } guid && Guid.Parse(guid) == cc.Bootstrapper.DatabaseGuid)
+			if(v.MetaData?.GetValueOrDefault("it.evolution.Evo4.id")?.Value?.ToString() is { Length: >0 } id && v.MetaData.GetValueOrDefault("it.evolution.Evo4.guid.db")?.Value?.ToString() is { Length: >0 } guid && Guid.Parse(guid) == _alveroHost.Bootstrapper.DatabaseGuid)
 			{
 				remoteVariations[int.Parse(id)] = v;
 			}
@@ -318,7 +318,7 @@ class WooShop : RemoteShop
 				};
 
 				#region MetaData
-				string guidApp = $"{cc.Bootstrapper.DatabaseGuid:N}";
+				string guidApp = $"{_alveroHost.Bootstrapper.DatabaseGuid:N}";
 				newWooProductVar.MetaData.TryAdd("it.evolution.Evo4.id", $"{variante.Id}");
 				// This writes the "N" format of the GUID under the guid.db key, while the product
 				// writes the "B" format. Guid.Parse accepts both, so the comparison above still
@@ -524,7 +524,7 @@ class WooShop : RemoteShop
 		// parallel callbacks below add back to the same collection.
 		lock(collection)
 		{
-			while(collection.TryRemove(this.cc.Bootstrapper.DatabaseGuid) is { } img)
+			while(collection.TryRemove(this._alveroHost.Bootstrapper.DatabaseGuid) is { } img)
 			{
                 managedWooImages.Add(img);
             }
@@ -647,7 +647,7 @@ class WooShop : RemoteShop
                 var ex = new WooPublicException($"Trovato prodotto remoto corrisponente (#{wooProd.Id}) gestito da un'altra installazione di Evolution.")
                 {
                     PublicData = {
-                        ["woo.conflict.localGuid"] = cc.Bootstrapper.DatabaseGuid,
+                        ["woo.conflict.localGuid"] = _alveroHost.Bootstrapper.DatabaseGuid,
                         ["woo.conflict.remoteGuid"] = wooProd.MetaData?.GetValueOrDefault("it.evolution.Evo4.guid.db"),
                     }
                 };
@@ -670,7 +670,7 @@ class WooShop : RemoteShop
 	        : null;
 
 	    bool? _tryGetRemoteGuid(WooProduct wooProd) => wooProd.MetaData?.GetValueOrDefault("it.evolution.Evo4.guid.db")?.Value?.ToString() is string metaVal
-			? Guid.TryParse(metaVal, out Guid remoteDbGuid) && remoteDbGuid == cc.Bootstrapper.DatabaseGuid
+			? Guid.TryParse(metaVal, out Guid remoteDbGuid) && remoteDbGuid == _alveroHost.Bootstrapper.DatabaseGuid
 			: null;
     }
 

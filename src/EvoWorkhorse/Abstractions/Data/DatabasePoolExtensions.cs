@@ -23,11 +23,11 @@ public static class DatabasePoolExtensions
 		var connection = await builder.OpenAsync(cancellationToken).ConfigureAwait(false);
 		// The transaction is started only when the scope asks for it, on the connection just
 		// opened.
-		Func<ValueTask<DbTransaction>>? transactionCloser = transactionInitiator is not null
+		Func<ValueTask<DbTransaction>>? transactionInitiatorWrapper = transactionInitiator is not null
 			? async () => await transactionInitiator(connection).ConfigureAwait(false)
 			: null;
 
-		return await connection.BeginScopeAsync(connectionOwnership, transactionCloser, cancellationToken);
+		return await connection.BeginScopeAsync(connectionOwnership, transactionInitiatorWrapper, cancellationToken);
 	}
 
 	/// <summary>

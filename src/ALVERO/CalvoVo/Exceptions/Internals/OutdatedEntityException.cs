@@ -4,15 +4,15 @@ using ALVERO.UI.Exceptions ;
 
 using Microsoft.Extensions.Logging;
 
-using ISelfManagedEntity = ALVERO.CalvoVo.Model.Remote.IMappedRemoteEntity ;
+using ALVERO.CalvoVo.Model.Remote;
 
 namespace ALVERO.CalvoVo.Exceptions.Internals ;
 
 internal class OutdatedEntityException : Exception
 {
-    public ISelfManagedEntity Mapping { get ; }
+    public IMappedRemoteEntity Mapping { get ; }
 
-    public OutdatedEntityException(ISelfManagedEntity mapping) : base("Entità modificata in seguito all'avvio dell'operazione.")
+    public OutdatedEntityException(IMappedRemoteEntity mapping) : base("Entità modificata in seguito all'avvio dell'operazione.")
     {
         Mapping = Guard.GetNotNull(mapping) ;
         

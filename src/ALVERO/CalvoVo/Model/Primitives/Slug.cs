@@ -25,18 +25,18 @@ public readonly struct Slug
     public static string Generate(char separator, string originalString)
     {
         StringBuilder builder = new();
-        bool lastCharWasASlug = false;
+        bool lastWasLetterOrDigit = false;
         foreach (char c in originalString)
         {
             if (char.IsLetterOrDigit(c))
             {
                 builder.Append(char.ToLower(c));
-                lastCharWasASlug = true;
+                lastWasLetterOrDigit = true;
             }
-            else if (lastCharWasASlug)
+            else if (lastWasLetterOrDigit)
             {
                 builder.Append(separator);
-                lastCharWasASlug = false;
+                lastWasLetterOrDigit = false;
             }
         }
         return builder.ToString();

@@ -257,7 +257,7 @@ internal class WooShopClient : RemoteShopClient
         /// PaginatedHttpResponse, and the caller must dispose it. ResponseHeadersRead lets the body
         /// be streamed instead of buffered.
         /// </summary>
-        private async ValueTask<PaginatedHttpResponse> GetPaginatedAsync_Rq(int page, WooClientPaginatedRequest requestOptions, CancellationToken cancellationToken)
+        private async ValueTask<PaginatedHttpResponse> SendPageRequestAsync(int page, WooClientPaginatedRequest requestOptions, CancellationToken cancellationToken)
         {
             using var httpReq = requestOptions.RequestBuilder(requestOptions, _shopParameters, page);
 
@@ -294,7 +294,7 @@ internal class WooShopClient : RemoteShopClient
             // response's headers as it arrives.
             int totalPages = 1;
 
-            var nextRsTask = GetPaginatedAsync_Rq(1, requestOptions, cancellationToken);
+            var nextRsTask = SendPageRequestAsync(1, requestOptions, cancellationToken);
 
             var nextRsPending = false;
 
@@ -314,11 +314,11 @@ internal class WooShopClient : RemoteShopClient
                     // task stays default, which yields an empty response when awaited.
                     nextRsTask = page >= totalPages
                         ? default
-                        : GetPaginatedAsync_Rq(page + 1, requestOptions, cancellationToken);
+                        : SendPageRequestAsync(page + 1, requestOptions, cancellationToken);
                     nextRsPending = true;
 
                     // A page number past the end produces a response with no stream (see
-                    // GetPaginatedAsync_Rq). It yields nothing, but the prefetch above has already
+                    // SendPageRequestAsync). It yields nothing, but the prefetch above has already
                     // been decided.
                     if (rs.HttpRspStreamTask is null)
                         continue;

@@ -42,7 +42,7 @@ public abstract partial class BaseEvoCommerceMappingScope
 		SelectMappedAliquotaCommand = new(() => CreateSelectAliquoteCommand(_idIvaParam));
 		SelectMappedCategoriaCommand = new(() => CreateSelectCategorieCommand(_idCatParam));
 		SelectMappedArticoloCommand = new(() => CreateSelectArticoliCommand(_idAaaParam));
-		SelectOrphanedArticoliCommand = new(MapSelectMappedArticoloCommand);
+		SelectOrphanedArticoliCommand = new(CreateSelectOrphanedArticoliCommand);
 	}
 
 	protected string MappedAliquoteTable { get; }

@@ -289,7 +289,7 @@ public abstract partial class BaseEvoCommerceMappingScope : FbCommandScope
 
 	#region Queries
 
-	private FbSelectCommand MapSelectMappedArticoloCommand()
+	private FbSelectCommand CreateSelectOrphanedArticoliCommand()
 	{
 		// A negative @id_aaa turns off the id filter. LEFT JOINs keep links whose article or
 		// category row is missing: aaa.d is then null and COALESCE turns it into 1, so such links

@@ -175,7 +175,7 @@ internal sealed partial class ShopPublishEntityContextPool : ReusableObjectPool<
                     AllowIgnore = true
                 },
                 MessageFormatter = Format,
-                OnException = ShowLastFailureIfNoHandler + baseExOptions.OnException,
+                OnException = RecordAndLogFailedAttempt + baseExOptions.OnException,
                 OnDialogOptionsCreated = ShowLastFailedEntityIfNoHandler + baseExOptions.OnDialogOptionsCreated
             };
 
@@ -192,7 +192,7 @@ internal sealed partial class ShopPublishEntityContextPool : ReusableObjectPool<
             return textWithData;
         }
 
-        private AlveroDialogResult? ShowLastFailureIfNoHandler(in AlveroAsyncProgressFailedAttempt attempt,
+        private AlveroDialogResult? RecordAndLogFailedAttempt(in AlveroAsyncProgressFailedAttempt attempt,
                                                             AlveroAsyncProgressExceptionOptions options)
         {
             Attempt = attempt.Attempt.AttemptNumber;
