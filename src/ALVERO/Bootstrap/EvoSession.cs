@@ -17,30 +17,30 @@ internal class EvoSession : IEvoSession
 
     public EvoSession()
     {
-        _fbSrvUser = GetEnv("EvoFbSrvUser") ?? "SYSDBA";
-        _fbSrvPassword = GetEnv("EvoFbSrvPassword") ?? "masterkey";
-        _fbSrvSysPassword = GetEnv("EvoFbSrvSysPassword");
+        _fbSrvUser = GetEnv(AlveroBootEnvConstants.EvoFbSrvUser) ?? "SYSDBA";
+        _fbSrvPassword = GetEnv(AlveroBootEnvConstants.EvoFbSrvPassword) ?? "masterkey";
+        _fbSrvSysPassword = GetEnv(AlveroBootEnvConstants.EvoFbSrvSysPassword);
         _evoPiva = string.Empty;
 
         // A missing, non-numeric or out-of-range value (over 255) leaves the number at 0 rather
         // than failing construction.
-        EvoAz = byte.TryParse(GetEnv("EvoAz"), out var evoAz) ? evoAz : default;
-        EvoAnno = byte.TryParse(GetEnv("EvoAnno"), out var evoAnno) ? evoAnno : default;
+        EvoAz = byte.TryParse(GetEnv(AlveroBootEnvConstants.EvoAz), out var evoAz) ? evoAz : default;
+        EvoAnno = byte.TryParse(GetEnv(AlveroBootEnvConstants.EvoAnno), out var evoAnno) ? evoAnno : default;
 
         // Leading and trailing backslashes are stripped, so a UNC-style value such as \\host\
         // becomes host.
-        EvoSrvAddress = GetEnv("EvoSrv")?.Trim('\\') ?? string.Empty;
+        EvoSrvAddress = GetEnv(AlveroBootEnvConstants.EvoSrv)?.Trim('\\') ?? string.Empty;
         
         // The variable name and the embedded folder both follow the process bitness, so a 32-bit
         // and a 64-bit host can each point at their own client library.
         FbLib = GetEnv(EvoFbLib)
                 ?? (string)(EvoRoot / "Fb" / Fb25DirName / "fbembed.dll");
 
-        FbSrvAddress = GetEnv("EvoFbSrv") ?? string.Empty;
+        FbSrvAddress = GetEnv(AlveroBootEnvConstants.EvoFbSrv) ?? string.Empty;
     }
 
     public static PathString EvoRoot { get; }
-        = (PathString)(GetEnv("EvoRoot")
+        = (PathString)(GetEnv(AlveroBootEnvConstants.EvoRoot)
                        ?? Path.GetDirectoryName(Environment.ProcessPath)
                        ?? Directory.GetCurrentDirectory());
 
@@ -48,8 +48,8 @@ internal class EvoSession : IEvoSession
 
     private static readonly string EvoFbLib
         = Environment.Is64BitProcess
-            ? "EvoFbLib64"
-            : "EvoFbLib32";
+            ? AlveroBootEnvConstants.EvoFbLib64
+            : AlveroBootEnvConstants.EvoFbLib32;
 
     private static readonly string Fb25DirName = Environment.Is64BitProcess
         ? "Fb25_64"

@@ -37,7 +37,7 @@ internal class AlveroHost : IAlveroHost
 
     public IServiceProvider Services => _baseHost.Services;
 
-    public string BuildVersion => "0.7.5";
+    public string BuildVersion => AlveroBootEnvConstants.BuildVer;
 
     public Guid DatabaseGuid => Bootstrapper.DatabaseGuid;
 

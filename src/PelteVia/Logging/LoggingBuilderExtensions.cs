@@ -95,9 +95,9 @@ public static class LoggingBuilderExtensions
         logBuilder.AddConsoleFormatter<ZalreviaConsoleFormatter, EvoConsoleFormatterOptions>(options => { configure?.Invoke(options); }).AddConsole();
         logBuilder.Services.Configure<ConsoleLoggerOptions>(options =>
         {
-            // Selects the formatter by name; this must match the name EvoConsoleFormatter
+            // Selects the formatter by name; this must match the name ZalreviaConsoleFormatter
             // registers under, or the console falls back to a default formatter.
-            options.FormatterName = "Console";
+            options.FormatterName = ZalreviaConsoleFormatter.Name;
             // With the threshold at Trace every level goes to standard error rather than standard
             // output.
             options.LogToStandardErrorThreshold = LogLevel.Trace;

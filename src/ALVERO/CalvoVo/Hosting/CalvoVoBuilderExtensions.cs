@@ -29,6 +29,6 @@ public static class CalvoVoBuilderExtensions
         builder.Services.AddEvoMigrator<WooDbMigrator>();
         // The shop is registered with the number 11; changing it may detach data already stored
         // under that number.
-        return builder.Add<WooShop>(11);
+        return builder.Add<WooShop>(WooShop.EvoTypeId);
     }
 }

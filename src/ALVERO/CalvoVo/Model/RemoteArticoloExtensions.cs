@@ -24,9 +24,9 @@ namespace ALVERO.CalvoVo.Model
 			// With no expected guid nothing matches, so every product maps as unmapped; an empty
 			// guid string is rejected before parsing, while the id text must parse as an int.
 			if (expectedEvoGuid.HasValue && 
-				wooProduct.MetaData?.GetValueOrDefault("it.evolution.Evo4.guid.db")?.Value?.ToString() is { Length: > 0 } evoGuidString &&
+				wooProduct.MetaData?.GetValueOrDefault(WooMetaData.EvoDbGuid)?.Value?.ToString() is { Length: > 0 } evoGuidString &&
 				Guid.TryParse(evoGuidString, out Guid meta_evoGuid) && meta_evoGuid == expectedEvoGuid &&
-				wooProduct.MetaData?.GetValueOrDefault("it.evolution.Evo4.id")?.Value?.ToString() is { } evoIdString &&
+				wooProduct.MetaData?.GetValueOrDefault(WooMetaData.EvoId)?.Value?.ToString() is { } evoIdString &&
 				int.TryParse(evoIdString, out localId)
 			) return true; else { localId = 0; return false; }
 		}

@@ -158,9 +158,9 @@ class WooShop : RemoteShop
 		// TryAdd keeps any value already present from the remote copy. Keys read back from an
 		// existing product therefore win over the local values.
 		newWooProduct.MetaData.TryAdd("cf", articolo.CodFisc ?? "");
-        newWooProduct.MetaData.TryAdd("it.evolution.Evo4.id", $"{articolo.Id}");
+        newWooProduct.MetaData.TryAdd(WooMetaData.EvoId, $"{articolo.Id}");
         newWooProduct.MetaData.TryAdd("it.evolution.Evo4.guid.app", guidApp);
-        newWooProduct.MetaData.TryAdd("it.evolution.Evo4.guid.db", $"{_alveroHost.Bootstrapper.DatabaseGuid:B}");
+        newWooProduct.MetaData.TryAdd(WooMetaData.EvoDbGuid, $"{_alveroHost.Bootstrapper.DatabaseGuid:B}");
         newWooProduct.MetaData.TryAdd("it.evolution.Evo4.collection_id", $"{articolo.CollectionId}");
         newWooProduct.MetaData.TryAdd("evoCodNumerico", articolo.CodNumerico);
         newWooProduct.MetaData.TryAdd("evoCodAlfaNumerico", articolo.CodAlfaNumerico);
@@ -260,7 +260,7 @@ class WooShop : RemoteShop
 			// stored database GUID equals the local one. Variations without the keys, or created
 			// from another database, never enter the dictionary, so they are neither updated nor
 			// deleted as orphans.
-			if(v.MetaData?.GetValueOrDefault("it.evolution.Evo4.id")?.Value?.ToString() is { Length: >0 } id && v.MetaData.GetValueOrDefault("it.evolution.Evo4.guid.db")?.Value?.ToString() is { Length: >0 } guid && Guid.Parse(guid) == _alveroHost.Bootstrapper.DatabaseGuid)
+			if(v.MetaData?.GetValueOrDefault(WooMetaData.EvoId)?.Value?.ToString() is { Length: >0 } id && v.MetaData.GetValueOrDefault(WooMetaData.EvoDbGuid)?.Value?.ToString() is { Length: >0 } guid && Guid.Parse(guid) == _alveroHost.Bootstrapper.DatabaseGuid)
 			{
 				remoteVariations[int.Parse(id)] = v;
 			}
@@ -319,11 +319,11 @@ class WooShop : RemoteShop
 
 				#region MetaData
 				string guidApp = $"{_alveroHost.Bootstrapper.DatabaseGuid:N}";
-				newWooProductVar.MetaData.TryAdd("it.evolution.Evo4.id", $"{variante.Id}");
+				newWooProductVar.MetaData.TryAdd(WooMetaData.EvoId, $"{variante.Id}");
 				// This writes the "N" format of the GUID under the guid.db key, while the product
 				// writes the "B" format. Guid.Parse accepts both, so the comparison above still
 				// matches.
-				newWooProductVar.MetaData.TryAdd("it.evolution.Evo4.guid.db", guidApp);
+				newWooProductVar.MetaData.TryAdd(WooMetaData.EvoDbGuid, guidApp);
 				#endregion
 
 				if(variantAttr is null)
@@ -347,7 +347,7 @@ class WooShop : RemoteShop
 
                 if(colorsAttr is not null && variante.Colore is { } colore)
                 {
-                    WooProductVariationAttribute? variantAttribute = newWooProductVar.Attributes.LastOrDefault("Colore");
+                    WooProductVariationAttribute? variantAttribute = newWooProductVar.Attributes.LastOrDefault(WooProductAttribute.EvoColorAttrName);
                     if (variantAttribute is null)
                     {
                         variantAttribute = new(colorsAttr.Name, variante.Colore);
@@ -360,7 +360,7 @@ class WooShop : RemoteShop
                 }
                 else
                 {
-                    newWooProductVar.Attributes.RemoveAll("Colore");
+                    newWooProductVar.Attributes.RemoveAll(WooProductAttribute.EvoColorAttrName);
                 }
 
 				context.Varianti[variante] = newWooProductVar;
@@ -648,7 +648,7 @@ class WooShop : RemoteShop
                 {
                     PublicData = {
                         ["woo.conflict.localGuid"] = _alveroHost.Bootstrapper.DatabaseGuid,
-                        ["woo.conflict.remoteGuid"] = wooProd.MetaData?.GetValueOrDefault("it.evolution.Evo4.guid.db"),
+                        ["woo.conflict.remoteGuid"] = wooProd.MetaData?.GetValueOrDefault(WooMetaData.EvoDbGuid),
                     }
                 };
                 throw ex;
@@ -657,7 +657,7 @@ class WooShop : RemoteShop
             // continues. Products without the id metadata are accepted.
             if(_tryGetRemoteArticoloId(wooProd) is false)
 			{
-				context.Log.LogWarning($"Trovato prodotto remoto corrispondente (#{wooProd.Id}) ma associato ad un altro articolo (#{wooProd.MetaData?.GetValueOrDefault("it.evolution.Evo4.id")}).");
+				context.Log.LogWarning($"Trovato prodotto remoto corrispondente (#{wooProd.Id}) ma associato ad un altro articolo (#{wooProd.MetaData?.GetValueOrDefault(WooMetaData.EvoId)}).");
                 noSku = true;
                 return false;
             }
@@ -665,11 +665,11 @@ class WooShop : RemoteShop
             return true;
         }
 
-	    bool? _tryGetRemoteArticoloId(WooProduct wooProd) => wooProd.MetaData?.GetValueOrDefault("it.evolution.Evo4.id")?.Value?.ToString() is string metaVal
+	    bool? _tryGetRemoteArticoloId(WooProduct wooProd) => wooProd.MetaData?.GetValueOrDefault(WooMetaData.EvoId)?.Value?.ToString() is string metaVal
 	        ? int.TryParse(metaVal, out int remoteArticoloId) && articolo.Id == remoteArticoloId
 	        : null;
 
-	    bool? _tryGetRemoteGuid(WooProduct wooProd) => wooProd.MetaData?.GetValueOrDefault("it.evolution.Evo4.guid.db")?.Value?.ToString() is string metaVal
+	    bool? _tryGetRemoteGuid(WooProduct wooProd) => wooProd.MetaData?.GetValueOrDefault(WooMetaData.EvoDbGuid)?.Value?.ToString() is string metaVal
 			? Guid.TryParse(metaVal, out Guid remoteDbGuid) && remoteDbGuid == _alveroHost.Bootstrapper.DatabaseGuid
 			: null;
     }

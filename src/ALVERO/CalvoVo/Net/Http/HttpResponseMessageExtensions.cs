@@ -55,5 +55,5 @@ public static class HttpResponseMessageExtensions
     }
 
     public static bool IsNotFound(this WooRemoteException wooEx)
-        => (wooEx.StatusCode == null || wooEx.StatusCode == HttpStatusCode.NotFound) && wooEx.Code != "rest_no_route";
+        => (wooEx.StatusCode == null || wooEx.StatusCode == HttpStatusCode.NotFound) && wooEx.Code != WooShopClient.WooRestNoRoute;
 }
