@@ -58,7 +58,7 @@ public partial class WooRemoteException : HttpRequestException, IPublicException
         if (errData is null) return null;
         // The status inside the error body wins over the HTTP status, because the body may report
         // a different code than the transport.
-        var statusCode = (Int32)(errData.Data["status"] is Int32 st ? (HttpStatusCode)st : httpRsp.StatusCode);
+        var statusCode = errData.Data["status"] is Int32 st ? st : (Int32)httpRsp.StatusCode;
         // 401 and 403 map to authentication errors; 400 and 404 map to unsupported requests;
         // anything else stays generic.
         return statusCode switch

@@ -642,20 +642,19 @@ class WooShop : RemoteShop
 		{
             // A product whose guid.db metadata names another database aborts the operation with an
             // exception. A product without that metadata is accepted.
-            if(_tryGetRemoteGuid(wooProd) is false)
+            if(_remoteDbGuidMatches(wooProd) is false)
             {
-                var ex = new WooPublicException($"Trovato prodotto remoto corrisponente (#{wooProd.Id}) gestito da un'altra installazione di Evolution.")
+                throw new WooPublicException($"Trovato prodotto remoto corrisponente (#{wooProd.Id}) gestito da un'altra installazione di Evolution.")
                 {
                     PublicData = {
                         ["woo.conflict.localGuid"] = _alveroHost.Bootstrapper.DatabaseGuid,
                         ["woo.conflict.remoteGuid"] = wooProd.MetaData?.GetValueOrDefault(WooMetaData.EvoDbGuid),
                     }
                 };
-                throw ex;
             }
             // Products whose id metadata names a different article are rejected, but publishing
             // continues. Products without the id metadata are accepted.
-            if(_tryGetRemoteArticoloId(wooProd) is false)
+            if(_remoteArticoloIdMatches(wooProd) is false)
 			{
 				context.Log.LogWarning($"Trovato prodotto remoto corrispondente (#{wooProd.Id}) ma associato ad un altro articolo (#{wooProd.MetaData?.GetValueOrDefault(WooMetaData.EvoId)}).");
                 noSku = true;
@@ -665,11 +664,11 @@ class WooShop : RemoteShop
             return true;
         }
 
-	    bool? _tryGetRemoteArticoloId(WooProduct wooProd) => wooProd.MetaData?.GetValueOrDefault(WooMetaData.EvoId)?.Value?.ToString() is string metaVal
+	    bool? _remoteArticoloIdMatches(WooProduct wooProd) => wooProd.MetaData?.GetValueOrDefault(WooMetaData.EvoId)?.Value?.ToString() is string metaVal
 	        ? int.TryParse(metaVal, out int remoteArticoloId) && articolo.Id == remoteArticoloId
 	        : null;
 
-	    bool? _tryGetRemoteGuid(WooProduct wooProd) => wooProd.MetaData?.GetValueOrDefault(WooMetaData.EvoDbGuid)?.Value?.ToString() is string metaVal
+	    bool? _remoteDbGuidMatches(WooProduct wooProd) => wooProd.MetaData?.GetValueOrDefault(WooMetaData.EvoDbGuid)?.Value?.ToString() is string metaVal
 			? Guid.TryParse(metaVal, out Guid remoteDbGuid) && remoteDbGuid == _alveroHost.Bootstrapper.DatabaseGuid
 			: null;
     }
