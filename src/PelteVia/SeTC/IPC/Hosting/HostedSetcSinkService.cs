@@ -29,6 +29,10 @@ namespace PelteVia.SeTC.IPC.Hosting
 			// The handler goes on a static event, so it receives a close of whichever pipe
 			// instance exists.
 			ChildProcessSetcPipe.PipeClosed += OnSetcPipeClose;
+			// A pipe that closed before the host started raised its event before this handler was
+			// added, so the host is stopped here instead.
+			if (ChildProcessSetcPipe.TryGetInstance() is { IsClosed: true })
+				OnSetcPipeClose(null, null!);
 			return Task.CompletedTask;
 		}
 		public async Task StopAsync(CancellationToken cancellationToken)
