@@ -55,7 +55,7 @@ public abstract class BaseIniFile
     /// <summary>
     /// Indica se il file verrà salvato automaticamente dopo una scrittura.
     /// </summary>
-    public bool AutoFlush
+    public virtual bool AutoFlush
     {
         get => _autoFlush;
         set

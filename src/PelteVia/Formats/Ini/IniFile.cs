@@ -69,7 +69,7 @@ public class IniFile : MemIniFile
     /// Gets or sets a <see langword="bool" /> value that determines whether to flush the data immediately to disk or not.
     /// </summary>
     /// <returns>The auto flush value.</returns>
-    public new Boolean AutoFlush
+    public override Boolean AutoFlush
     {
         get => base.AutoFlush;
         set
