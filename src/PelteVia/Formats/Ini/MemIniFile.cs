@@ -576,11 +576,11 @@ public class MemIniFile : BaseIniFile, ICloneable
     {
         // Copy and send to the underlying .ini file engine.
         var entries = this.Entries;
-        // FileMode.Create truncates any existing content, so the whole file is rewritten from the
-        // in-memory entries.
+        // The file is truncated only once the cross-process lock is held, then the whole file is
+        // rewritten from the in-memory entries.
         using var fs = new FileStream(
             this.Path,
-            FileMode.Create, FileAccess.Write, FileShare.ReadWrite,
+            FileMode.OpenOrCreate, FileAccess.Write, FileShare.ReadWrite,
             this.FileBufferSize,
             FileOptions.SequentialScan);
 
@@ -591,6 +591,7 @@ public class MemIniFile : BaseIniFile, ICloneable
         sysMux?.WaitOne();
         try
         {
+            fs.SetLength(0);
             foreach (var section in this.ExportSections(entries))
             {
                 sw.WriteLine("[" + section.Key + "]");
@@ -621,7 +622,7 @@ public class MemIniFile : BaseIniFile, ICloneable
         // Copy and send to the underlying .ini file engine.
         await using var fs = new FileStream(
             this.Path,
-            FileMode.Create,
+            FileMode.OpenOrCreate,
             FileAccess.Write,
             FileShare.ReadWrite,
             this.FileBufferSize,
@@ -631,12 +632,13 @@ public class MemIniFile : BaseIniFile, ICloneable
         var sw = swAwaitable.Value;
 
         using var sysMux = this.GetCrossProcessSyncObject(fs);
-        // The wait can be cancelled. If cancelled, the file has already been truncated and nothing
-        // is written.
+        // The wait can be cancelled. If cancelled, the file is left as it was and nothing is
+        // written.
         if (sysMux != null)
             await sysMux.WaitOneAsync(cancellationToken).ConfigureAwait(false);
         try
         {
+            fs.Value.SetLength(0);
             foreach (var section in this.ExportSections(entries))
             {
                 await sw.WriteLineAsync("[" + section.Key + "]").ConfigureAwait(false);
