@@ -34,7 +34,8 @@ public class DataTests
         {
             var manager = new FbMigrationManager("TEST$MIGRATIONS") { PublicPrivileges = FbTablePrivileges.All };
             manager.Add(new FbStep(null, 1, "CREATE TABLE T (ID INTEGER NOT NULL PRIMARY KEY)"));
-            manager.Add(new FbStep(1, 2, "INSERT INTO T (ID) VALUES (1)"));
+            manager.Add(new FbStep(1, 2, "INSERT INTO T (ID) VALUES (1)",
+                new FbGrantSql("ALVERO_TEST", FbTablePermission.Select("T"), FbTablePermission.Update("T", "ID"))!));
             return manager;
         }
 
@@ -45,6 +46,7 @@ public class DataTests
 
         Assert.Equal(2, Convert.ToInt32(db.Scalar("SELECT COUNT(*) FROM \"TEST$MIGRATIONS\"")));
         Assert.Equal(1, Convert.ToInt32(db.Scalar("SELECT COUNT(*) FROM T")));
+        Assert.Equal(2, Convert.ToInt32(db.Scalar("SELECT COUNT(*) FROM RDB$USER_PRIVILEGES WHERE RDB$USER = 'ALVERO_TEST' AND RDB$RELATION_NAME = 'T'")));
     }
 
     [Fact]

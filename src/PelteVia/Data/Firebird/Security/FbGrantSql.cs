@@ -7,7 +7,8 @@ using System.Threading;
 namespace PelteVia.Data.Firebird.Security
 {
 	/// <summary>
-	/// Builds a single GRANT statement; the text is cached after the first ToString call.
+	/// Builds one GRANT statement, or one EXECUTE BLOCK for several; the text is cached after the
+	/// first ToString call.
 	/// </summary>
 	public struct FbGrantSql
 		{
@@ -67,23 +68,33 @@ namespace PelteVia.Data.Firebird.Security
 			
 			var sb = new StringBuilder();
 
-			sb.Append("GRANT ");
+			// A Firebird GRANT names one table, so several permissions get a GRANT each, run
+			// together by one EXECUTE BLOCK.
+			var several = TablePermissions.Length > 1;
+			if (several)
+				sb.Append("EXECUTE BLOCK AS BEGIN ");
 
 			foreach (var permission in TablePermissions)
 				{
-				permission.AppendTo(sb);			
-				sb.Append(' ');
+				var grant = new StringBuilder("GRANT ");
+
+				permission.AppendTo(grant);			
+
+				grant.Append(" TO ");
+
+				grant.Append((string)FbUser);
+
+				if (GrantedBy.Validate())
+					{
+					grant.Append(" GRANTED BY ");
+					grant.Append((string)GrantedBy);
+					}
+
+				sb.Append(several ? $"EXECUTE STATEMENT '{grant.Replace("'", "''")}'; " : grant.ToString());
 				}
 
-			sb.Append("TO ");
-
-			sb.Append((string)FbUser);
-
-			if (GrantedBy.Validate())
-				{
-				sb.Append(" GRANTED BY ");
-				sb.Append((string)GrantedBy);
-				}
+			if (several)
+				sb.Append("END");
 
 			asSql = sb.ToString();
 
