@@ -1,4 +1,6 @@
 using System.Text.Json;
+using Microsoft.Extensions.DependencyInjection;
+using PelteVia.Extensions.DependencyInjection;
 using PelteVia.Formats.Ini;
 using PelteVia.IO;
 using PelteVia.Resilience;
@@ -36,6 +38,22 @@ public class PelteViaTests
 
         Assert.Same(first, pool.Acquire().Instance);
         Assert.Equal([second], dropped);
+    }
+
+    [Fact]
+    public async Task Swappable_FirstResolvesAtOnce_ShareOneLiveValue()
+    {
+        // Both resolutions find the heap empty and run the factory before either stores its value.
+        using var barrier = new Barrier(2);
+        var services = new ServiceCollection();
+        services.AddSwappableScoped(_ => barrier.SignalAndWait(TimeSpan.FromSeconds(10)) ? new MemoryStream() : null!);
+        using var provider = services.BuildServiceProvider();
+        using var scope = provider.CreateScope();
+
+        var streams = await Task.WhenAll(Enumerable.Range(0, 2).Select(_ => Task.Run(() => scope.ServiceProvider.GetRequiredService<MemoryStream>())));
+
+        Assert.Same(streams[0], streams[1]);
+        Assert.True(streams[0].CanRead);
     }
 
     [Fact]

@@ -142,12 +142,16 @@ public static class SwappableServiceCollectionExtensions
             return currentValue;
         }
 
-        // Two threads can both find the heap empty and both run the factory; the later Exchange
-        // wins, and the loser's result is disposed below as oldValue.
+        // Two threads can both find the heap empty and both run the factory; the first value
+        // stored wins and is returned to both, and the loser's own result is disposed below.
         var newValue = factory();
-        var oldValue = Interlocked.Exchange(ref swappableService.Value, newValue);
+        var oldValue = Interlocked.CompareExchange(ref swappableService.Value, newValue, null);
+        if (oldValue is null)
+        {
+            return newValue;
+        }
 
-        switch (oldValue)
+        switch (newValue)
         {
             // A type implementing both interfaces matches only the first case, so only Dispose is
             // called on it.
@@ -164,7 +168,7 @@ public static class SwappableServiceCollectionExtensions
                 break;
         }
 
-        return newValue;
+        return oldValue;
     }
 
     /// <summary>
