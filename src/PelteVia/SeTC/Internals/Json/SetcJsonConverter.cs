@@ -81,14 +81,11 @@ public class SetcJsonConverter : JsonConverter<SetcPacketBase>
                 _ => throw new SetcProtocolViolationException($"Tipo pacchetto SeTC ({hdr}) non supportato.", null)
             };
 
-            // Each body reader must leave the reader on the closing brace; any extra property
-            // fails here.
+            // Each body reader must leave the reader on the closing brace, where a converter has to
+            // end; any extra property fails here.
             if (reader.TokenType is not JsonTokenType.EndObject)
                 throw new SetcProtocolViolationException("Prevista fine pacchetto SeTC.", null);
 
-            // Moves past the closing brace, as a converter is required to leave the reader on its
-            // last token.
-            reader.Read();
             return packet;
         }
         catch (Exception ex)
