@@ -4,6 +4,7 @@ using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
+using System.Text.RegularExpressions;
 using FirebirdSql.Data.FirebirdClient;
 using PelteVia.SeTC;
 using Xunit;
@@ -64,19 +65,34 @@ public class ShopTests
         Assert.NotNull(cats["Casa"]["image"]);
         Assert.Equal((int)cats["Tazze"]["id"]!, WooId("ALVERO_E2C_CAT_WOO", "ID_CAT", 3));
 
-        // The plain article and the one with variants; a second run updates them.
-        for (var run = 1; run <= 2; run++)
+        // The plain article and the one with variants; a second run updates the article moved to
+        // another category and leaves the unchanged one alone.
+        var firstRunRequests = 0;
+        try
         {
-            var products = (await shop.GetAsync("wc/v3/products")).AsArray().ToDictionary(p => p!["sku"]!.ToString(), p => p!);
-            Assert.Equal(["1001", "1002"], products.Keys.Order());
-            var (tazza, maglia) = (products["1001"], products["1002"]);
-            Assert.Equal(("12.5", 8, "iva-22", (int)cats["Tazze"]["id"]!, 1), (tazza["regular_price"]!.ToString(), (int)tazza["stock_quantity"]!, tazza["tax_class"]!.ToString(), (int)tazza["categories"]![0]!["id"]!, tazza["images"]!.AsArray().Count));
-            Assert.Equal((int)tazza["id"]!, WooId("ALVERO_E2C_AAA_WOO", "ID_AAA", 1));
-            var variations = (await shop.GetAsync($"wc/v3/products/{maglia["id"]}/variations")).AsArray();
-            Assert.Equal(["1003:25:5", "1004:27:2"], variations.Select(v => $"{v!["sku"]}:{v["regular_price"]}:{v["stock_quantity"]}"));
-            Assert.Equal(variations.Select(v => (object?)(int)v!["id"]!), Erp1("SELECT WOO_IDV FROM ALVERO_E2C_AAA_WOO WHERE ID_AAA IN (3, 4) AND WOO_ID = @p0 ORDER BY ID_AAA", (int)maglia["id"]!));
-            if (run == 1)
-                await ShowUIAsync(alvero);
+            for (var run = 1; run <= 2; run++)
+            {
+                var products = (await shop.GetAsync("wc/v3/products")).AsArray().ToDictionary(p => p!["sku"]!.ToString(), p => p!);
+                Assert.Equal(["1001", "1002"], products.Keys.Order());
+                var (tazza, maglia) = (products["1001"], products["1002"]);
+                Assert.Equal(("12.5", 8, "iva-22", (int)cats[run == 1 ? "Tazze" : "Abbigliamento"]["id"]!, 1), (tazza["regular_price"]!.ToString(), (int)tazza["stock_quantity"]!, tazza["tax_class"]!.ToString(), (int)tazza["categories"]![0]!["id"]!, tazza["images"]!.AsArray().Count));
+                Assert.Equal((int)tazza["id"]!, WooId("ALVERO_E2C_AAA_WOO", "ID_AAA", 1));
+                var variations = (await shop.GetAsync($"wc/v3/products/{maglia["id"]}/variations")).AsArray();
+                Assert.Equal(["1003:25:5", "1004:27:2"], variations.Select(v => $"{v!["sku"]}:{v["regular_price"]}:{v["stock_quantity"]}"));
+                Assert.Equal(variations.Select(v => (object?)(int)v!["id"]!), Erp1("SELECT WOO_IDV FROM ALVERO_E2C_AAA_WOO WHERE ID_AAA IN (3, 4) AND WOO_ID = @p0 ORDER BY ID_AAA", (int)maglia["id"]!));
+                if (run == 1)
+                {
+                    Erp("UPDATE AAA SET ID_CAT = 4 WHERE ID_AAA = 1");
+                    firstRunRequests = shop.Requests.Count;
+                    await ShowUIAsync(alvero);
+                }
+                else
+                    Assert.Equal([(int)tazza["id"]!], shop.Requests.Skip(firstRunRequests).Select(r => Regex.Match(r, @" PUT \S+/products/(\d+) ")).Where(m => m.Success).Select(m => int.Parse(m.Groups[1].Value)));
+            }
+        }
+        finally
+        {
+            Erp("UPDATE AAA SET ID_CAT = 3 WHERE ID_AAA = 1");
         }
         Assert.Single((await shop.GetAsync("wc/v3/taxes/classes")).AsArray(), c => c!["slug"]!.ToString() == "iva-22");
         Assert.Equal(4, (await shop.GetAsync("wc/v3/products/categories")).AsArray().Count);

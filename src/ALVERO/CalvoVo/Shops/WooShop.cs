@@ -112,15 +112,17 @@ class WooShop : RemoteShop
 			? await RetrieveAliquotaAsync(articolo.Aliquota, context, cancellationToken).ConfigureAwait(false)
 			: null;
 
-		// Tags, metadata and id lists are copied rather than shared, so the edits below do not
-		// alter remoteWooProduct. The != comparison further down relies on the remote copy staying
-		// untouched.
+		// Tags, metadata, categories, images and id lists are copied rather than shared, so the
+		// edits below do not alter remoteWooProduct. The != comparison further down relies on the
+		// remote copy staying untouched.
 		WooTag[]? currentTags = remoteWooProduct?.Tags is { Count: > 0 }
 			? remoteWooProduct.Tags.Select(t => t with { }).ToArray()
 			: null;
 		WooProduct newWooProduct = (remoteWooProduct ?? new WooProduct(null, articolo.GetEvoFullName(langOrder, Parameters.PreferAlfanumerico)))
 			with
 		{
+			Categories = remoteWooProduct?.Categories is { } categories ? new List<WooRemoteCategory>(categories) : [],
+			Images = remoteWooProduct?.Images is { } images ? images.Select(static i => i with { }).ToList() : [],
 			CrossSellIds = remoteWooProduct?.CrossSellIds is { Count: > 0 }
 				? new List<int>(remoteWooProduct.CrossSellIds)
 				: new List<int>(),
@@ -222,7 +224,7 @@ class WooShop : RemoteShop
 
 		// The product is posted only when new or changed, which avoids a remote write when both
 		// versions are equal.
-		if(remoteEntity is null || newWooProduct != remoteEntity)
+		if(remoteEntity is null || newWooProduct != remoteWooProduct)
 		{
 			newWooProduct = await context.GetWooConnection().PostProductAsync(newWooProduct, cancellationToken).ConfigureAwait(false);
 		}
