@@ -42,13 +42,23 @@ public static class WaitHandleExtensions
         {
             // we only care about the token if it *can* be canceled... and we only
             // want to capture the vtcs/completionCallbackReg if needed
-            cancellationToken.Register(CancellationCallback, new CancellationState(
+            CancellationTokenRegistration cancellationReg = cancellationToken.Register(CancellationCallback, new CancellationState(
                     Vtcs: vtcs,
                     CompletionCallbackReg: completionCallbackReg,
                     CancellationToken: cancellationToken));
+
+            // The registration is dropped once the wait ends, so a long-lived token does not
+            // collect one per wait.
+            return UnregisterWhenDoneAsync(task, cancellationReg);
         }
 
         return task;
+
+        static async ValueTask UnregisterWhenDoneAsync(ValueTask task, CancellationTokenRegistration cancellationReg)
+        {
+            using (cancellationReg)
+                await task.ConfigureAwait(false);
+        }
     }
 
     public static ValueTask WaitOneAsync(this WaitHandle waitHandle, CancellationToken cancellationToken = default)
