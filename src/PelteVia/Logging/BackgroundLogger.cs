@@ -190,6 +190,9 @@ public abstract class BackgroundLoggerProvider : ILoggerProvider
                     BackgroundLoggerProvider self = (BackgroundLoggerProvider)selfObj!;
 
                     Thread.CurrentThread.Name = $"{self} worker thread";
+                    // A background thread, so a provider never disposed does not keep the process
+                    // alive; Dispose still waits for the last writes.
+                    Thread.CurrentThread.IsBackground = true;
 
                     self.OnParallelThread(self._queue);
                 }
