@@ -94,6 +94,10 @@ public class PelteViaTests
 
             Assert.Contains("SMTP=127.0.0.1", File.ReadAllText(path));
             Assert.Equal("127.0.0.1", new IniFile(path).Read("PECRicezione", "SMTP").AsString);
+
+            // Auto flush also saves a value that replaces another.
+            ini.Write("PECRicezione", "SMTP", "127.0.0.2");
+            Assert.Equal("127.0.0.2", new IniFile(path).Read("PECRicezione", "SMTP").AsString);
         }
         finally
         {

@@ -230,8 +230,8 @@ public class MemIniFile : BaseIniFile, ICloneable
     /// <param name="iniKey">The INI key.</param>
     /// <param name="rawValue">The raw value to write.</param>
     /// <returns>
-    /// <b>True</b> if the entry is written for the first time (it did not exist),
-    /// <b>false</b> if the behavior replaced the old value.
+    /// <b>True</b> if the entry is new or its value changed, so the file needs saving,
+    /// <b>false</b> if it already held the same value.
     /// </returns>
     protected virtual Boolean OnWrite(
         ConcurrentDictionary<IniValueKey, String> entries,
@@ -239,12 +239,12 @@ public class MemIniFile : BaseIniFile, ICloneable
         ReadOnlySpan<Char> rawValue)
     {
         var rawString = rawValue.ToString();
-        // The existence check and the assignment are two separate steps. The return value reports
-        // whether the key existed just before the write.
-        var isNew = !entries.ContainsKey(iniKey);
+        // The check and the assignment are two separate steps. The return value reports whether
+        // the key was missing or held another value just before the write.
+        var isChanged = !entries.TryGetValue(iniKey, out var oldString) || oldString != rawString;
         entries[iniKey] = rawString;
 
-        return isNew;
+        return isChanged;
     }
 
     /// <inheritdoc/>
