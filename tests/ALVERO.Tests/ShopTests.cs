@@ -94,6 +94,23 @@ public class ShopTests
         {
             Erp("UPDATE AAA SET ID_CAT = 3 WHERE ID_AAA = 1");
         }
+
+        // On the next start, a category image changed since is uploaded again and the category
+        // linked to the upload.
+        var casaImage = Path.Combine(TestEvoRoot.Root, "Az0", "Img", "CAT1.png");
+        var casaImageTime = File.GetLastWriteTimeUtc(casaImage);
+        File.SetLastWriteTimeUtc(casaImage, DateTime.UtcNow.AddMinutes(1));
+        try
+        {
+            await using var again = await StartAsync();
+            await ShowUIAsync(again);
+        }
+        finally
+        {
+            File.SetLastWriteTimeUtc(casaImage, casaImageTime);
+        }
+        var casaImageId = (int)(await shop.GetAsync("wc/v3/products/categories")).AsArray().Single(c => c!["name"]!.ToString() == "Casa")!["image"]!["id"]!;
+        Assert.Contains(casaImageId, (await shop.GetAsync("wp/v2/media")).AsArray().Select(m => (int)m!["id"]!));
         Assert.Single((await shop.GetAsync("wc/v3/taxes/classes")).AsArray(), c => c!["slug"]!.ToString() == "iva-22");
         Assert.Equal(4, (await shop.GetAsync("wc/v3/products/categories")).AsArray().Count);
     }
@@ -109,14 +126,17 @@ public class ShopTests
             await alvero.SendAsync(Commerce + "UpsertCategoria", """{"idCategoria":4}""");
             Assert.Equal(["Moda"], (await shop.GetAsync("wc/v3/products/categories")).AsArray().Select(c => c!["name"]!.ToString()));
 
+            // An article with no VAT code is published without a tax class.
             Erp("UPDATE LISTINI_AAA SET LISTINO = @p0 WHERE ID_AAA = 1 AND ID_LISTINO = 1", 13.9m);
+            Erp("UPDATE AAA SET ID_IVA = NULL WHERE ID_AAA = 1");
             await alvero.SendAsync(Commerce + "UpsertArticolo", """{"idArticolo":1}""");
             await alvero.SendAsync(Commerce + "UpsertArticolo", """{"idArticolo":5}""");
             var product = (await shop.GetAsync("wc/v3/products")).AsArray().Single()!;
-            Assert.Equal(("1001", "13.9"), (product["sku"]!.ToString(), product["regular_price"]!.ToString()));
+            Assert.Equal(("1001", "13.9", "none"), (product["sku"]!.ToString(), product["regular_price"]!.ToString(), product["tax_status"]!.ToString()));
         }
         finally
         {
+            Erp("UPDATE AAA SET ID_IVA = 1 WHERE ID_AAA = 1");
             Erp("UPDATE CAT_DES SET D_BREVE = @p0 WHERE ID_CAT = 4", "Abbigliamento");
             Erp("UPDATE LISTINI_AAA SET LISTINO = @p0 WHERE ID_AAA = 1 AND ID_LISTINO = 1", 12.5m);
         }

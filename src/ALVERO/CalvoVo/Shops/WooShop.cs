@@ -105,11 +105,11 @@ class WooShop : RemoteShop
 		IRemoteArticolo? remoteEntity = await RetrieveArticoloAsync(articolo, context, cancellationToken).ConfigureAwait(false);
 		WooProduct? remoteWooProduct = remoteEntity as WooProduct;
         IRemoteCategoria remoteCategoria = await RetrieveCategoriaAsync(articolo.Categoria, context, cancellationToken).ConfigureAwait(false);
-        // The tax rate is looked up for a new remote product, or when Scorporo is false or the
-        // mapping is not yet established. Otherwise it stays null, which leaves TaxClass unset and
-        // sets TaxStatus to None.
-        IRemoteAliquota? remoteAliquota = remoteEntity is null || articolo.Scorporo == false || remoteEntity is IMappedRemoteEntity { IsMapped: false }
-			? await RetrieveAliquotaAsync(articolo.Aliquota, context, cancellationToken).ConfigureAwait(false)
+        // The article's tax rate, if it has one, is looked up for a new remote product, or when
+        // Scorporo is false or the mapping is not yet established. Otherwise it stays null, which
+        // leaves TaxClass unset and sets TaxStatus to None.
+        IRemoteAliquota? remoteAliquota = articolo.Aliquota is { } aliquota && (remoteEntity is null || articolo.Scorporo == false || remoteEntity is IMappedRemoteEntity { IsMapped: false })
+			? await RetrieveAliquotaAsync(aliquota, context, cancellationToken).ConfigureAwait(false)
 			: null;
 
 		// Tags, metadata, categories, images and id lists are copied rather than shared, so the
@@ -436,8 +436,10 @@ class WooShop : RemoteShop
         // The null-forgiving operator hides a possible null. The code below still treats
         // remoteWooCategory as nullable.
         WooCategory remoteWooCategory = (remoteEntity as WooCategory)!;
+        // The remote image is copied, so an upload does not alter remoteWooCategory, which the !=
+        // comparison below relies on.
         WooImage? img = categoria.Immagine is not null
-			? await PublishImmagineAsync(remoteWooCategory?.Image, categoria.Immagine, context, cancellationToken).ConfigureAwait(false)
+			? await PublishImmagineAsync(remoteWooCategory?.Image is { } remoteImage ? remoteImage with { } : null, categoria.Immagine, context, cancellationToken).ConfigureAwait(false)
 			: null;
 
         WooCategory newWooCategory = (remoteWooCategory ?? new WooCategory(categoria.Nome.GetValueOrFallback(langOrder) ?? string.Empty))
