@@ -157,6 +157,12 @@ public class ShopTests
             Assert.Equal("1", Erp1("SELECT RM FROM ALVERO_E2C_AAA_WOO WHERE ID_AAA = 1").Single());
             Assert.Equal("publish", (await shop.GetAsync($"wc/v3/products/{maglia}"))["status"]!.ToString());
 
+            // A variant no longer exported takes only its variation out of the product.
+            Erp("UPDATE AAA SET ESCLUDI_EC = 1 WHERE ID_AAA = 3");
+            await alvero.SendAsync(Commerce + "DeleteArticolo", """{"idArticolo":3}""");
+            Assert.Equal("publish", (await shop.GetAsync($"wc/v3/products/{maglia}"))["status"]!.ToString());
+            Assert.Equal(["1003:private", "1004:publish"], (await shop.GetAsync($"wc/v3/products/{maglia}/variations")).AsArray().Select(v => $"{v!["sku"]}:{v["status"]}").Order());
+
             Erp("UPDATE CAT SET CAT1 = 0 WHERE ID_CAT = 4");
             await alvero.SendAsync(Commerce + "DeleteCategoria", """{"idCategoria":4}""");
             Assert.Equal("trash", (await shop.GetAsync($"wc/v3/products/{maglia}"))["status"]!.ToString());
@@ -164,7 +170,7 @@ public class ShopTests
         }
         finally
         {
-            Erp("UPDATE AAA SET ESCLUDI_EC = 0 WHERE ID_AAA = 1");
+            Erp("UPDATE AAA SET ESCLUDI_EC = 0 WHERE ID_AAA IN (1, 3)");
             Erp("UPDATE CAT SET CAT1 = 1 WHERE ID_CAT = 4");
         }
     }

@@ -424,6 +424,13 @@ class WooShop : RemoteShop
 			return false;
 		}
 
+		// A variant removes only its own variation, not the product that holds the others.
+		if(articolo is WooRemoteProduct { VariationId: int variationId })
+		{
+			await context.GetWooConnection().DeleteProductVariationAsync(articolo, variationId, cancellationToken).ConfigureAwait(false);
+			return true;
+		}
+
 		await context.GetWooConnection().DeleteProductAsync(productId, cancellationToken).ConfigureAwait(false);
 		return true;
 	}

@@ -46,7 +46,11 @@ internal sealed partial class WooMappingScope : Evo.Sql.BaseEvoCommerceMappingSc
             return null;
         }
 
-        return new WooMappedRemoteProduct(wooId, mappedEntity.EvoId, mappedEntity.LastUpdate);
+        // A variant's link also holds its variation, so it never stands for the whole product.
+        return new WooMappedRemoteProduct(wooId, mappedEntity.EvoId, mappedEntity.LastUpdate)
+        {
+            VariationId = await mappedEntity.Reader.GetNullableFieldValueAsync<int?>(WooIdV, cancellationToken).ConfigureAwait(false)
+        };
     }
 
     protected internal override IAsyncEnumerable<IMappedRemoteAliquota> OnListAliquoteMappings(IRemoteAliquota remoteAliquota, CancellationToken cancellationToken)
